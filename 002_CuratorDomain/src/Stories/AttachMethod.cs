@@ -1,0 +1,12 @@
+namespace Curator.Domain.Stories;
+
+/// <summary>
+/// How an item came to join a story.
+/// </summary>
+public enum AttachMethod
+{
+    New,
+    Similarity,
+    Adjudicated,
+    Manual
+}

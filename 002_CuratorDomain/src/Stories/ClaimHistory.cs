@@ -1,0 +1,12 @@
+namespace Curator.Domain.Stories;
+
+public class ClaimHistory : Entity
+{
+    /// <summary>
+    /// Audit row for a claim; Action is free text, Details optional.
+    /// </summary>
+    public long ClaimId { get; set; }
+    public DateTime At { get; set; }
+    public string Action { get; set; } = null!;
+    public string? Details { get; set; }
+}

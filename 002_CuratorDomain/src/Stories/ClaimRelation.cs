@@ -1,0 +1,14 @@
+namespace Curator.Domain.Stories;
+
+public class ClaimRelation : Entity
+{
+    /// <summary>
+    /// Directed link from ClaimId to OtherClaimId; Contradicts is the only kind.
+    /// </summary>
+    public long ClaimId { get; set; }
+    public long OtherClaimId { get; set; }
+    public ClaimRelationKind Kind { get; set; }
+    public string Model { get; set; } = null!;
+    public string PromptVersion { get; set; } = null!;
+    public DateTime CreatedAt { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace Curator.Domain.Stories;
+
+/// <summary>
+/// Kinds of link between two claims.
+/// </summary>
+public enum ClaimRelationKind
+{
+    Contradicts
+}

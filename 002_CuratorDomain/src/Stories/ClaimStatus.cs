@@ -1,0 +1,10 @@
+namespace Curator.Domain.Stories;
+
+/// <summary>
+/// Whether a claim still has backing statements.
+/// </summary>
+public enum ClaimStatus
+{
+    Supported,
+    NoLongerSupported
+}

@@ -1,0 +1,12 @@
+namespace Curator.Domain.Tags;
+
+public class UserMutedTag : Entity
+{
+    /// <summary>
+    /// One row per user and tag they have muted; CreatedAt records when.
+    /// </summary>
+    public long UserId { get; set; }
+    public long TagId { get; set; }
+    public Tag Tag { get; set; } = null!;
+    public DateTime CreatedAt { get; set; }
+}

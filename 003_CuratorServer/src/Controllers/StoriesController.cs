@@ -1,0 +1,422 @@
+using Cloud.Dralenex.Shared.Web.Exceptions;
+using Curator.Data;
+using Curator.Server.Enrichment;
+using Curator.Server.Fetching;
+using Curator.Server.Sources;
+using Curator.Server.Tags;
+using Curator.Server.Users;
+using Curator.Domain;
+using Curator.Domain.Items;
+using Curator.Domain.Stories;
+using Curator.Domain.Tags;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+
+namespace Curator.Server.Controllers;
+
+/// <summary>Stories: the reader's feed of curated stories, one story in detail, and the administrator's split and merge.</summary>
+[ApiController]
+[Route("api/stories")]
+public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, Curation _curation, TagStore _tags) : ControllerBase
+{
+    const int DefaultPageSize = 30;
+
+    const int MaxPageSize = 100;
+
+    const int ExcerptLength = 300;
+
+    /// List stories for the feed — only covered stories (those with cached comprehension), filtered:
+    /// followed only, saved only, a minimum source count, and a language picked by the reader (repeatable).
+    [HttpGet]
+    public async Task< ActionResult< StoryPage > > Get(
+        [FromQuery] string? cursor,
+        [FromQuery] bool followed = false,
+        [FromQuery] bool saved = false,
+        [FromQuery] int limit = DefaultPageSize,
+        [FromQuery] bool hidden = false,
+        [FromQuery] int minSources = 0,
+        [FromQuery] int minItems = 0,
+        [FromQuery] List< string >? excludeSources = null,
+        [FromQuery] List< string >? languages = null,
+        CancellationToken cancellationToken = default )
+    {
+        // The cursor pairs an activity time (inclusive upper bound) with how many stories at
+        // exactly that time were already returned. A missing cursor starts from the newest story
+        // with nothing skipped.
+        var (at, skip) = DecodeCursor( cursor );
+        var mine = _db.UserStories.Where( us => us.UserId == _currentUser.Id );
+
+        var query = _db.Stories.Where( s => s.Comprehension != null );
+        query = await ApplyFeedFiltersAsync( query, mine, minSources, minItems, excludeSources ?? [], languages ?? [], cancellationToken );
+
+        // The bound is inclusive (<=), so stories that tie with the cursor time come back again
+        // and are then passed over by the skip count. A strict bound would drop the unseen stories
+        // that share that time.
+        var raw = await ( from s in query
+                          where at == null || s.LastActivityAt <= at
+                          orderby s.LastActivityAt descending
+                          select new
+                          {
+                              s.Id,
+                              s.PublicId,
+                              s.Title,
+                              s.Comprehension!.Story!.Summary,
+                              s.LastActivityAt,
+                              s.ItemCount,
+                              s.Sources,
+                              Mine = mine.Where( us => us.StoryId == s.Id )
+                                         .Select( us => new { us.Followed, us.Saved, us.Hidden, us.HiddenSourceCount } )
+                                         .FirstOrDefault()
+                          } ).ToListAsync( cancellationToken );
+
+        // A hidden story stays out of view unless it is followed or saved, or its source count has reached the
+        // resurface threshold for the count it had when it was hidden (RES-51).
+        var visible = hidden ? raw : raw.Where( item => item.Mine?.Hidden != true
+                                                        || item.Mine.Followed || item.Mine.Saved
+                                                        || item.Sources >= UserStory.ResurfaceThreshold( item.Mine.HiddenSourceCount ?? 0 ) ).ToList();
+        // The followed and saved filters apply on top of the hidden rule. Setting both keeps only
+        // stories that are followed and saved.
+        if ( followed )
+        {
+            visible = [.. visible.Where( item => item.Mine?.Followed == true )];
+        }
+        if ( saved )
+        {
+            visible = [.. visible.Where( item => item.Mine?.Saved == true )];
+        }
+
+        // Paging happens in memory after the whole filtered list is loaded, because the hidden,
+        // followed and saved filters run on the client. The database query itself carries no
+        // limit.
+        var page = visible.Skip( skip ).Take( limit ).ToList();
+
+        // The shared curated tags for the page, in one query (RES-64).
+        var tags = await StoryTagsAsync( [.. page.Select( item => item.Id )], cancellationToken );
+
+        // This is the activity time of the last story on the page. Stories with that same time may
+        // carry over to the next page, so the cursor records how many of them have already been
+        // shown.
+        DateTime? last = page.Count > 0 ? page[ ^ 1 ].LastActivityAt : null;
+
+        var response = new StoryPage
+                       {
+                           Stories = [.. page.Select( item => new StorySummaryDto
+                                                              {
+                                                                  Id = item.PublicId,
+                                                                  Title = item.Title,
+                                                                  Excerpt = Excerpt( item.Summary ),
+                                                                  HasSummary = item.Summary != null,
+                                                                  LastActivityAt = item.LastActivityAt,
+                                                                  ItemCount = item.ItemCount,
+                                                                  SourceCount = item.Sources,
+                                                                  Followed = item.Mine?.Followed ?? false,
+                                                                  Saved = item.Mine?.Saved ?? false,
+                                                                  Hidden = item.Mine?.Hidden ?? false,
+                                                                  // A hidden story back in view because its source count reached the threshold (RES-51).
+                                                                  Resurfaced = item.Mine is { Hidden: true } m
+                                                                                 && item.Sources >= Curator.Domain.Stories.UserStory.ResurfaceThreshold( m.HiddenSourceCount ?? 0 ),
+                                                                  Tags = tags.GetValueOrDefault( item.Id ) ?? []
+                                                              } )],
+                           Next = page.Count == limit && last != null ? EncodeCursor( last.Value, page.Count( item => item.LastActivityAt == last ) + ( last == at ? skip : 0 ) ) : null
+                       };
+        // The next cursor counts the page's stories that share its last time. It adds the previous
+        // skip only when that time equals the cursor's own time. Example: cursor (T, 2) and a page
+        // whose last three stories are at T gives (T, 5). If every story on the page sits at T,
+        // the stories before it at T are counted too. Next is null when the page comes back short,
+        // and a full page that happens to end the list still yields a cursor.
+        return response;
+    }
+
+    /// The RSS sources the reader can narrow the feed by, each with its outlet, name, language and whether it is enabled (RES-60).
+    [HttpGet( "sources" )]
+    public async Task< ActionResult< List< FeedSourceDto > > > Sources( [FromServices] SourcePresets presets,
+                                                                        CancellationToken cancellationToken )
+    {
+        var rows = await _db.Sources.AsNoTracking()
+                           .Where( source => source.Type == FetchSourceKinds.Rss )
+                           .Select( source => new { source.Key, source.Config, source.Enabled } )
+                           .ToListAsync( cancellationToken );
+
+        return rows.Select( source =>
+                            {
+                                // A source with no preset shows its key as the outlet, with no
+                                // name.
+                                var preset = presets.Find( source.Key );
+                                string? language = null;
+                                try
+                                {
+                                    // Parse may return null. That, like a JSON error, leaves the
+                                    // language null.
+                                    language = RssSourceConfig.Parse( source.Config )?.Language;
+                                }
+                                catch (JsonException)
+                                {
+                                    // An unreadable config has no language.
+                                }
+                                return new FeedSourceDto
+                                       {
+                                           Key = source.Key,
+                                           Outlet = preset?.Outlet ?? source.Key,
+                                           Name = preset?.Name,
+                                           // The language the source writes in (RES-58/74/76) — the reader narrows by it.
+                                           Language = language,
+                                           Enabled = source.Enabled
+                                       };
+                            } )
+                   .OrderBy( source => source.Outlet )
+                   .ThenBy( source => source.Name, StringComparer.CurrentCultureIgnoreCase )
+                   .ToList();
+    }
+
+    private async Task< IQueryable< Curator.Domain.Stories.Story > > ApplyFeedFiltersAsync(
+        IQueryable< Curator.Domain.Stories.Story > query, IQueryable< UserStory > mine, int minSources, int minItems,
+        List< string > excludeSources, List< string > languages, CancellationToken cancellationToken )
+    {
+        // Blank keys and languages are dropped so an empty query value does not turn on a filter.
+        // Languages are lowercased, so the Language values they are compared with must already be
+        // lowercase.
+        var excluded = excludeSources.Where( key => !string.IsNullOrWhiteSpace( key ) ).ToList();
+        var wanted = languages.Where( language => !string.IsNullOrWhiteSpace( language ) )
+                              .Select( language => language.ToLowerInvariant() ).ToList();
+        var userId = _currentUser.Id;
+        // This is the set of item links still visible to the reader: the source is enabled, not
+        // excluded, and in a wanted language when languages are given. A source with no language
+        // never matches a language filter.
+        var visible = _db.StoryItems.Where( link => link.Item!.Source!.Enabled
+                                                    && ( excluded.Count == 0 || !excluded.Contains( link.Item!.Source!.Key ) )
+                                                    && ( wanted.Count == 0 || ( link.Item!.Source!.Language != null && wanted.Contains( link.Item.Source.Language ) ) ) );
+
+        if ( minSources > 0 )
+        {
+            // Distinct source ids are counted, so many items from one source count as one.
+            query = query.Where( s => visible.Where( link => link.StoryId == s.Id ).Select( link => link.Item!.SourceId ).Distinct().Count() >= minSources );
+        }
+        if ( minItems > 0 )
+        {
+            query = query.Where( s => visible.Count( link => link.StoryId == s.Id ) >= minItems );
+        }
+
+        // A story whose every item is in an excluded source has nothing left to show — cut it (RES-62).
+        if ( excluded.Count > 0 )
+        {
+            // This check runs only when sources are excluded. With none excluded, a story whose
+            // items are all in disabled sources still passes unless minSources or minItems apply.
+            query = query.Where( s => visible.Any( link => link.StoryId == s.Id ) );
+        }
+
+        // Muted instances: a story whose instance links (those judged by no one or by this reader) all point to a
+        // muted instance is hidden. A story with no instance links stays.
+        var muted = await _db.InstanceMutes.Where( mute => mute.UserId == userId ).Select( mute => mute.InstanceId )
+                            .ToListAsync( cancellationToken );
+        if ( muted.Count > 0 )
+        {
+            // The story is cut only when at least one relevant link is muted and none is unmuted.
+            // A story with no relevant links fails the first test and stays in.
+            query = query.Where( s => !( _db.StoryInstanceLinks
+                                           .Where( link => link.StoryId == s.Id
+                                                           && ( link.JudgedByUserId == null || link.JudgedByUserId == userId ) )
+                                           .Any( link => muted.Contains( link.InstanceId ) )
+                                         && !_db.StoryInstanceLinks
+                                             .Where( link => link.StoryId == s.Id
+                                                             && ( link.JudgedByUserId == null || link.JudgedByUserId == userId ) )
+                                             .Any( link => !muted.Contains( link.InstanceId ) ) ) );
+        }
+        return query;
+    }
+
+    /// The shared curated tags for a set of stories, names and kinds (RES-64): each story carries the effective tags
+    /// of its items, regions first, then by how many of its items carry them, then by name, at most four.
+    private async Task< Dictionary< long, List< TagRefDto > > > StoryTagsAsync( List< long > storyIds, CancellationToken cancellationToken )
+    {
+        // The grouping is built from these links, so a story with no item links gets no dictionary
+        // entry. The caller then falls back to an empty list.
+        var links = await _db.StoryItems.Where( link => storyIds.Contains( link.StoryId ) )
+                             .Select( link => new { link.StoryId, link.ItemId } )
+                             .ToListAsync( cancellationToken );
+        var effective = await _tags.EffectiveByItemAsync( [.. links.Select( link => link.ItemId )], cancellationToken );
+        var tagIds = effective.Values.SelectMany( ids => ids ).Distinct().ToList();
+        var tags = await _db.Set< Tag >().Where( tag => tagIds.Contains( tag.Id ) )
+                            .Select( tag => new { tag.Id, tag.PublicId, tag.Name, tag.Kind } )
+                            .ToDictionaryAsync( tag => tag.Id, cancellationToken );
+
+        return links.GroupBy( link => link.StoryId )
+                    .ToDictionary( group => group.Key, group => group.SelectMany( link => effective.GetValueOrDefault( link.ItemId ) ?? [] )
+                                                                     .Where( tags.ContainsKey )
+                                                                     .GroupBy( tagId => tagId )
+                                                                     .OrderByDescending( byTag => tags[ byTag.Key ].Kind == TagKind.Region )
+                                                                     .ThenByDescending( byTag => byTag.Count() )
+                                                                     .ThenBy( byTag => tags[ byTag.Key ].Name, StringComparer.CurrentCultureIgnoreCase )
+                                                                     .Take( 4 )
+                                                                     .Select( byTag => new TagRefDto { Id = tags[ byTag.Key ].PublicId, Name = tags[ byTag.Key ].Name, Kind = tags[ byTag.Key ].Kind } )
+                                                                     .ToList() );
+    }
+
+    /// Read one story by its public id — its title, its narration, its created/closed/last-activity timestamps, the
+    /// claims feeding the summary, each with its public id and its supporting sources (RES-35/36/37/38/39/42), its
+    /// items and its tags. The public id keeps the reader's back-and-forward history stable; the internal key never
+    /// appears in the response.
+    [HttpGet( "{id:guid}" )]
+    [ProducesResponseType< StoryDetailDto >( StatusCodes.Status200OK )]
+    [ProducesResponseType( StatusCodes.Status404NotFound )]
+    public async Task< ActionResult< StoryDetailDto > > GetById( Guid id, CancellationToken cancellationToken )
+    {
+        var story = await _db.Stories.SingleOrDefaultAsync( s => s.PublicId == id, cancellationToken );
+        if ( story == null )
+        {
+            return NotFound();
+        }
+
+        // The narration is built from the story entity, with a context of its own over the same
+        // database.
+        var narration = new Curator.Server.Enrichment.Comprehension( _db ).Of( story );
+
+        // The claims feeding the summary, each with its public id, its per-source support, and the public ids of
+        // the claims it contradicts (both directions) — the reader cites by public id and shows the contradictions
+        // next to the support (RES-42).
+        var claims = await _db.StoryClaims.Where( link => link.StoryId == story.Id )
+                             .Select( link => new
+                                              {
+                                                  link.SummaryClaim.Id,
+                                                  link.SummaryClaim.PublicId,
+                                                  link.SummaryClaim.Text,
+                                                  link.SummaryClaim.Status,
+                                                  link.SummaryClaim.CreatedAt,
+                                                  Support = link.SummaryClaim.Support.Where( s => !s.Superseded )
+                                                                .Select( s => new SupportDto
+                                                                             {
+                                                                                 Item = s.Item!.PublicId,
+                                                                                 At = s.At == null ? null : s.At.Value.ToString( "O" ),
+                                                                                 Source = s.Item!.Source!.Name ?? s.Item.Source.Key,
+                                                                                 Context = s.Context
+                                                                             } )
+                                                                .ToList()
+                                              } ).ToListAsync( cancellationToken );
+        var claimIds = claims.Select( claim => claim.Id ).ToList();
+
+        // The story's items, each with its public id — the claims cite items by public id.
+        var items = await _db.StoryItems.Where( link => link.StoryId == story.Id )
+                             .Select( link => link.Item! ).ToListAsync( cancellationToken );
+
+        // The story's tags: the effective tags of its items.
+        var effective = await _tags.EffectiveByItemAsync( [.. items.Select( item => item.Id )], cancellationToken );
+        // Tags are deduplicated across items here. They are ordered below by kind and name, not by
+        // how many items carry them, and no cap is applied.
+        var tagIds = effective.Values.SelectMany( set => set ).Distinct().ToList();
+        var tags = ( await _db.Set< Tag >()
+                              .Where( tag => tagIds.Contains( tag.Id ) )
+                              .ToListAsync( cancellationToken ) )
+                   .ToDictionary( tag => tag.Id, tag => new TagRefDto { Id = tag.PublicId, Name = tag.Name, Kind = tag.Kind } );
+
+        // A relation is loaded when either end belongs to this story. The other end may belong to
+        // a different story; the publicIds lookup below filters those out.
+        var relations = await _db.ClaimRelations.Where( relation => relation.Kind == ClaimRelationKind.Contradiction && ( claimIds.Contains( relation.ClaimId ) || claimIds.Contains( relation.OtherClaimId ) ) ).ToListAsync( cancellationToken );
+        var publicIds = claims.ToDictionary( claim => claim.Id, claim => claim.PublicId );
+
+        return new StoryDetailDto
+               {
+                   Id = story.PublicId,
+                   Title = story.Title,
+                   Comprehension = narration.Story,
+                   CreatedAt = story.CreatedAt,
+                   ClosedAt = story.ClosedAt,
+                   LastActivityAt = story.LastActivityAt,
+                   Claims = [.. claims.Select( claim => new ClaimDto
+                                                       {
+                                                           Id = claim.PublicId,
+                                                           Text = claim.Text,
+                                                           Status = claim.Status,
+                                                           CreatedAt = claim.CreatedAt,
+                                                           // Distinct outlets behind the claim, one point per outlet (RES-75) — single
+                                                           // support is distillation of the item's own content, not outlet corroboration.
+                                                           SourceCount = claim.Support.Where( s => s.Superseded == false ).Select( s => s.Source ).Distinct().Count(),
+                                                           Support = claim.Support,
+                                                           // Both directions of the contradiction, resolved to
+                                                           // public ids and restricted to claims of this story.
+                                                           Contradicts = [.. relations.Where( relation => relation.Kind == ClaimRelationKind.Contradiction
+                                                                                                          && ( relation.ClaimId == claim.Id || relation.OtherClaimId == claim.Id ) )
+                                                                                   .Select( relation => relation.ClaimId == claim.Id ? relation.OtherClaimId : relation.ClaimId )
+                                                                                   .Where( publicIds.ContainsKey )
+                                                                                   .Select( other => publicIds[ other ] )
+                                                                                   .Distinct()]
+                                                       } )],
+                   Items = [.. items.Select( item => new StoryItemDto { Id = item.PublicId, Title = item.Title, PublishedAt = item.PublishedAt, Url = item.Url } )],
+                   Tags = [.. tagIds.Select( id => tags[ id ] )
+                                    .OrderBy( tag => tag.Kind )
+                                    .ThenBy( tag => tag.Name, StringComparer.CurrentCultureIgnoreCase )]
+               };
+    }
+
+    // A summary longer than the cap is cut at the last word boundary within it and marked with '…'; one with no
+    // word boundary there is cut at the cap. The client cuts to its own card width regardless.
+    static string? Excerpt( string? summary )
+    {
+        // A null summary or one at or under the cap is returned unchanged, with no ellipsis.
+        if ( summary is not { Length: > ExcerptLength } )
+        {
+            return summary;
+        }
+        // The search runs backward from index 300, so the cut is at most 300 characters and the
+        // space itself is dropped. Example: a 400-character summary with its last space before 300
+        // at index 287 becomes 287 characters plus '…'.
+        var cut = summary.LastIndexOf( ' ', ExcerptLength );
+        return summary[ ..( cut < 0 ? ExcerptLength : cut )] + "…";
+    }
+
+    /// <summary>
+    /// Ticks and the skip are written with invariant culture and joined by ':', then
+    /// base64-encoded. DecodeCursor parses the same layout back.
+    /// </summary>
+    static string EncodeCursor( DateTime at, int skip ) => Convert.ToBase64String( Encoding.UTF8.GetBytes( at.Ticks.ToString( CultureInfo.InvariantCulture ) + ":" + skip.ToString( CultureInfo.InvariantCulture ) ) );
+
+    static (DateTime? At, int Skip) DecodeCursor( string? cursor )
+    {
+        if ( string.IsNullOrEmpty( cursor ) )
+        {
+            return (null, 0);
+        }
+        try
+        {
+            var parts = Encoding.UTF8.GetString( Convert.FromBase64String( cursor ) ).Split( ':' );
+            // The time is read as UTC. Any decode, split or parse failure, including a missing
+            // second part, becomes a 400 error rather than a 500.
+            return (new DateTime( long.Parse( parts[ 0 ], CultureInfo.InvariantCulture ), DateTimeKind.Utc ), int.Parse( parts[ 1 ], CultureInfo.InvariantCulture ));
+        }
+        catch (Exception)
+        {
+            throw new HttpException( StatusCodes.Status400BadRequest, "Invalid cursor." );
+        }
+    }
+
+    /// Split items out of a story into a new story of their own (RES-119). No claim redistribution is done here.
+    /// Administrator only.
+    [HttpPost( "{id:guid}/split" )]
+    [Authorize( Policy = "Administrator" )]
+    [ProducesResponseType< StorySummaryDto >( StatusCodes.Status200OK )]
+    [ProducesResponseType( StatusCodes.Status400BadRequest )]
+    [ProducesResponseType( StatusCodes.Status404NotFound )]
+    public async Task< ActionResult< StorySummaryDto > > Split( Guid id, [FromBody] SplitRequest request, CancellationToken cancellationToken )
+    {
+        // A null body is passed on as an empty item list, leaving SplitAsync to reject or handle
+        // it.
+        var story = await _curation.SplitAsync( id, request?.Items ?? [], _currentUser.Subject, cancellationToken );
+        return new StorySummaryDto { Id = story.PublicId, Title = story.Title, LastActivityAt = story.LastActivityAt, ItemCount = story.ItemCount };
+    }
+
+    /// Manual merge: absorb `story` into this one (RES-119), carrying its item links. Administrator only.
+    [HttpPost( "{id:guid}/merge" )]
+    [Authorize( Policy = "Administrator" )]
+    [ProducesResponseType( StatusCodes.Status204NoContent )]
+    [ProducesResponseType( StatusCodes.Status400BadRequest )]
+    [ProducesResponseType( StatusCodes.Status404NotFound )]
+    public async Task< IActionResult > Merge( Guid id, [FromBody] MergeRequest request, CancellationToken cancellationToken )
+    {
+        // A missing body or story becomes Guid.Empty, which MergeAsync receives as the story to
+        // absorb.
+        await _curation.MergeAsync( id, request?.Story ?? Guid.Empty, _currentUser.Subject, ManualMergeOrigin.Maintainer, request?.Note, cancellationToken );
+        return NoContent();
+    }
+}

@@ -1,0 +1,26 @@
+using Curator.Server.Fetching;
+using Curator.Server.Market;
+using Curator.Server.Threads;
+using Hangfire;
+
+namespace Curator.Server.Jobs;
+
+/// <summary>The recurring jobs of the server: scheduling, the safety sweep, the market feed poll, and local maintenance.</summary>
+public static class JobRegistration
+{
+    /// <summary>
+    /// The ids passed here are the recurring job keys; renaming one leaves the old schedule
+    /// registered under the former id.
+    /// </summary>
+    public static void RegisterRecurringJobs(IRecurringJobManager recurringJobs)
+    {
+        recurringJobs.AddOrUpdate<PollSourcesJob>(
+            "poll-sources", job => job.ExecuteAsync(CancellationToken.None), "* * * * *");
+        recurringJobs.AddOrUpdate<PlanMarketFetchJob>(
+            "plan-market-fetch", job => job.ExecuteAsync(CancellationToken.None), "0 * * * *");
+        recurringJobs.AddOrUpdate<SweepPendingJob>(
+            "sweep-pending", job => job.ExecuteAsync(CancellationToken.None), SweepPendingJob.Cron);
+        recurringJobs.AddOrUpdate<CloseIdleThreadsJob>(
+            "close-idle-threads", job => job.ExecuteAsync(CancellationToken.None), "17 3 * * *");
+    }
+}

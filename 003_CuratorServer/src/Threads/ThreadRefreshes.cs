@@ -1,0 +1,46 @@
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Curator.Data;
+using Curator.Domain.Threads;
+using Curator.Server.Settings;
+using Hangfire;
+using Microsoft.EntityFrameworkCore;
+
+namespace Curator.Server.Threads;
+
+/// <summary>
+/// The debounced re-summarisation scheduler. Every append schedules a refresh for now + delay; a thread
+/// already scheduled later than that is left alone, and each refresh re-reads the whole thread, so a
+/// burst of appended links is summarised without losing any of them.
+/// </summary>
+public class ThreadRefreshes(CuratorDbContext _db, IBackgroundJobClient _jobs, ISettings _settings)
+{
+	/// <summary>Schedules a thread's re-summarisation to its debounce slot (now, for the last link it will ever get).</summary>
+	/// <param name="threadId">The thread.</param>
+	/// <param name="cancellationToken">Cancellation token.</param>
+	/// <param name="now">Run it immediately instead of after the debounce - the last link a thread will ever get.</param>
+	public async Task ScheduleAsync(long threadId, CancellationToken cancellationToken, bool now = false)
+	{
+		var at = DateTime.UtcNow;
+		var delay = now ? TimeSpan.Zero : _settings.Get<TimeSpan>("summary.debounce");
+
+		// Only fires on a thread that's open AND not already scheduled later than now - a burst
+		// of links landing in one pass schedules once, and each refresh re-reads the whole thread
+		// so nothing earlier is lost.
+		var scheduled = await _db.Threads.Where(thread => thread.Id == threadId && thread.Status == NewsThreadStatus.Open && (thread.RefreshScheduledFor == null || thread.RefreshScheduledFor < at))
+			.ExecuteUpdateAsync(setters => setters
+				.SetProperty(thread => thread.RefreshScheduledFor, at.Add(delay)),
+				cancellationToken);
+
+		if (scheduled == 0)
+			return;
+
+		if (now)
+			_jobs.Enqueue<RefreshThreadJob>(job => job.ExecuteAsync(threadId, CancellationToken.None));
+		else
+			_jobs.Schedule<RefreshThreadJob>(job => job.ExecuteAsync(threadId, CancellationToken.None), delay);
+	}
+}
