@@ -1,6 +1,5 @@
 using Curator.Data;
 using Curator.Domain.Stories;
-using Curator.Server.Pipeline;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;

@@ -186,25 +186,3 @@ public class SearchController : ControllerBase {
         return best.OrderByDescending(pair => pair.Value).Take(PerList).Select(pair => pair.Key).ToList();
     }
 }
-
-public class SearchResultDto {
-    public bool Semantic { get; set; }
-    public List<SearchHitDto> Items { get; set; } = [];
-}
-
-public class SearchHitDto {
-    public Guid Id { get; set; }
-    public string Title { get; set; }
-    public string Summary { get; set; }
-    public DateTime LastActivityAt { get; set; }
-    public int ItemCount { get; set; }
-
-    /// <summary>Lit the fulltext index. Both flags true means the keyword and the semantic list found it together, which is what reciprocal rank promotes above either alone.</summary>
-    public bool Keyword { get; set; }
-
-    /// <summary>Lit the embedding index — the query sits near this story's material in meaning even where no word matches.</summary>
-    public bool Semantic { get; set; }
-
-    /// <summary>The fused reciprocal rank score both flags contributed to. Relative within one response, never an absolute threshold.</summary>
-    public double Score { get; set; }
-}

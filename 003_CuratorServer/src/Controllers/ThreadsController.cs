@@ -1,10 +1,8 @@
 using System.Security.Claims;
 using Cloud.Dralenex.Shared.Web.Exceptions;
-using Cloud.Dralenex.Shared.Web.Extensions;
 using Curator.Data;
 using Curator.Domain.Stories;
 using Curator.Domain.Threads;
-using Curator.Server.Extensions;
 using Curator.Server.Live;
 using Curator.Server.Threads;
 using Curator.Server.Users;

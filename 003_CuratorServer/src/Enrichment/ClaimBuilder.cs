@@ -11,11 +11,6 @@ using Microsoft.EntityFrameworkCore;
 namespace Curator.Server.Enrichment
 {
 
-/// <summary>The model's decision for one statement: the statement's number, the action
-/// ("new", "supports" or "contradicts") and the session-scoped number of the candidate claim.</summary>
-internal record ConsolidationDecision(int Statement, string Action, int? Claim);
-internal record ConsolidationAnswer(List<ConsolidationDecision>? Decisions);
-
 public class ClaimBuilder
 {
     private CuratorDbContext db;

@@ -20,7 +20,7 @@ public static class ApiKeySecrets
   /// <summary>Prefix of an MCP key secret.</summary>
   public const string McpPrefix = "cur_mcp_";
 
-  public static string Generate(ApiKeyScope scope = ApiKeyScope.Extraction)
+  public static string Generate(ApiKeyScope scope = ApiKeyScope.El)
   {
     // Every scope other than Mcp gets the extraction prefix.
     string prefix = scope == ApiKeyScope.Mcp ? McpPrefix : Prefix;
