@@ -23,6 +23,7 @@ using Microsoft.Extensions.Http;
 using Hangfire;
 using Hangfire.Storage.SQLite;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.WindowsServices;
 using Microsoft.Extensions.Configuration;
 using NLog;
 using NLog.Extensions.Logging;
@@ -235,34 +236,7 @@ public class Program
                     Name = "curator",
                     Version = builder.Configuration[ "Version" ] ?? "dev"
                 };
-                options.ServerInstructions = """
-                    Read-only access to Curator's SQLite database (curator.db). Curator is a self-hosted news and market
-                    aggregator: items (articles) and their versions are clustered into stories, statements are extracted
-                    from item versions and consolidated into claims; instruments get daily quotes from market sources.
-
-                    Conventions:
-                    - Tables and columns are snake_case, tables singular (story, story_item, item_version, claim, ...).
-                    - Every table has an INTEGER rowid "id" (internal) and a TEXT "public_id" (GUID, used by the API).
-                    - Times are UTC, stored as ISO-8601 TEXT; dates (quote.date) as yyyy-MM-dd.
-                    - Enums are stored by name ('Active', 'Merged', 'Pending', 'Enriched', ...).
-                    - JSON columns are TEXT (use json_extract). Vectors are float32 BLOBs and are shown as size only.
-                    - quote prices are decimals stored as TEXT.
-                    - item_fts is an FTS5 index over current item versions (use MATCH).
-                    - story_history and claim_history are append-only audit logs; manual_merge records every manual
-                      merge made by an administrator, with similarity and settings at merge time, to investigate
-                      clustering misses.
-                    - Settings flagged is_secret hold encrypted values; api_key holds only hashes.
-                    - Tags: tag (kind Person/Place/Organization/Topic; topics are a closed vocabulary; status Merged
-                      with merged_into_id), tag_alias (unique "key" = lowercase name without diacritics), item_tag
-                      (tags extracted for an item version; only current versions count), item_tag_edit (manual
-                      Add/Remove per item, applied over the extracted tags).
-                    - Threads: thread is a container defined by a tag rule (rule JSON {"all":[[tag ids OR]...],
-                      "none":[tag ids]}, AND between groups), shared by users with the same rule while Open; Closed
-                      threads are read-only. thread_item = member items, thread_claim = story claims supported by the
-                      members (canonical_claim_id groups duplicates across stories), user_thread = a user's link and name.
-
-                    Start with list_tables and describe_table; query accepts one SELECT/WITH statement at a time.
-                    """;
+                options.ServerInstructions = DatabaseTools.Instructions;
             } )
             .WithHttpTransport( options =>
             {
@@ -298,7 +272,7 @@ public class Program
 
         var dataProtection = builder.Services.AddDataProtection()
             .SetApplicationName( "Curator" )
-            .PersistKeysToFileSystem( new DirectoryInfo( CuratorDbContext.ResolveAppDataPath( builder.Configuration[ "DataProtection:KeysPath" ] ?? "{appDataPath}\\keys" ) ) );
+            .PersistKeysToFileSystem( new DirectoryInfo( CuratorDbContext.ResolveAppDataPath( builder.Configuration[ "DataProtection:KeysPath" ] ?? "{appDataPath}/keys" ) ) );
         // DPAPI key encryption exists only on Windows. On other systems the key files are stored
         // unencrypted on disk.
         if ( OperatingSystem.IsWindows() )
@@ -312,12 +286,13 @@ public class Program
         builder.Services.Configure<IngestionOptions>( builder.Configuration.GetSection( "Ingestion" ) );
         builder.Services.AddScoped<IngestionService>();
 
+        builder.Services.AddTransient<HostRedirectHandler>();
         builder.Services.AddHttpClient( "openrouter", client =>
         {
-            client.BaseAddress = new Uri( "https://openrouter.ai/api/v1/" );
+            client.BaseAddress = new Uri( Curator.Server.Llm.OpenRouterClient.BaseUrl );
             client.Timeout = TimeSpan.FromMinutes( 3 );
             client.DefaultRequestHeaders.Add( "X-Title", "Curator" );
-        } );
+        } ).AddHttpMessageHandler<HostRedirectHandler>();
 
         builder.Services.AddScoped<Curator.Server.Llm.IOpenRouterClient, Curator.Server.Llm.OpenRouterClient>();
         builder.Services.AddScoped<StoryClusterer>();
@@ -359,7 +334,8 @@ public class Program
         .ConfigurePrimaryHttpMessageHandler( () => new HttpClientHandler
         {
             AutomaticDecompression = DecompressionMethods.All
-        } );
+        } )
+        .AddHttpMessageHandler<HostRedirectHandler>();
 
         #endregion
 
@@ -368,7 +344,7 @@ public class Program
         jobsSection = builder.Configuration.GetSection( "Jobs" );
         // "{appDataPath}" is expanded by ResolveAppDataPath, so the Hangfire database sits next to
         // the app data unless Jobs:Database overrides it.
-        hangFireDatabase = CuratorDbContext.ResolveAppDataPath( jobsSection[ "Database" ] ?? "{appDataPath}\\hangfire.db" );
+        hangFireDatabase = CuratorDbContext.ResolveAppDataPath( jobsSection[ "Database" ] ?? "{appDataPath}/hangfire.db" );
 
         builder.Services.AddHangfire( ( services, configuration ) =>
         {

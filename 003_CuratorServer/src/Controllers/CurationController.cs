@@ -54,7 +54,7 @@ public class CurationController : ControllerBase
         // Id breaks ties between stories with equal LastActivityAt, so the order and the cutoff at
         // MaxCandidates are repeatable between calls.
         return await _db.Stories.AsNoTracking()
-            .Where(story => story.Status == StoryStatus.Open && story.LastActivityAt >= from)
+            .Where(story => story.Status == StoryStatus.Active && story.LastActivityAt >= from)
             .OrderByDescending(story => story.LastActivityAt)
             .ThenByDescending(story => story.Id)
             .Take(MaxCandidates)

@@ -38,9 +38,8 @@ public class ItemTagsController:ControllerBase
 	public async Task<ActionResult<List<TagRefDto>>> Get(Guid id,CancellationToken cancellationToken)
 	{
 		var itemId=await FindItemAsync(id,cancellationToken);
-		// `bi` is used as it stands; the result is read back keyed by the internal item id, so
-		// that id must be present in it.
-		var effectiveTags=await tagStore.EffectiveTagsAsync(new bi<long>(itemId),cancellationToken);
+		// The result is read back keyed by the internal item id, so that id must be present in it.
+		var effectiveTags=await tagStore.EffectiveTagsAsync([itemId],cancellationToken);
 		var tagIds=effectiveTags[itemId].ToList();
 		// Only tags in the effective set are loaded, ordered by kind then name, and projected
 		// without tracking because nothing is saved.

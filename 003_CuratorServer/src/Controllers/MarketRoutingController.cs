@@ -21,7 +21,7 @@ public class MarketRoutingController(CuratorDbContext _db) : ControllerBase
         var now = DateTime.UtcNow;
 
         var sources = await _db.Sources.AsNoTracking()
-            .Where(source => source.Kind == SourceKind.Quote)
+            .Where(source => source.Kind == SourceKind.Market)
             .OrderBy(source => source.Key)
             .ToListAsync(cancellationToken);
 
@@ -52,7 +52,7 @@ public class MarketRoutingController(CuratorDbContext _db) : ControllerBase
                 Symbol = instrument.Symbol,
                 LastBar = _db.Quotes.Where(quote => quote.InstrumentId == instrument.Id).Max(quote => (DateOnly?)quote.Date),
                 CoveredThrough = _db.MarketTasks
-                    .Where(task => task.InstrumentId == instrument.Id && (int)task.Status == 1)
+                    .Where(task => task.InstrumentId == instrument.Id && task.Status == MarketTaskStatus.Done)
                     .Max(task => (DateOnly?)task.To),
                 FlaggedMappings = instrument.Sources.Count(mapping => mapping.FlaggedAt != null),
             })

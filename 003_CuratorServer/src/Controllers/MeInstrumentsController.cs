@@ -59,7 +59,7 @@ namespace Curator.Server.Controllers
 
                 // Publish only after SaveChangesAsync succeeds, so subscribers never reload before
                 // the new row is stored.
-                live.Publish(new LiveSignal<string>("instruments"));
+                live.Publish(LiveTopics.Instruments);
             }
 
             return NoContent();
@@ -76,7 +76,7 @@ namespace Curator.Server.Controllers
                         instrument.Id == follow.InstrumentId && instrument.PublicId == id))
                 .ExecuteDeleteAsync(cancellationToken);
 
-            live.Publish(new LiveSignal<string>("instruments"));
+            live.Publish(LiveTopics.Instruments);
 
             return NoContent();
         }

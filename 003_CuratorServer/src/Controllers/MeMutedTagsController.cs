@@ -80,7 +80,7 @@ public class MeMutedTagsController : ControllerBase
             await db.SaveChangesAsync(cancellationToken);
             // Clients are told the stories list changed only after the save commits, and only when
             // something was added.
-            live.Publish(new ListChanged<string>("stories"));
+            live.Publish(LiveTopics.Stories);
         }
 
         return new TagRefDto { Id = tag.PublicId, Name = tag.Name, Kind = tag.Kind };
@@ -101,7 +101,7 @@ public class MeMutedTagsController : ControllerBase
 
         if (removed > 0)
         {
-            live.Publish(new ListChanged<string>("stories"));
+            live.Publish(LiveTopics.Stories);
         }
 
         // Always 204, whether or not a row was removed.

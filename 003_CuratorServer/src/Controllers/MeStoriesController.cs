@@ -91,7 +91,7 @@ public class MeStoriesController : ControllerBase {
     }
     await this.db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
     // Publishing comes after the save, so live clients never see state that failed to persist.
-    this.live.Publish(LiveChange.Setting("stories"));
+    this.live.Publish(LiveTopics.Stories);
     // After Remove the instance is detached, not null, so IsEmpty is checked again to return the
     // default state instead of a deleted row.
     return UserStoryDto.From(id, userStory.IsEmpty ? null : userStory);
@@ -111,14 +111,14 @@ public class MeStoriesController : ControllerBase {
       .ConfigureAwait(false);
     // The change is published even when nothing was deleted, so clients refresh on every delete
     // call.
-    this.live.Publish(LiveChange.Setting("stories"));
+    this.live.Publish(LiveTopics.Stories);
     return NoContent();
   }
 
   private async Task<long> FindAsync(Guid id, CancellationToken cancellationToken) {
     // The cast to long? tells an absent story apart from a real id of zero.
     var storyId = await this.db.Stories
-      .Where(story => story.PublicId == id && story.Status == StoryStatus.Visible)
+      .Where(story => story.PublicId == id && story.Status == StoryStatus.Active)
       .Select(story => (long?)story.Id)
       .SingleOrDefaultAsync(cancellationToken)
       .ConfigureAwait(false);

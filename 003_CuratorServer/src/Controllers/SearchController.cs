@@ -134,7 +134,7 @@ public class SearchController : ControllerBase {
 
 
     private async Task<Dictionary<long, long>> StoryOfItemsAsync(List<long> itemIds, CancellationToken cancellationToken) =>
-        await _db.StoryItems.AsNoTracking().Where(storyItem => itemIds.Contains(storyItem.ItemId) && storyItem.Story.Status == StoryStatus.Normal)
+        await _db.StoryItems.AsNoTracking().Where(storyItem => itemIds.Contains(storyItem.ItemId) && storyItem.Story.Status == StoryStatus.Active)
             .ToDictionaryAsync(storyItem => storyItem.ItemId, storyItem => storyItem.StoryId, cancellationToken);
 
 
@@ -163,7 +163,7 @@ public class SearchController : ControllerBase {
         // Claims are filtered by the story's last activity, not by when the claim was ingested, so
         // an old claim on a recently active story is still scored.
         var claims = await _db.Claims.AsNoTracking()
-            .Where(claim => claim.EmbeddingModel == model && claim.Status == ClaimStatus.Live && claim.Story.Status == StoryStatus.Normal && claim.Story.LastActivityAt >= since)
+            .Where(claim => claim.EmbeddingModel == model && claim.Status == ClaimStatus.Supported && claim.Story.Status == StoryStatus.Active && claim.Story.LastActivityAt >= since)
             .OrderByDescending(claim => claim.Id).Take(MaxSemanticRows).Select(claim => new { claim.StoryId, claim.Embedding }).ToListAsync(cancellationToken);
 
         var best = new Dictionary<long, double>();

@@ -16,24 +16,10 @@ public partial class StoriesController : ControllerBase
 		List<string>? languages,
 		CancellationToken cancellationToken)
 	{
-		// A hidden story stays hidden until its distinct source count reaches a threshold from the
-		// count saved at hiding: below 2 it is that count plus 2, otherwise double. Hidden with 1
-		// source needs 3; with 5 needs 10. A null count counts as 0, so 2 sources.
-		query = query.Where (story =>
-			!mine.Any (userStory =>
-				userStory.StoryId == story.Id &&
-				userStory.Hidden &&
-				dbContext.StoryItems.Where (storyItem => storyItem.StoryId == story.Id).Select (storyItem => storyItem.Item.SourceId).Distinct ().Count () <
-					((userStory.HiddenSourceCount ?? 0) < 2
-						? (userStory.HiddenSourceCount ?? 0) + 2
-						: (userStory.HiddenSourceCount ?? 0)*2)
-			)
-		);
-
 		if (minSources > 1)
 		{
 			query = query.Where (story =>
-				dbContext.StoryItems.Where (storyItem => storyItem.StoryId == story.Id).Select (storyItem => storyItem.Item.SourceId).Distinct ().Count () >= minSources);
+				_db.StoryItems.Where (storyItem => storyItem.StoryId == story.Id).Select (storyItem => storyItem.Item.SourceId).Distinct ().Count () >= minSources);
 		}
 
 		if (minItems > 1)
@@ -41,8 +27,8 @@ public partial class StoriesController : ControllerBase
 			query = query.Where (story => story.ItemCount >= minItems);
 		}
 
-		var userId = currentUser.Id;
-		List<long> muted = await dbContext.UserMutedTags.Where (mutedTag => mutedTag.UserId == userId).Select (mutedTag => mutedTag.TagId).ToListAsync (cancellationToken);
+		var userId = _currentUser.Id;
+		List<long> muted = await _db.UserMutedTags.Where (mutedTag => mutedTag.UserId == userId).Select (mutedTag => mutedTag.TagId).ToListAsync (cancellationToken);
 		List<string> excluded = [.. (excludeSources ?? []).Where (key => !string.IsNullOrWhiteSpace (key))];
 		List<string> wanted = [.. (languages ?? []).Where (language => !string.IsNullOrWhiteSpace (language)).Select (language => language.ToLowerInvariant ())];
 		// With nothing to filter by, stories are kept even when they have no items.
@@ -51,7 +37,7 @@ public partial class StoriesController : ControllerBase
 			return query;
 		}
 
-		IQueryable<StoryItem> visible = dbContext.StoryItems;
+		IQueryable<StoryItem> visible = _db.StoryItems;
 
 		if (excluded.Count > 0)
 		{
@@ -72,17 +58,17 @@ public partial class StoriesController : ControllerBase
 			// An item is dropped when a current version carries a muted tag not removed by an
 			// edit, or when an edit adds a muted tag to it.
 			visible = visible.Where (storyItem =>
-				!(dbContext.ItemTags.Any (itemTag =>
+				!(_db.ItemTags.Any (itemTag =>
 					itemTag.ItemVersion.ItemId == storyItem.ItemId &&
 					!itemTag.ItemVersion.Superseded &&
 					muted.Contains (itemTag.TagId) &&
-					!dbContext.ItemTagEdits.Any (edit =>
+					!_db.ItemTagEdits.Any (edit =>
 						edit.ItemId == storyItem.ItemId &&
 						edit.TagId == itemTag.TagId &&
-						edit.Action == ItemTagEditAction.Remove)) ||
-				dbContext.ItemTagEdits.Any (edit =>
+						edit.Action == TagEditAction.Remove)) ||
+				_db.ItemTagEdits.Any (edit =>
 					edit.ItemId == storyItem.ItemId &&
-					edit.Action == ItemTagEditAction.Add &&
+					edit.Action == TagEditAction.Add &&
 					muted.Contains (edit.TagId)))
 			);
 		}

@@ -7,6 +7,7 @@ using Curator.Server.Tags;
 using Curator.Server.Users;
 using Curator.Domain;
 using Curator.Domain.Items;
+using Curator.Domain.Sources;
 using Curator.Domain.Stories;
 using Curator.Domain.Tags;
 using Microsoft.AspNetCore.Authorization;
@@ -21,7 +22,7 @@ namespace Curator.Server.Controllers;
 /// <summary>Stories: the reader's feed of curated stories, one story in detail, and the administrator's split and merge.</summary>
 [ApiController]
 [Route("api/stories")]
-public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, Curation _curation, TagStore _tags) : ControllerBase
+public partial class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, Curation _curation, TagStore _tags) : ControllerBase
 {
     const int DefaultPageSize = 30;
 
@@ -29,7 +30,7 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
 
     const int ExcerptLength = 300;
 
-    /// List stories for the feed — only covered stories (those with cached comprehension), filtered:
+    /// List stories for the feed — only active stories, filtered:
     /// followed only, saved only, a minimum source count, and a language picked by the reader (repeatable).
     [HttpGet]
     public async Task< ActionResult< StoryPage > > Get(
@@ -47,27 +48,31 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
         // The cursor pairs an activity time (inclusive upper bound) with how many stories at
         // exactly that time were already returned. A missing cursor starts from the newest story
         // with nothing skipped.
+        // Out-of-range limits are clamped to 1..MaxPageSize, not rejected.
+        limit = Math.Clamp(limit, 1, MaxPageSize);
         var (at, skip) = DecodeCursor( cursor );
         var mine = _db.UserStories.Where( us => us.UserId == _currentUser.Id );
 
-        var query = _db.Stories.Where( s => s.Comprehension != null );
-        query = await ApplyFeedFiltersAsync( query, mine, minSources, minItems, excludeSources ?? [], languages ?? [], cancellationToken );
+        var query = _db.Stories.Where( s => s.Status == StoryStatus.Active );
+        query = await ApplyStoryFiltersAsync( query, mine, minSources, minItems, excludeSources ?? [], languages ?? [], cancellationToken );
 
         // The bound is inclusive (<=), so stories that tie with the cursor time come back again
         // and are then passed over by the skip count. A strict bound would drop the unseen stories
         // that share that time.
+        // The Id tiebreak keeps the order stable within one timestamp, so the offset skips the
+        // same rows on every request.
         var raw = await ( from s in query
                           where at == null || s.LastActivityAt <= at
-                          orderby s.LastActivityAt descending
+                          orderby s.LastActivityAt descending, s.Id descending
                           select new
                           {
                               s.Id,
                               s.PublicId,
                               s.Title,
-                              s.Comprehension!.Story!.Summary,
+                              s.Summary,
                               s.LastActivityAt,
                               s.ItemCount,
-                              s.Sources,
+                              Sources = _db.StoryItems.Where(storyItem => storyItem.StoryId == s.Id).Select(storyItem => storyItem.Item.SourceId).Distinct().Count(),
                               Mine = mine.Where( us => us.StoryId == s.Id )
                                          .Select( us => new { us.Followed, us.Saved, us.Hidden, us.HiddenSourceCount } )
                                          .FirstOrDefault()
@@ -104,7 +109,7 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
 
         var response = new StoryPage
                        {
-                           Stories = [.. page.Select( item => new StorySummaryDto
+                           Items = [.. page.Select( item => new StorySummaryDto
                                                               {
                                                                   Id = item.PublicId,
                                                                   Title = item.Title,
@@ -121,7 +126,7 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
                                                                                  && item.Sources >= Curator.Domain.Stories.UserStory.ResurfaceThreshold( m.HiddenSourceCount ?? 0 ),
                                                                   Tags = tags.GetValueOrDefault( item.Id ) ?? []
                                                               } )],
-                           Next = page.Count == limit && last != null ? EncodeCursor( last.Value, page.Count( item => item.LastActivityAt == last ) + ( last == at ? skip : 0 ) ) : null
+                           NextCursor = page.Count == limit && last != null ? EncodeCursor( last.Value, page.Count( item => item.LastActivityAt == last ) + ( last == at ? skip : 0 ) ) : null
                        };
         // The next cursor counts the page's stories that share its last time. It adds the previous
         // skip only when that time equals the cursor's own time. Example: cursor (T, 2) and a page
@@ -137,7 +142,7 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
                                                                         CancellationToken cancellationToken )
     {
         var rows = await _db.Sources.AsNoTracking()
-                           .Where( source => source.Type == FetchSourceKinds.Rss )
+                           .Where( source => source.Kind == SourceKind.News && source.Fetcher == "rss" )
                            .Select( source => new { source.Key, source.Config, source.Enabled } )
                            .ToListAsync( cancellationToken );
 
@@ -172,64 +177,8 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
                    .ToList();
     }
 
-    private async Task< IQueryable< Curator.Domain.Stories.Story > > ApplyFeedFiltersAsync(
-        IQueryable< Curator.Domain.Stories.Story > query, IQueryable< UserStory > mine, int minSources, int minItems,
-        List< string > excludeSources, List< string > languages, CancellationToken cancellationToken )
-    {
-        // Blank keys and languages are dropped so an empty query value does not turn on a filter.
-        // Languages are lowercased, so the Language values they are compared with must already be
-        // lowercase.
-        var excluded = excludeSources.Where( key => !string.IsNullOrWhiteSpace( key ) ).ToList();
-        var wanted = languages.Where( language => !string.IsNullOrWhiteSpace( language ) )
-                              .Select( language => language.ToLowerInvariant() ).ToList();
-        var userId = _currentUser.Id;
-        // This is the set of item links still visible to the reader: the source is enabled, not
-        // excluded, and in a wanted language when languages are given. A source with no language
-        // never matches a language filter.
-        var visible = _db.StoryItems.Where( link => link.Item!.Source!.Enabled
-                                                    && ( excluded.Count == 0 || !excluded.Contains( link.Item!.Source!.Key ) )
-                                                    && ( wanted.Count == 0 || ( link.Item!.Source!.Language != null && wanted.Contains( link.Item.Source.Language ) ) ) );
-
-        if ( minSources > 0 )
-        {
-            // Distinct source ids are counted, so many items from one source count as one.
-            query = query.Where( s => visible.Where( link => link.StoryId == s.Id ).Select( link => link.Item!.SourceId ).Distinct().Count() >= minSources );
-        }
-        if ( minItems > 0 )
-        {
-            query = query.Where( s => visible.Count( link => link.StoryId == s.Id ) >= minItems );
-        }
-
-        // A story whose every item is in an excluded source has nothing left to show — cut it (RES-62).
-        if ( excluded.Count > 0 )
-        {
-            // This check runs only when sources are excluded. With none excluded, a story whose
-            // items are all in disabled sources still passes unless minSources or minItems apply.
-            query = query.Where( s => visible.Any( link => link.StoryId == s.Id ) );
-        }
-
-        // Muted instances: a story whose instance links (those judged by no one or by this reader) all point to a
-        // muted instance is hidden. A story with no instance links stays.
-        var muted = await _db.InstanceMutes.Where( mute => mute.UserId == userId ).Select( mute => mute.InstanceId )
-                            .ToListAsync( cancellationToken );
-        if ( muted.Count > 0 )
-        {
-            // The story is cut only when at least one relevant link is muted and none is unmuted.
-            // A story with no relevant links fails the first test and stays in.
-            query = query.Where( s => !( _db.StoryInstanceLinks
-                                           .Where( link => link.StoryId == s.Id
-                                                           && ( link.JudgedByUserId == null || link.JudgedByUserId == userId ) )
-                                           .Any( link => muted.Contains( link.InstanceId ) )
-                                         && !_db.StoryInstanceLinks
-                                             .Where( link => link.StoryId == s.Id
-                                                             && ( link.JudgedByUserId == null || link.JudgedByUserId == userId ) )
-                                             .Any( link => !muted.Contains( link.InstanceId ) ) ) );
-        }
-        return query;
-    }
-
     /// The shared curated tags for a set of stories, names and kinds (RES-64): each story carries the effective tags
-    /// of its items, regions first, then by how many of its items carry them, then by name, at most four.
+    /// of its items, places first, then by how many of its items carry them, then by name, at most four.
     private async Task< Dictionary< long, List< TagRefDto > > > StoryTagsAsync( List< long > storyIds, CancellationToken cancellationToken )
     {
         // The grouping is built from these links, so a story with no item links gets no dictionary
@@ -237,7 +186,7 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
         var links = await _db.StoryItems.Where( link => storyIds.Contains( link.StoryId ) )
                              .Select( link => new { link.StoryId, link.ItemId } )
                              .ToListAsync( cancellationToken );
-        var effective = await _tags.EffectiveByItemAsync( [.. links.Select( link => link.ItemId )], cancellationToken );
+        var effective = await _tags.EffectiveTagsAsync( [.. links.Select( link => link.ItemId )], cancellationToken );
         var tagIds = effective.Values.SelectMany( ids => ids ).Distinct().ToList();
         var tags = await _db.Set< Tag >().Where( tag => tagIds.Contains( tag.Id ) )
                             .Select( tag => new { tag.Id, tag.PublicId, tag.Name, tag.Kind } )
@@ -247,7 +196,7 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
                     .ToDictionary( group => group.Key, group => group.SelectMany( link => effective.GetValueOrDefault( link.ItemId ) ?? [] )
                                                                      .Where( tags.ContainsKey )
                                                                      .GroupBy( tagId => tagId )
-                                                                     .OrderByDescending( byTag => tags[ byTag.Key ].Kind == TagKind.Region )
+                                                                     .OrderByDescending( byTag => tags[ byTag.Key ].Kind == TagKind.Place )
                                                                      .ThenByDescending( byTag => byTag.Count() )
                                                                      .ThenBy( byTag => tags[ byTag.Key ].Name, StringComparer.CurrentCultureIgnoreCase )
                                                                      .Take( 4 )
@@ -270,60 +219,133 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
             return NotFound();
         }
 
-        // The narration is built from the story entity, with a context of its own over the same
-        // database.
-        var narration = new Curator.Server.Enrichment.Comprehension( _db ).Of( story );
+        if (story.Status == StoryStatus.Merged)
+        {
+            // Follow the merge chain to the surviving story so old links still resolve. Merges can
+            // themselves be merged later, so walk until we find a story that survived.
+            var target = story;
+            // The depth cap of 20 ends the walk even on a cycle or a very long chain; the story
+            // then reported may itself still be merged. SingleAsync throws if a MergedIntoId
+            // points at a missing row.
+            for (var depth = 0; target.MergedIntoId is { } next && depth < 20; depth++)
+                target = await _db.Stories.AsNoTracking().SingleAsync(s => s.Id == next, cancellationToken);
+            // A merged story returns only its id, title and target; items, claims, tags and user
+            // flags are never loaded for it.
+            return new StoryDetailDto
+            {
+                Id = story.PublicId,
+                Title = story.Title,
+                MergedInto = target.PublicId
+            };
+        }
 
-        // The claims feeding the summary, each with its public id, its per-source support, and the public ids of
-        // the claims it contradicts (both directions) — the reader cites by public id and shows the contradictions
-        // next to the support (RES-42).
-        var claims = await _db.StoryClaims.Where( link => link.StoryId == story.Id )
-                             .Select( link => new
-                                              {
-                                                  link.SummaryClaim.Id,
-                                                  link.SummaryClaim.PublicId,
-                                                  link.SummaryClaim.Text,
-                                                  link.SummaryClaim.Status,
-                                                  link.SummaryClaim.CreatedAt,
-                                                  Support = link.SummaryClaim.Support.Where( s => !s.Superseded )
-                                                                .Select( s => new SupportDto
-                                                                             {
-                                                                                 Item = s.Item!.PublicId,
-                                                                                 At = s.At == null ? null : s.At.Value.ToString( "O" ),
-                                                                                 Source = s.Item!.Source!.Name ?? s.Item.Source.Key,
-                                                                                 Context = s.Context
-                                                                             } )
-                                                                .ToList()
-                                              } ).ToListAsync( cancellationToken );
+        var items = await _db.StoryItems
+            .AsNoTracking()
+            .Where(storyItem => storyItem.StoryId == story.Id)
+            .OrderByDescending(storyItem => storyItem.EffectiveAt)
+            .Select(storyItem => new StoryItemDto
+            {
+                Id = storyItem.Item.PublicId,
+                Source = storyItem.Item.Source.Key,
+                Url = storyItem.Item.Url,
+                Title = _db.ItemVersions
+                    .Where(v => v.ItemId == storyItem.ItemId && !v.Superseded)
+                    .Select(v => v.Title)
+                    .FirstOrDefault(),
+                Language = _db.ItemVersions
+                    .Where(v => v.ItemId == storyItem.ItemId && !v.Superseded)
+                    .Select(v => v.Language)
+                    .FirstOrDefault(),
+                EffectiveAt = storyItem.EffectiveAt,
+                Method = storyItem.Method.ToString(),
+                Similarity = storyItem.Similarity,
+                AdjudicationModel = storyItem.Model
+            })
+            .ToListAsync(cancellationToken);
+
+        // Ordering claims and their statement links by id keeps the response order stable between
+        // calls.
+        var claims = await _db.Claims
+            .AsNoTracking()
+            .Where(claim => claim.StoryId == story.Id)
+            .OrderBy(claim => claim.Id)
+            .Select(claim => new
+            {
+                claim.Id, claim.PublicId, claim.Text, claim.Status, claim.CreatedAt,
+                Support = claim.Statements
+                    .OrderBy(link => link.Id)
+                    .Select(link => new SupportDto
+                    {
+                        StatementId = link.Statement.PublicId,
+                        Text = link.Statement.Text,
+                        Superseded = link.Statement.Superseded,
+                        ExtractionModel = link.Statement.Model,
+                        ConsolidationModel = link.Model,
+                        ItemId = link.Statement.ItemVersion.Item.PublicId,
+                        ItemVersionId = link.Statement.ItemVersion.PublicId,
+                        Source = link.Statement.ItemVersion.Item.Source.Key,
+                        Url = link.Statement.ItemVersion.Item.Url,
+                        ArticleTitle = link.Statement.ItemVersion.Title,
+                        PublishedAt = link.Statement.ItemVersion.PublishedAt
+                    })
+                    .ToList()
+            })
+            .ToListAsync(cancellationToken);
+
         var claimIds = claims.Select( claim => claim.Id ).ToList();
-
-        // The story's items, each with its public id — the claims cite items by public id.
-        var items = await _db.StoryItems.Where( link => link.StoryId == story.Id )
-                             .Select( link => link.Item! ).ToListAsync( cancellationToken );
-
-        // The story's tags: the effective tags of its items.
-        var effective = await _tags.EffectiveByItemAsync( [.. items.Select( item => item.Id )], cancellationToken );
-        // Tags are deduplicated across items here. They are ordered below by kind and name, not by
-        // how many items carry them, and no cap is applied.
-        var tagIds = effective.Values.SelectMany( set => set ).Distinct().ToList();
-        var tags = ( await _db.Set< Tag >()
-                              .Where( tag => tagIds.Contains( tag.Id ) )
-                              .ToListAsync( cancellationToken ) )
-                   .ToDictionary( tag => tag.Id, tag => new TagRefDto { Id = tag.PublicId, Name = tag.Name, Kind = tag.Kind } );
-
         // A relation is loaded when either end belongs to this story. The other end may belong to
         // a different story; the publicIds lookup below filters those out.
-        var relations = await _db.ClaimRelations.Where( relation => relation.Kind == ClaimRelationKind.Contradiction && ( claimIds.Contains( relation.ClaimId ) || claimIds.Contains( relation.OtherClaimId ) ) ).ToListAsync( cancellationToken );
+        var relations = await _db.ClaimRelations.Where( relation => relation.Kind == ClaimRelationKind.Contradicts && ( claimIds.Contains( relation.ClaimId ) || claimIds.Contains( relation.OtherClaimId ) ) ).ToListAsync( cancellationToken );
         var publicIds = claims.ToDictionary( claim => claim.Id, claim => claim.PublicId );
+
+        // Tag lookup needs internal ids but the DTOs carry public ids, so the mapping is fetched
+        // again by public id.
+        var itemPublicIds = items.Select(item => item.Id).ToList();
+        var itemIds = await _db.Items.AsNoTracking()
+            .Where(item => itemPublicIds.Contains(item.PublicId))
+            .ToDictionaryAsync(item => item.PublicId, item => item.Id, cancellationToken);
+        var effectiveTags = await _tags.EffectiveTagsAsync(itemIds.Values, cancellationToken);
+        // Distinct keeps one Tags lookup per tag, even when several items share it.
+        var tagIds = effectiveTags.Values.SelectMany(set => set).Distinct().ToList();
+        var tagRefs = await _db.Tags
+            .AsNoTracking()
+            .Where(tag => tagIds.Contains(tag.Id))
+            .ToDictionaryAsync(tag => tag.Id, tag => new TagRefDto { Id = tag.PublicId, Name = tag.Name, Kind = tag.Kind },
+                cancellationToken);
+        foreach (var item in items)
+        {
+            // The indexers throw if an item's public id has no row in Items or no entry in the tag
+            // result; the filter drops tag ids with no Tags row instead of throwing.
+            item.Tags = effectiveTags[itemIds[item.Id]]
+                .Where(tagRefs.ContainsKey)
+                .Select(id => tagRefs[id])
+                .OrderBy(tag => tag.Kind)
+                .ThenBy(tag => tag.Name)
+                .ToList();
+        }
+
+        // No row means the reader never touched this story, so the three flags default to false.
+        var userStory = await _db.UserStories
+            .AsNoTracking()
+            .SingleOrDefaultAsync(
+                us => us.StoryId == story.Id && us.UserId == _currentUser.Id,
+                cancellationToken);
 
         return new StoryDetailDto
                {
                    Id = story.PublicId,
                    Title = story.Title,
-                   Comprehension = narration.Story,
+                   Summary = story.Summary,
+                   SummaryModel = story.SummaryModel,
+                   SummaryPromptVersion = story.SummaryPromptVersion,
+                   SummarizedAt = story.SummarizedAt,
+                   SummaryCurrent = story.Summary != null && story.SummaryRevision == story.ClaimsRevision,
                    CreatedAt = story.CreatedAt,
-                   ClosedAt = story.ClosedAt,
                    LastActivityAt = story.LastActivityAt,
+                   Followed = userStory?.Followed ?? false,
+                   Saved = userStory?.Saved ?? false,
+                   Hidden = userStory?.Hidden ?? false,
+                   Items = items,
                    Claims = [.. claims.Select( claim => new ClaimDto
                                                        {
                                                            Id = claim.PublicId,
@@ -336,17 +358,13 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
                                                            Support = claim.Support,
                                                            // Both directions of the contradiction, resolved to
                                                            // public ids and restricted to claims of this story.
-                                                           Contradicts = [.. relations.Where( relation => relation.Kind == ClaimRelationKind.Contradiction
+                                                           Contradicts = [.. relations.Where( relation => relation.Kind == ClaimRelationKind.Contradicts
                                                                                                           && ( relation.ClaimId == claim.Id || relation.OtherClaimId == claim.Id ) )
                                                                                    .Select( relation => relation.ClaimId == claim.Id ? relation.OtherClaimId : relation.ClaimId )
                                                                                    .Where( publicIds.ContainsKey )
                                                                                    .Select( other => publicIds[ other ] )
                                                                                    .Distinct()]
-                                                       } )],
-                   Items = [.. items.Select( item => new StoryItemDto { Id = item.PublicId, Title = item.Title, PublishedAt = item.PublishedAt, Url = item.Url } )],
-                   Tags = [.. tagIds.Select( id => tags[ id ] )
-                                    .OrderBy( tag => tag.Kind )
-                                    .ThenBy( tag => tag.Name, StringComparer.CurrentCultureIgnoreCase )]
+                                                       } )]
                };
     }
 
@@ -416,7 +434,7 @@ public class StoriesController(CuratorDbContext _db, CurrentUser _currentUser, C
     {
         // A missing body or story becomes Guid.Empty, which MergeAsync receives as the story to
         // absorb.
-        await _curation.MergeAsync( id, request?.Story ?? Guid.Empty, _currentUser.Subject, ManualMergeOrigin.Maintainer, request?.Note, cancellationToken );
+        await _curation.MergeAsync( id, request?.Story ?? Guid.Empty, _currentUser.Subject, ManualMergeOrigin.Story, request?.Note, cancellationToken );
         return NoContent();
     }
 }

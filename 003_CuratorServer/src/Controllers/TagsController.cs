@@ -99,7 +99,7 @@ public class TagsController : ControllerBase
     {
         // A missing body or kind defaults to a subject tag with no aliases; the name is passed
         // through as is, even when null.
-        var tag = await m_admin.CreateAsync(request?.Name, request?.Kind ?? TagKind.Subject, request?.Aliases ?? [], cancellationToken);
+        var tag = await m_admin.CreateAsync(request?.Name, request?.Kind ?? TagKind.Topic, request?.Aliases ?? [], cancellationToken);
         // The response is re-read from the database so the DTO carries the stored public id,
         // aliases and item count.
         return await DtoAsync(tag.Id, cancellationToken);
@@ -151,7 +151,7 @@ public class TagsController : ControllerBase
     {
         // The pending count is taken before the job is queued and is only a snapshot; the job may
         // find a different number when it runs.
-        var pending = await m_context.ItemVersions.CountAsync(version => !version.Superseded && version.TaggedAt == null && version.Status == ItemVersionStatus.Completed, cancellationToken);
+        var pending = await m_context.ItemVersions.CountAsync(version => !version.Superseded && version.TaggedAt == null && version.Status == ItemVersionStatus.Enriched, cancellationToken);
         return Accepted(new JobStartedDto
         {
             JobId = m_jobs.Enqueue<BackfillTagsJob>(job => job.ExecuteAsync(CancellationToken.None)),

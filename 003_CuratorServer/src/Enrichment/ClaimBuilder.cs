@@ -106,7 +106,7 @@ public class ClaimBuilder
     /// <summary>Step 2 of a version pass: consolidates the version's pending statements (not yet
     /// linked to a claim), in ordinal order, into the story's claims. Statements of superseded
     /// versions of the item are marked superseded, claim statuses are refreshed and the story's
-    /// claims revision is raised when anything changed. Sets the version to Consolidated and
+    /// claims revision is raised when anything changed. Sets the version to Enriched and
     /// returns the story's id.</summary>
     public async Task<long> ConsolidateAsync(ItemVersion version, CancellationToken cancellationToken)
     {
@@ -130,7 +130,7 @@ public class ClaimBuilder
 
         // Marks statements of this item's superseded versions, not only this version's. It runs
         // before RefreshStatusAsync so that claims that lose their last live statement become
-        // Challenged in this same pass.
+        // NoLongerSupported in this same pass.
         int superseded = await db.Statements
             .Where(statement => !statement.Superseded && statement.ItemVersion.ItemId == version.ItemId && statement.ItemVersion.Superseded)
             .ExecuteUpdateAsync(setters => setters.SetProperty(statement => statement.Superseded, true), cancellationToken);
@@ -144,7 +144,7 @@ public class ClaimBuilder
                 .Where(story => story.Id == storyId)
                 .ExecuteUpdateAsync(setters => setters.SetProperty(story => story.ClaimsRevision, story => story.ClaimsRevision + 1), cancellationToken);
 
-        version.Status = ItemVersionStatus.Consolidated;
+        version.Status = ItemVersionStatus.Enriched;
         await db.SaveChangesAsync(cancellationToken);
         await transaction.CommitAsync(cancellationToken);
         return storyId;
@@ -274,7 +274,7 @@ public class ClaimBuilder
                 Text = statement.Text,
                 CreatedFromStatementId = statement.Id,
                 CreatedAt = now,
-                Status = ClaimStatus.Asserted,
+                Status = ClaimStatus.Supported,
                 Embedding = statement.Embedding,
                 EmbeddingModel = statement.EmbeddingModel,
                 Dimensions = statement.Dimensions,
@@ -319,8 +319,8 @@ public class ClaimBuilder
     }
 
     /// <summary>Re-checks every claim of the story against its linked statements and fixes its
-    /// status: a claim is Asserted while at least one linked statement is not superseded,
-    /// otherwise Challenged; each change is recorded in the claim's history.
+    /// status: a claim is Supported while at least one linked statement is not superseded,
+    /// otherwise NoLongerSupported; each change is recorded in the claim's history.
     /// Returns whether statuses were changed.</summary>
     public async Task<bool> RefreshStatusAsync(long storyId, CancellationToken cancellationToken)
     {
@@ -333,8 +333,8 @@ public class ClaimBuilder
         foreach (var entry in claims)
         {
             Claim claim = entry.Claim;
-            // A claim with no linked statements counts as unsupported and becomes Challenged.
-            ClaimStatus status = entry.Supported ? ClaimStatus.Asserted : ClaimStatus.Challenged;
+            // A claim with no linked statements counts as unsupported and becomes NoLongerSupported.
+            ClaimStatus status = entry.Supported ? ClaimStatus.Supported : ClaimStatus.NoLongerSupported;
             // History is written only on a real change, so repeated passes add no entries.
             if (claim.Status == status)
                 continue;
@@ -343,7 +343,7 @@ public class ClaimBuilder
             {
                 ClaimId = claim.Id,
                 At = now,
-                Action = status == ClaimStatus.Asserted ? "supported" : "no-longer-supported",
+                Action = status == ClaimStatus.Supported ? "supported" : "no-longer-supported",
             });
             changed = true;
         }

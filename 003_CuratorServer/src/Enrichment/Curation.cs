@@ -140,7 +140,7 @@ public class Curation(
 
     // Each merge sees the survivor after the previous one, so the stories are read again.
     foreach (var (absorbed, record) in records)
-      await MergeCoreAsync(survivor.PublicId, absorbed.PublicId, actor, ManualMergeOrigin.Multiple, batchId, note,
+      await MergeCoreAsync(survivor.PublicId, absorbed.PublicId, actor, ManualMergeOrigin.Quick, batchId, note,
         record, cancellationToken);
 
     // Re-read untracked so the caller gets the survivor after all merges and their recomputes.
@@ -178,7 +178,7 @@ public class Curation(
     foreach (var storyItem in items) storyItem.StoryId = survivor.Id;
 
     // The absorbed story ceases to exist as an independent entity: transitive, with no hierarchy.
-    absorbed.Status = StoryStatus.MergedInto;
+    absorbed.Status = StoryStatus.Merged;
     absorbed.MergedIntoId = survivor.Id;
     // The absorbed story drops its centroid and count so it can no longer score as a candidate in
     // clustering.
@@ -322,7 +322,7 @@ public class Curation(
   {
     _jobs.Enqueue<RebuildStoryClaimsJob>(job => job.ExecuteAsync(storyId, default));
     // Listeners are told the story list changed once per rebuild queued.
-    _live.Publish(new TopicChanged<string>("stories"));
+    _live.Publish(LiveTopics.Stories);
   }
 
   private async Task<Story> FindActiveAsync(Guid id, CancellationToken cancellationToken)

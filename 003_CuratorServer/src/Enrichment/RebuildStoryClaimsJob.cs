@@ -88,6 +88,7 @@ public class RebuildStoryClaimsJob
             StoryId = storyId,
             At = DateTime.UtcNow,
             Action = "rebuilt",
+            Actor = "system",
             Details = JsonSerializer.Serialize(new { dropped, consolidated = candidates.Count })
         });
         await _db.SaveChangesAsync(cancellationToken);
@@ -95,7 +96,7 @@ public class RebuildStoryClaimsJob
 
         // Only active threads that contain one of the story's items are refreshed; Distinct
         // schedules each thread once.
-        List<long> threadIds = await _db.ThreadItems.Where(member => member.Thread.Status == ThreadStatus.Active
+        List<long> threadIds = await _db.ThreadItems.Where(member => member.Thread.Status == ThreadStatus.Open
             && itemIds.Contains(member.ItemId)).Select(member => member.ThreadId).Distinct().ToListAsync(cancellationToken);
         foreach (long threadId in threadIds)
             await _threads.ScheduleAsync(threadId, cancellationToken);

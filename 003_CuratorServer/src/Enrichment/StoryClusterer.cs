@@ -78,7 +78,7 @@ public class StoryClusterer(
             });
         }
 
-        version.Status = Domain.Items.ItemVersionStatus.Clustering;
+        version.Status = Domain.Items.ItemVersionStatus.Embedded;
         await _db.SaveChangesAsync(cancellationToken);
     }
 
@@ -100,7 +100,7 @@ public class StoryClusterer(
             if (when > existing.Story.LastActivityAt)
                 existing.Story.LastActivityAt = when;
 
-            version.Status = Domain.Items.ItemVersionStatus.Ready;
+            version.Status = Domain.Items.ItemVersionStatus.Attached;
             await _db.SaveChangesAsync(cancellationToken);
             return;
         }
@@ -143,7 +143,7 @@ public class StoryClusterer(
 
         long? storyId = null;
         double? similarity = null;
-        AttachMethod method = AttachMethod.Autonomous;
+        AttachMethod method = AttachMethod.New;
         LlmResult<AdjudicationAnswer>? adjudication = null;
 
         // The top candidate alone decides an automatic join; when it falls below autoMerge, every
@@ -152,7 +152,7 @@ public class StoryClusterer(
         if (scored.Count > 0 && scored[0].Similarity >= autoMerge) {
             storyId = scored[0].Id;
             similarity = scored[0].Similarity;
-            method = AttachMethod.Centroid;
+            method = AttachMethod.Similarity;
         } else {
             var gray = scored.Where(candidate => candidate.Similarity >= grayFloor).ToList();
             if (gray.Count > 0) {
@@ -210,16 +210,17 @@ public class StoryClusterer(
             Reason = adjudication?.Value.Reason is { } reason ? Truncate(reason, 2000) : null,
         });
 
-        version.Status = Domain.Items.ItemVersionStatus.Ready;
+        version.Status = Domain.Items.ItemVersionStatus.Attached;
         await _db.SaveChangesAsync(cancellationToken);
 
         // Only a newly created story gets a "created" history entry; it is written after the first
         // save because story.Id is assigned by the database only then.
-        if (method == AttachMethod.Autonomous) {
+        if (method == AttachMethod.New) {
             _db.StoryHistory.Add(new StoryHistory {
                 StoryId = story.Id,
                 At = now,
                 Action = "created",
+                Actor = "system",
                 Details = JsonSerializer.Serialize(new { version = version.PublicId, similarity, model = adjudication?.Model }),
             });
 

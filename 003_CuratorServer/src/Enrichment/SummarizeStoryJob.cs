@@ -35,7 +35,7 @@ public class SummarizeStoryJob(
 
         // && binds tighter than ||, so a matching revision skips only when a summary exists; a
         // null summary at the current revision is still written.
-        if (story.Status != StoryStatus.Public || story.SummaryRevision == story.ClaimsRevision && story.Summary is not null
+        if (story.Status != StoryStatus.Active || story.SummaryRevision == story.ClaimsRevision && story.Summary is not null
             || !_openRouter.IsConfigured)
         {
             await _db.SaveChangesAsync(cancellationToken);
@@ -48,7 +48,7 @@ public class SummarizeStoryJob(
 
         // Only the belief set, its strongest claims first — never the source text: the summary is about the claims.
         var claims = await _db.Claims.AsNoTracking()
-            .Where(claim => claim.StoryId == storyId && claim.Status == ClaimStatus.Current)
+            .Where(claim => claim.StoryId == storyId && claim.Status == ClaimStatus.Supported)
             .Select(claim => new
             {
                 claim.Id,
@@ -75,7 +75,7 @@ public class SummarizeStoryJob(
 
         // How the claims relate — only to each other, since that's all that's on screen here.
         var contradictions = await _db.ClaimRelations.AsNoTracking()
-            .Where(relation => relation.Kind == ClaimRelationKind.Contradiction
+            .Where(relation => relation.Kind == ClaimRelationKind.Contradicts
                 && ids.Contains(relation.ClaimId) && ids.Contains(relation.OtherClaimId))
             .Select(relation => new { relation.ClaimId, relation.OtherClaimId })
             .ToListAsync(cancellationToken);
@@ -114,7 +114,7 @@ public class SummarizeStoryJob(
 
         await _db.SaveChangesAsync(cancellationToken);
         // Published only after the save, so readers who refetch see the new summary.
-        _live.Publish(new { Topic = "stories" });
+        _live.Publish(LiveTopics.Stories);
         _logger.LogInformation("Story {Story} summarized at claims revision {Revision} by {Model}.", story.PublicId, revision, result.Model);
     }
 }

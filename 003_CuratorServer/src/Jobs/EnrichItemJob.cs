@@ -38,7 +38,7 @@ public class EnrichItemJob(
 
         if (!openRouter.IsConfigured)
         {
-            // No key (yet): nothing to do; everything is picked up again once llm.openrouter.apiKey is set.
+            // No key (yet): nothing to do; everything is picked up again once openrouter.apiKey is set.
             logger.LogDebug("EnrichItem {Version}: OpenRouter key not set, the version stays {Status}.", version.PublicId, version.Status);
             return;
         }
@@ -52,13 +52,13 @@ public class EnrichItemJob(
             {
                 switch (version.Status)
                 {
-                    case ItemVersionStatus.New:
+                    case ItemVersionStatus.Pending:
                         await clusterer.EmbedAsync(version, cancellationToken);
                         break;
                     case ItemVersionStatus.Embedded:
                         await clusterer.AttachAsync(version, cancellationToken);
                         break;
-                    case ItemVersionStatus.StoryAssigned:
+                    case ItemVersionStatus.Attached:
                         await claims.ExtractAsync(version, cancellationToken);
                         break;
                     case ItemVersionStatus.Extracted:

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Curator.Domain.Market;
 
 namespace Curator.Server.Market;
 
@@ -27,13 +28,13 @@ public class CoinGeckoProvider(IHttpClientFactory _httpClientFactory) : IMarketP
         // in the query.
         var parts = (providerSymbol ?? "").Split(':', 2);
         if (parts.Length != 2 || parts[0].Length == 0 || parts[1].Length == 0)
-            return MarketFetchResult.Failed(MarketFailureReason.NoAccess,
+            return MarketFetchResult.Failed(MarketFailureReason.NotFound,
                 $"CoinGecko: symbol '{providerSymbol}' must be 'coin-id:currency' (e.g. bitcoin:eur).");
 
         // Both ends are inclusive, so a request from the 1st to the 89th of a span is exactly the
         // limit.
         if (to.DayNumber - from.DayNumber + 1 > MaxRangeDays)
-            return MarketFetchResult.Failed(MarketFailureReason.BadRequest,
+            return MarketFetchResult.Failed(MarketFailureReason.Error,
                 $"CoinGecko: at most {MaxRangeDays} days per request (set maxRangeDays).");
 
         var rangeFrom = new DateTimeOffset(from.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero);
@@ -55,11 +56,11 @@ public class CoinGeckoProvider(IHttpClientFactory _httpClientFactory) : IMarketP
                 return MarketFetchResult.Failed(MarketFailureReason.RateLimited,
                     "CoinGecko 429", ProviderHttp.RetryAfter(response));
             case System.Net.HttpStatusCode.NotFound:
-                return MarketFetchResult.Failed(MarketFailureReason.NoAccess,
+                return MarketFetchResult.Failed(MarketFailureReason.NotFound,
                     $"CoinGecko: unknown coin '{parts[0]}'.");
         }
         if (!response.IsSuccessStatusCode)
-            return MarketFetchResult.Failed(MarketFailureReason.BadRequest,
+            return MarketFetchResult.Failed(MarketFailureReason.Error,
                 $"CoinGecko {(int)response.StatusCode}: {(body.Length <= 300 ? body : body[..300])}");
 
         using var json = JsonDocument.Parse(body);

@@ -13,8 +13,8 @@ namespace Curator.Server.Market;
 /// <see cref="IMarketProvider"/>, upserts the bars by key (idempotent), and keeps the source's
 /// <see cref="SourceState"/> and the audit trail up to date.
 /// <para>
-/// Never throws for a fetch failure — those are data. A configuration failure
-/// (<see cref="MarketFailureReason.Configuration"/>) flags the instrument/source pair; other
+/// Never throws for a fetch failure — those are data. An unknown symbol
+/// (<see cref="MarketFailureReason.NotFound"/>) flags the instrument/source pair; other
 /// failures put the source into a cooldown.
 /// </para>
 /// </summary>
@@ -44,7 +44,7 @@ public class ExecuteMarketTaskJob
         MarketTask? task = await db.MarketTasks.SingleOrDefaultAsync(t => t.Id == taskId, cancellationToken);
 
         // Already settled (completed or failed) — nothing to do.
-        if (task == null || task.Status == MarketTaskStatus.Completed || task.Status == MarketTaskStatus.Failed)
+        if (task == null || task.Status == MarketTaskStatus.Done || task.Status == MarketTaskStatus.Failed)
             return;
 
         // AsNoTracking: the source row itself is never modified here, only its separate state row.
@@ -58,7 +58,7 @@ public class ExecuteMarketTaskJob
         {
             // An unregistered fetcher is treated as an unknown failure, so repeated occurrences
             // count towards the source cooldown.
-            result = MarketFetchResult.Failed(MarketFailureReason.Unknown, $"No market fetcher '{source.Fetcher}'.");
+            result = MarketFetchResult.Failed(MarketFailureReason.Error, $"No market fetcher '{source.Fetcher}'.");
         }
         else
         {
@@ -68,11 +68,15 @@ public class ExecuteMarketTaskJob
 
             try
             {
-                result = await provider.FetchAsync(task.ProviderSymbol, task.From, task.To, apiKey, cancellationToken);
+                // A provider that needs a key is skipped, not called, while none is set.
+                result = provider.RequiresApiKey && string.IsNullOrEmpty(apiKey)
+                    ? MarketFetchResult.Failed(MarketFailureReason.Error,
+                        $"No API key for '{source.Fetcher}': set {config.ApiKeySetting ?? "config.apiKeySetting and its secret setting"}.")
+                    : await provider.FetchAsync(task.ProviderSymbol, task.From, task.To, apiKey, cancellationToken);
             }
             catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
-                result = MarketFetchResult.Failed(MarketFailureReason.Unknown, $"{ex.GetType().Name}: {ex.Message}");
+                result = MarketFetchResult.Failed(MarketFailureReason.Error, $"{ex.GetType().Name}: {ex.Message}");
             }
         }
 
@@ -94,9 +98,9 @@ public class ExecuteMarketTaskJob
 
             // Only a pending task is settled; any other unsettled status keeps its state, though
             // the bars are still written and the error counter reset.
-            if (task.Status == MarketTaskStatus.Pending)
+            if (task.Status == MarketTaskStatus.Assigned)
             {
-                task.Status      = MarketTaskStatus.Completed;
+                task.Status      = MarketTaskStatus.Done;
                 task.CompletedAt = now;
                 task.Bars        = bars.Count;
             }
@@ -113,7 +117,7 @@ public class ExecuteMarketTaskJob
             {
                 Guid instrumentId = await db.Instruments.AsNoTracking().Where(i => i.Id == task.InstrumentId)
                                             .Select(i => i.PublicId).SingleAsync(cancellationToken);
-                live.Publish(new LiveMessage<string>(LiveTopics.Quotes(instrumentId)));
+                live.Publish(LiveTopics.Quotes(instrumentId));
             }
 
             logger.LogDebug("Market task {Task}: {Bars} bars from {Source}, {Written} written.",
@@ -133,7 +137,7 @@ public class ExecuteMarketTaskJob
 
         switch (result.Failure!.Value)
         {
-            case MarketFailureReason.TransientError:
+            case MarketFailureReason.RateLimited:
             {
                 // Honour the source's suggested wait; otherwise pause for a minute.
                 TimeSpan delay = result.RetryAfter is { } suggested && suggested > TimeSpan.Zero
@@ -142,7 +146,7 @@ public class ExecuteMarketTaskJob
                 state.CooldownUntil = now + delay;
                 break;
             }
-            case MarketFailureReason.RateLimited:
+            case MarketFailureReason.QuotaExhausted:
             {
                 // A positive suggested wait wins; without one the source stays paused until the
                 // configured reset after now.
@@ -152,7 +156,7 @@ public class ExecuteMarketTaskJob
                 state.CooldownUntil = resumeAt;
                 break;
             }
-            case MarketFailureReason.Configuration:
+            case MarketFailureReason.NotFound:
             {
                 // Permanent — flag the pair.
                 InstrumentSource? link = await db.InstrumentSources

@@ -36,13 +36,13 @@ public sealed class MarketSourceBudget
 
     public double RemainingFraction(DateTime now) =>
         Config.Windows(now)
-            .Select(window => (double)(window.Limit - _used.GetValueOrDefault(window.Window)) / window.Limit)
+            .Select(window => (double)(window.Capacity - _used.GetValueOrDefault(window.Window)) / window.Capacity)
             .DefaultIfEmpty(1)
             .Min();
 
     /// <summary>True when one more request fits in every window.</summary>
     public bool CanAfford(DateTime now) =>
-        Config.Windows(now).All(window => _used.GetValueOrDefault(window.Window) + Config.RequestCost <= window.Limit);
+        Config.Windows(now).All(window => _used.GetValueOrDefault(window.Window) + Config.RequestCost <= window.Capacity);
 
     /// <summary>Account for a request scheduled in this sweep, so later selection is measured against it.</summary>
     public void Charge(DateTime now)

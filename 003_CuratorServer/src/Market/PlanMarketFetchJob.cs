@@ -1,5 +1,6 @@
 using Curator.Data;
 using Curator.Domain.Market;
+using Curator.Domain.Sources;
 using Curator.Server.Settings;
 using Hangfire;
 using Microsoft.EntityFrameworkCore;
@@ -60,7 +61,7 @@ namespace Curator.Server.Market {
 
             // 1. Expire leased tasks whose lease has passed.
             int expired = await _db.MarketTasks
-                .Where(task => task.Status == MarketTaskStatus.Leased && task.LeaseExpiresAt < now)
+                .Where(task => task.Status == MarketTaskStatus.Assigned && task.LeaseExpiresAt < now)
                 .ExecuteUpdateAsync(setters => setters.SetProperty(task => task.Status, MarketTaskStatus.Expired), cancellationToken);
 
             // 2. What is needed - one query, joined against the newest bar per instrument.
@@ -70,7 +71,7 @@ namespace Curator.Server.Market {
             //    an enabled provider source, only the scalar routing inputs, nothing tracked.
             var candidates = await _db.InstrumentSources
                 .AsNoTracking()
-                .Where(mapping => mapping.Enabled && mapping.FlaggedAt == null && mapping.Instrument.Enabled && mapping.Source.Enabled && mapping.Source.Kind == MarketSourceKind.Provider)
+                .Where(mapping => mapping.Enabled && mapping.FlaggedAt == null && mapping.Instrument.Enabled && mapping.Source.Enabled && mapping.Source.Kind == SourceKind.Market)
                 .Select(mapping => new MarketCandidate(mapping.InstrumentId, mapping.SourceId, mapping.ProviderSymbol, mapping.Priority))
                 .ToListAsync(cancellationToken);
 
@@ -100,7 +101,7 @@ namespace Curator.Server.Market {
                 From = plan.From,
                 To = plan.To,
                 Cost = plan.Cost,
-                Status = MarketTaskStatus.Leased,
+                Status = MarketTaskStatus.Assigned,
                 IssuedAt = now,
                 LeaseExpiresAt = now + lease
             }).ToList();
@@ -165,7 +166,7 @@ namespace Curator.Server.Market {
                     instrument.Id,
                     LastBar = _db.Quotes.Where(quote => quote.InstrumentId == instrument.Id).Max(quote => (DateOnly?)quote.Date),
                     Covered = _db.MarketTasks
-                        .Where(task => task.InstrumentId == instrument.Id && (task.Status == MarketTaskStatus.Leased || (task.Status == MarketTaskStatus.Done && task.Bars > 0)))
+                        .Where(task => task.InstrumentId == instrument.Id && (task.Status == MarketTaskStatus.Assigned || (task.Status == MarketTaskStatus.Done && task.Bars > 0)))
                         .Max(task => (DateOnly?)task.To)
                 })
                 .ToListAsync(cancellationToken);
@@ -262,11 +263,11 @@ namespace Curator.Server.Market {
                 // CoolingDown is false when the source has no state row. PlannedToday counts tasks
                 // issued over the last 24 hours rather than since midnight.
                 result[source.Id] = new MarketSourceBudget(
-                    Id: source.Id,
-                    Config: config,
-                    Spent: spent,
-                    CoolingDown: states.TryGetValue(source.Id, out SourceState? state) && state.CooldownUntil > now,
-                    PlannedToday: mine.Count(task => task.IssuedAt >= now.AddDays(-1))
+                    sourceId: source.Id,
+                    config: config,
+                    used: spent,
+                    coolingDown: states.TryGetValue(source.Id, out SourceState? state) && state.CooldownUntil > now,
+                    recentTasks: mine.Count(task => task.IssuedAt >= now.AddDays(-1))
                 );
             }
             return result;

@@ -28,7 +28,7 @@ public class YfapiProvider(IHttpClientFactory _httpClientFactory) : IMarketProvi
         CancellationToken cancellationToken)
     {
         if (string.IsNullOrEmpty(apiKey))
-            return MarketFetchResult.Failed(MarketFailureReason.ProviderDown, "YH Finance API key not set.");
+            return MarketFetchResult.Failed(MarketFailureReason.Error, "YH Finance API key not set.");
 
         // The range is measured from the current UTC date rather than from to; bars outside
         // from..to are filtered out later in Parse.
@@ -42,14 +42,14 @@ public class YfapiProvider(IHttpClientFactory _httpClientFactory) : IMarketProvi
         switch (response.StatusCode)
         {
             case HttpStatusCode.NotFound:
-                return MarketFetchResult.Failed(MarketFailureReason.UnknownSymbol, $"YH Finance API: unknown symbol '{providerSymbol}'.");
+                return MarketFetchResult.Failed(MarketFailureReason.NotFound, $"YH Finance API: unknown symbol '{providerSymbol}'.");
             case HttpStatusCode.TooManyRequests when payload.Contains("Limit Exceeded", StringComparison.OrdinalIgnoreCase):
                 return MarketFetchResult.Failed(MarketFailureReason.QuotaExhausted, "YH Finance API: quota exhausted.");
             case HttpStatusCode.TooManyRequests:
-                return MarketFetchResult.Failed(MarketFailureReason.Throttled, "YH Finance API 429", ProviderHttp.RetryAfter(response));
+                return MarketFetchResult.Failed(MarketFailureReason.RateLimited, "YH Finance API 429", ProviderHttp.RetryAfter(response));
         }
         if (!response.IsSuccessStatusCode)
-            return MarketFetchResult.Failed(MarketFailureReason.ProviderDown,
+            return MarketFetchResult.Failed(MarketFailureReason.Error,
                 $"YH Finance API {(int)response.StatusCode}: {(payload.Length <= 300 ? payload : payload[..300])}");
 
         using var json = JsonDocument.Parse(payload);
@@ -60,8 +60,8 @@ public class YfapiProvider(IHttpClientFactory _httpClientFactory) : IMarketProvi
         {
             var code = error.TryGetProperty("code", out var codeElement) ? codeElement.GetString() : null;
             return code == "Not Found"
-                ? MarketFetchResult.Failed(MarketFailureReason.UnknownSymbol, $"YH Finance API: unknown symbol '{providerSymbol}'.")
-                : MarketFetchResult.Failed(MarketFailureReason.ProviderDown, $"YH Finance API: {error.GetRawText()}");
+                ? MarketFetchResult.Failed(MarketFailureReason.NotFound, $"YH Finance API: unknown symbol '{providerSymbol}'.")
+                : MarketFetchResult.Failed(MarketFailureReason.Error, $"YH Finance API: {error.GetRawText()}");
         }
 
         // An empty or absent result array yields an empty success, not a failure.

@@ -139,4 +139,9 @@ public class SettingDefinition
 public partial class SettingValidationException : Exception
 {
   public string Key { get; }
+
+  public SettingValidationException(string key, string message) : base($"{key}: {message}")
+  {
+    Key = key;
+  }
 }

@@ -141,7 +141,7 @@ namespace Curator.Server.Tags
                 thread.Rule = rewritten.ToJson();
 
                 // An inactive thread gets no twin check and is not repopulated.
-                if(thread.Status != ThreadStatus.Active)
+                if(thread.Status != ThreadStatus.Open)
                 {
                     // An inactive thread is only re-keyed; its key must not be left naming its old definition.
                     thread.RuleKey = rewritten.Key;
@@ -153,7 +153,7 @@ namespace Curator.Server.Tags
                 // rule that already held the target's id can collapse onto another thread's
                 // definition after the replacement.
                 var twin = await _db.Threads.SingleOrDefaultAsync(
-                    other => other.Id != thread.Id && other.Status == Curator.Domain.Threads.ThreadStatus.Active
+                    other => other.Id != thread.Id && other.Status == Curator.Domain.Threads.ThreadStatus.Open
                         && other.RuleKey == rewritten.Key, cancellationToken);
 
                 if(twin == null)

@@ -47,7 +47,7 @@ public class RefreshThreadJob
         thread.RefreshScheduledFor = null;
         // Saved before the status check, so inactive threads also lose their pending schedule.
         await _db.SaveChangesAsync(cancellationToken);
-        if (thread.Status != ThreadStatus.Active)
+        if (thread.Status != ThreadStatus.Open)
             return;
 
         var claimsChanged = await RebuildClaimsAsync(thread.Id, cancellationToken);
@@ -82,7 +82,7 @@ public class RefreshThreadJob
         var currentIds = await _db.ClaimStatements.AsNoTracking()
             .Where(link => members.Contains(link.Statement.ItemVersion.ItemId)
                 && !link.Statement.Superseded && !link.Statement.ItemVersion.Superseded
-                && link.Claim.Status == ClaimStatus.Active
+                && link.Claim.Status == ClaimStatus.Supported
                 && link.Claim.Story.Status == StoryStatus.Active)
             .Select(link => link.ClaimId).Distinct().ToListAsync(cancellationToken);
         var current = currentIds.ToHashSet();
@@ -198,10 +198,10 @@ public class RefreshThreadJob
                 }
 
                 var result = await _openRouter.CompleteAsync<ThreadDedupAnswer>(new LlmRequest(
-                    Job: "thread-dedup",
-                    Model: LlmModels.For(_settings, "llm.model.consolidation"),
+                    Task: "thread-dedup",
+                    Models: LlmModels.For(_settings, "llm.model.consolidation"),
                     Prompt: Prompts.ThreadDedup,
-                    UserText: prompt.ToString()), cancellationToken);
+                    User: prompt.ToString()), cancellationToken);
 
                 adjudicator = result.Model;
 
@@ -275,7 +275,7 @@ public class RefreshThreadJob
         var number = claimIds.Select((id, index) => (id, index + 1)).ToDictionary(pair => pair.id, pair => pair.Item2);
 
         var relations = (await _db.ClaimRelations.AsNoTracking()
-            .Where(relation => relation.Kind == ClaimRelationKind.OpposedClaim && allIds.Contains(relation.ClaimId) && allIds.Contains(relation.OtherClaimId))
+            .Where(relation => relation.Kind == ClaimRelationKind.Contradicts && allIds.Contains(relation.ClaimId) && allIds.Contains(relation.OtherClaimId))
             .Select(relation => new { relation.ClaimId, relation.OtherClaimId }).ToListAsync(cancellationToken))
             .Select(relation => (A: canonicalOf[relation.ClaimId], B: canonicalOf[relation.OtherClaimId]))
             .Where(pair => pair.A != pair.B && number.ContainsKey(pair.A) && number.ContainsKey(pair.B)).Distinct().ToList();
@@ -305,10 +305,10 @@ public class RefreshThreadJob
         }
 
         var result = await _openRouter.CompleteAsync<ThreadSummaryAnswer>(new LlmRequest(
-            Job: "thread-summary",
-            Model: LlmModels.For(_settings, "llm.model.summary"),
+            Task: "thread-summary",
+            Models: LlmModels.For(_settings, "llm.model.summary"),
             Prompt: Prompts.ThreadSummary,
-            UserText: userText.ToString()), cancellationToken);
+            User: userText.ToString()), cancellationToken);
 
         // A missing or blank answer leaves the summary null or empty. A null summary makes the
         // next run summarize again, even though the revision is recorded.

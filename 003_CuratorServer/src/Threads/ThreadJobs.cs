@@ -142,7 +142,7 @@ public class BackfillTagsJob
             // The failed set keeps shelved versions out of every later round of the run.
             List<ItemVersion> batch = await db.ItemVersions
                 .Where(version => !version.Superseded && version.TaggedAt == null
-                    && version.Status == ItemStatus.Active && !failed.Contains(version.Id))
+                    && version.Status == ItemVersionStatus.Enriched && !failed.Contains(version.Id))
                 .OrderBy(version => version.Id)
                 .Take(BatchSize)
                 .ToListAsync(cancellationToken);

@@ -52,7 +52,7 @@ public class ThreadMembership
 
     // Rules are parsed after the query runs, because FromJson cannot be translated to SQL.
     var threads = (await db.Threads.AsNoTracking()
-      .Where(thread => thread.Status == ThreadStatus.Active)
+      .Where(thread => thread.Status == ThreadStatus.Open)
       .Select(thread => new { thread.Id, thread.Rule, thread.CreatedAt })
       .ToListAsync(cancellationToken))
       .Select(thread => (thread.Id, Rule: ThreadRule.FromJson(thread.Rule), thread.CreatedAt))
@@ -124,7 +124,7 @@ public class ThreadMembership
   {
     var thread = await db.Threads.AsNoTracking()
       .SingleOrDefaultAsync(t => t.Id == threadId, cancellationToken);
-    if (thread is null || thread.Status != ThreadStatus.Active) { return false; }
+    if (thread is null || thread.Status != ThreadStatus.Open) { return false; }
 
     var rule = thread.GetRule();
     // A rule with no sections gives no first section to search by, so nothing is populated.
@@ -143,7 +143,7 @@ public class ThreadMembership
         itemTag.ItemVersion.ItemId == storyItem.ItemId && !itemTag.ItemVersion.Superseded &&
         first.Contains(itemTag.TagId))
       || db.ItemTagEdits.Any(edit =>
-        edit.ItemId == storyItem.ItemId && edit.Action == EditAction.Add &&
+        edit.ItemId == storyItem.ItemId && edit.Action == TagEditAction.Add &&
         first.Contains(edit.TagId)));
 
     var ids = await query
@@ -190,7 +190,7 @@ public class ThreadMembership
   private async Task<Dictionary<long, DateTime>> AttachedAsync(
     List<long> ids, CancellationToken cancellationToken) =>
     await db.StoryItems.AsNoTracking()
-      .Where(storyItem => ids.Contains(storyItem.ItemId) && storyItem.Story.Status == Domain.RowStatus.Active)
+      .Where(storyItem => ids.Contains(storyItem.ItemId) && storyItem.Story.Status == StoryStatus.Active)
       .ToDictionaryAsync(storyItem => storyItem.ItemId, storyItem => storyItem.EffectiveAt, cancellationToken);
 
   /// <summary>Writes the membership set and bumps each affected thread's revision.</summary>

@@ -30,7 +30,7 @@ public class ThreadRefreshes(CuratorDbContext _db, IBackgroundJobClient _jobs, I
 		// Only fires on a thread that's open AND not already scheduled later than now - a burst
 		// of links landing in one pass schedules once, and each refresh re-reads the whole thread
 		// so nothing earlier is lost.
-		var scheduled = await _db.Threads.Where(thread => thread.Id == threadId && thread.Status == NewsThreadStatus.Open && (thread.RefreshScheduledFor == null || thread.RefreshScheduledFor < at))
+		var scheduled = await _db.Threads.Where(thread => thread.Id == threadId && thread.Status == ThreadStatus.Open && (thread.RefreshScheduledFor == null || thread.RefreshScheduledFor < at))
 			.ExecuteUpdateAsync(setters => setters
 				.SetProperty(thread => thread.RefreshScheduledFor, at.Add(delay)),
 				cancellationToken);

@@ -186,7 +186,7 @@ namespace Curator.Server.Threads
                 .Select(pair => (long?)pair.Key)
                 .FirstOrDefault();
 
-            var selected = new[] { Pick(TagKind.Country), Pick(TagKind.Organization), Pick(TagKind.Normal, TagKind.Person) }.OfType<long>().ToList();
+            var selected = new[] { Pick(TagKind.Place), Pick(TagKind.Organization), Pick(TagKind.Topic, TagKind.Person) }.OfType<long>().ToList();
             if (selected.Count == 0)
                 return null;
             return await FormatAsync(ThreadRule.Create(selected.Select(id => new[] { id }), Array.Empty<long>()), cancellationToken);
