@@ -111,19 +111,19 @@ public class HealthController : ControllerBase
             // Only current versions count, so an item resubmitted several times is counted once.
             var items = db.ItemVersions.Where(version => !version.Superseded);
 
-            // Pending is everything neither Processed nor Failed, so any new intermediate status
+            // Pending is everything neither Enriched nor Failed, so any new intermediate status
             // lands here automatically.
             health.ItemsPending = await items.CountAsync(version =>
-                version.Status != ItemStatus.Processed && version.Status != ItemStatus.Failed, cancellationToken);
-            health.ItemsFailed = await items.CountAsync(version => version.Status == ItemStatus.Failed,
+                version.Status != ItemVersionStatus.Enriched && version.Status != ItemVersionStatus.Failed, cancellationToken);
+            health.ItemsFailed = await items.CountAsync(version => version.Status == ItemVersionStatus.Failed,
                 cancellationToken);
             health.Stories = await db.Stories.CountAsync(story => story.Status == StoryStatus.Active, cancellationToken);
             health.EmbeddingsOutdated = await ReembedJob.CountOutdatedAsync(db,
                 _settings.Get<string>("embedding.model"), cancellationToken);
 
-            // Only RSS sources are listed, ordered by key for a stable output.
+            // Only news sources are listed, ordered by key for a stable output.
             health.Sources = await db.Sources
-                .Where(source => source.Kind == SourceKind.Rss)
+                .Where(source => source.Kind == SourceKind.News)
                 .OrderBy(source => source.Key)
                 .Select(source => new SourceHealth
                 {
@@ -132,7 +132,7 @@ public class HealthController : ControllerBase
                     LastPolledAt = source.LastPolledAt,
                     LastPollFailed = source.LastPollError != null,
                     LastIngestedAt = db.ItemVersions.Where(version => version.Item.SourceId == source.Id)
-                        .Max(version => version.IngestedAt)
+                        .Max(version => (DateTime?)version.IngestedAt)
                 })
                 .ToArrayAsync(cancellationToken);
         }

@@ -57,14 +57,14 @@ public class JobsController(IBackgroundJobClient jobs, CuratorDbContext db) : Co
             // The checks run from the latest stage to the earliest and the first match wins: a
             // version with statements resumes at Extracted even if it also has story links or an
             // embedding. Story links are matched on the item, not this version, so any version of
-            // an already indexed item resumes at Indexed. A version with none of these starts over
+            // an already attached item resumes at Attached. A version with none of these starts over
             // from Pending.
             version.Status = await db.Statements.AnyAsync(
                     statement => statement.ItemVersionId == version.Id, cancellationToken)
                 ? ItemVersionStatus.Extracted
                 : await db.StoryItems.AnyAsync(
                     storyItem => storyItem.ItemId == version.ItemId, cancellationToken)
-                    ? ItemVersionStatus.Indexed
+                    ? ItemVersionStatus.Attached
                     : await db.ItemEmbeddings.AnyAsync(
                         embedding => embedding.ItemVersionId == version.Id, cancellationToken)
                         ? ItemVersionStatus.Embedded

@@ -116,9 +116,9 @@ public partial class SourcesController : ControllerBase
     public async Task<IActionResult> Poll(Guid id, CancellationToken cancellationToken)
     {
         var source = await FindAsync(id, cancellationToken);
-        // Only Rss sources that are enabled can be polled; a disabled or non-Rss source gets 400,
+        // Only enabled news (rss) sources can be polled; a disabled or market source gets 400,
         // not 404.
-        if (!source.Enabled || source.Kind != SourceKind.Rss)
+        if (!source.Enabled || source.Kind != SourceKind.News || source.Fetcher != "rss")
         {
             throw new HttpException(StatusCodes.Status400BadRequest, "Only enabled news sources can be polled.");
         }

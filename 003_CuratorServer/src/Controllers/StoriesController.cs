@@ -45,11 +45,11 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
         [FromQuery] List< string >? languages = null,
         CancellationToken cancellationToken = default )
     {
+        // Out-of-range limits are clamped to 1..MaxPageSize, not rejected.
+        limit = Math.Clamp(limit, 1, MaxPageSize);
         // The cursor pairs an activity time (inclusive upper bound) with how many stories at
         // exactly that time were already returned. A missing cursor starts from the newest story
         // with nothing skipped.
-        // Out-of-range limits are clamped to 1..MaxPageSize, not rejected.
-        limit = Math.Clamp(limit, 1, MaxPageSize);
         var (at, skip) = DecodeCursor( cursor );
         var mine = _db.UserStories.Where( us => us.UserId == _currentUser.Id );
 
@@ -131,7 +131,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
         // The next cursor counts the page's stories that share its last time. It adds the previous
         // skip only when that time equals the cursor's own time. Example: cursor (T, 2) and a page
         // whose last three stories are at T gives (T, 5). If every story on the page sits at T,
-        // the stories before it at T are counted too. Next is null when the page comes back short,
+        // the stories before it at T are counted too. NextCursor is null when the page comes back short,
         // and a full page that happens to end the list still yields a cursor.
         return response;
     }
@@ -204,9 +204,9 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
                                                                      .ToList() );
     }
 
-    /// Read one story by its public id — its title, its narration, its created/closed/last-activity timestamps, the
+    /// Read one story by its public id — its title, its summary, its created/last-activity timestamps, the
     /// claims feeding the summary, each with its public id and its supporting sources (RES-35/36/37/38/39/42), its
-    /// items and its tags. The public id keeps the reader's back-and-forward history stable; the internal key never
+    /// items with their tags. The public id keeps the reader's back-and-forward history stable; the internal key never
     /// appears in the response.
     [HttpGet( "{id:guid}" )]
     [ProducesResponseType< StoryDetailDto >( StatusCodes.Status200OK )]

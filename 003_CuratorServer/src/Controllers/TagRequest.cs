@@ -14,9 +14,9 @@ namespace Curator.Server.Controllers;
 /// </summary>
 public class TagRequest
 {
-	public string Name{ get; set; }
+	public string? Name{ get; set; }
 
 	public TagKind? Kind{ get; set; }
 
-	public List<string> Aliases{ get; set; }
+	public List<string>? Aliases{ get; set; }
 }

@@ -64,7 +64,7 @@ public class FetchSourceJob
         Source? source = await _db.Sources.AsNoTracking().SingleOrDefaultAsync(s => s.Id == sourceId, cancellationToken);
         // Repeats the collector's filter because the source may have been disabled or changed
         // between enqueueing and running.
-        if (source is null || source.Enabled == false || source.Kind != SourceKind.ContentFeed || source.Fetcher != "rss")
+        if (source is null || source.Enabled == false || source.Kind != SourceKind.News || source.Fetcher != "rss")
         {
             return;
         }
@@ -95,7 +95,7 @@ public class FetchSourceJob
             .Where(s => s.Id == sourceId)
             .ExecuteUpdateAsync(setters => setters.SetProperty(s => s.LastPollError, lastPollError), cancellationToken);
         // Published after both success and failure, so listeners refresh their stats either way.
-        _live.Publish(new { Type = "stats" });
+        _live.Publish(LiveTopics.Stats);
     }
 
     private async Task FetchRssAsync(Source source, RssSourceConfig config, CancellationToken cancellationToken)
@@ -134,12 +134,14 @@ public class FetchSourceJob
     }
 
     /// <summary>
-    /// The external id falls back from Guid to Link unless ExternalIdFromLink is set. The language
+    /// The external id falls back from Guid to Link unless ExternalIdFrom names one of them ("guid"
+    /// leaves an entry without a guid with no id, so ingestion rejects it). The language
     /// is reduced to its primary subtag, so "en-US" becomes "en", unless the config sets one.
     /// </summary>
     private static IngestItem ToIngestItem(FeedEntry entry, RssSourceConfig config) => new()
     {
-        ExternalId = config.ExternalIdFromLink ? entry.Link : entry.Guid ?? entry.Link,
+        ExternalId = config.ExternalIdFromLink ? entry.Link
+            : entry.Guid ?? (string.Equals(config.ExternalIdFrom, "guid", StringComparison.OrdinalIgnoreCase) ? null : entry.Link),
         Url = entry.Link,
         Title = entry.Title,
         Lead = entry.Summary,

@@ -40,7 +40,7 @@ public class PollSourcesJob
         DateTime now = DateTime.UtcNow;
 
         List<Source> sources = await _db.Sources
-            .Where(source => source.Enabled && source.Kind == SourceKind.ContentFeed && source.Fetcher == "rss")
+            .Where(source => source.Enabled && source.Kind == SourceKind.News && source.Fetcher == "rss")
             .ToListAsync(cancellationToken);
 
         // A source is due once its last poll lies at least the interval minus 30 seconds in the

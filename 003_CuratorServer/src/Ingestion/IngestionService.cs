@@ -229,7 +229,7 @@ public class IngestionService(
         // rolled back.
         if (added.Count > 0)
         {
-            _live.Publish(new { Topic = "stats" });
+            _live.Publish(LiveTopics.Stats);
         }
 
         return added;

@@ -25,7 +25,7 @@ public class SweepPendingJob(CuratorDbContext db, IBackgroundJobClient jobs, ICo
 
         var versions = await db.ItemVersions
             .Where(version => !version.Superseded
-                && version.Status != ItemVersionStatus.Final
+                && version.Status != ItemVersionStatus.Enriched
                 && version.Status != ItemVersionStatus.Failed
                 && (version.LastEnqueuedAt == null || version.LastEnqueuedAt < threshold))
             .OrderBy(version => version.Id)

@@ -1,0 +1,105 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Curator.Tests;
+
+/// <summary>
+/// One Curator server for the whole run, started as Program.Main joins it (its appsettings, a
+/// temporary database), with the loopback stand-ins in place of the outside services. Hangfire
+/// keeps global state, so every test that needs the server shares this one.
+/// </summary>
+public sealed class CuratorHost : IAsyncLifetime {
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    private WebApplication _standIns = null!;
+    public WebApplicationFactory<Curator.Server.Program> Factory { get; private set; } = null!;
+    public string StandInUrl { get; private set; } = null!;
+    public string DataPath { get; } = Directory.CreateTempSubdirectory("curator-tests-").FullName;
+
+    public async Task InitializeAsync() {
+        StandInUrl = $"http://127.0.0.1:{FreePort()}";
+        _standIns = Curator.StandIns.StandIns.Build([], StandInUrl);
+        await _standIns.StartAsync();
+
+        // Program reads its configuration while building, so the settings go in as environment
+        // variables, which the builder reads first.
+        var settings = new Dictionary<string, string> {
+            ["ConnectionStrings__DataBase"] = $"Filename={DataPath}/curator.db",
+            ["Jobs__Database"] = $"{DataPath}/hangfire.db",
+            ["DataProtection__KeysPath"] = $"{DataPath}/keys",
+            ["Authentication__Oidc__Authority"] = $"{StandInUrl}/oidc/",
+            ["Authentication__Oidc__Audience"] = "curator",
+            ["Authentication__Oidc__RequireHttpsMetadata"] = "false",
+            ["Hosts__openrouter.ai"] = $"{StandInUrl}/openrouter",
+            ["Hosts__api.coingecko.com"] = $"{StandInUrl}/coingecko",
+            ["Hosts__yfapi.net"] = $"{StandInUrl}/yfapi",
+            ["Hosts__api.binance.com"] = $"{StandInUrl}/binance",
+            ["Hosts__eodhd.com"] = $"{StandInUrl}/eodhd",
+        };
+        foreach (var (key, value) in settings) {
+            Environment.SetEnvironmentVariable(key, value);
+        }
+        Factory = new WebApplicationFactory<Curator.Server.Program>()
+            .WithWebHostBuilder(builder => builder.UseEnvironment("Development"));
+        Factory.CreateClient().Dispose();
+    }
+
+    public async Task DisposeAsync() {
+        await Factory.DisposeAsync();
+        await _standIns.DisposeAsync();
+        SqliteConnection.ClearAllPools();
+        try {
+            Directory.Delete(DataPath, true);
+        } catch (IOException) {
+        }
+    }
+
+    public T Service<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
+
+    /// <summary>A client signed in through a token of the OIDC stand-in (no token when roles is empty and sub null).</summary>
+    public async Task<HttpClient> ClientAsync(string? sub = null, string? name = null, params string[] roles) {
+        var client = Factory.CreateClient();
+        if (sub is not null) {
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await TokenAsync(sub, name, roles));
+        }
+        return client;
+    }
+
+    public Task<HttpClient> AdminAsync() => ClientAsync("admin-1", "Ada Admin", "administrator");
+
+    public Task<HttpClient> UserAsync(string sub = "user-1") => ClientAsync(sub, "Uma User", "user");
+
+    public async Task<string> TokenAsync(string sub, string? name, params string[] roles) {
+        using var http = new HttpClient();
+        var query = $"sub={Uri.EscapeDataString(sub)}" + (name is null ? "" : $"&name={Uri.EscapeDataString(name)}")
+            + string.Concat(roles.Select(role => $"&role={Uri.EscapeDataString(role)}"));
+        var answer = await http.GetFromJsonAsync<JsonElement>($"{StandInUrl}/oidc/token?{query}");
+        return answer.ValueKind == JsonValueKind.String ? answer.GetString()! : answer.GetProperty("access_token").GetString()!;
+    }
+
+    /// <summary>Polls until the condition holds, failing after the timeout.</summary>
+    public static async Task WaitForAsync(Func<Task<bool>> condition, int seconds = 60) {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await condition()) {
+            Assert.True(DateTime.UtcNow < until, "timed out waiting");
+            await Task.Delay(250);
+        }
+    }
+
+    private static int FreePort() {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+}
+
+[CollectionDefinition("server")]
+public class ServerCollection : ICollectionFixture<CuratorHost>;
