@@ -20,14 +20,27 @@ public sealed class CuratorHost : IAsyncLifetime {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private WebApplication _standIns = null!;
+    private WebApplication _files = null!;
     public WebApplicationFactory<Curator.Server.Program> Factory { get; private set; } = null!;
     public string StandInUrl { get; private set; } = null!;
     public string DataPath { get; } = Directory.CreateTempSubdirectory("curator-tests-").FullName;
+
+    /// <summary>Serves the files of the tests' data folder (feeds, article pages) on loopback.</summary>
+    public string FilesUrl { get; private set; } = null!;
 
     public async Task InitializeAsync() {
         StandInUrl = $"http://127.0.0.1:{FreePort()}";
         _standIns = Curator.StandIns.StandIns.Build([], StandInUrl);
         await _standIns.StartAsync();
+        FilesUrl = $"http://127.0.0.1:{FreePort()}";
+        var files = WebApplication.CreateBuilder();
+        files.WebHost.UseUrls(FilesUrl);
+        _files = files.Build();
+        _files.UseStaticFiles(new StaticFileOptions {
+            FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(Path.Combine(AppContext.BaseDirectory, "data")),
+            ServeUnknownFileTypes = true,
+        });
+        await _files.StartAsync();
 
         // Program reads its configuration while building, so the settings go in as environment
         // variables, which the builder reads first.
@@ -55,6 +68,7 @@ public sealed class CuratorHost : IAsyncLifetime {
     public async Task DisposeAsync() {
         await Factory.DisposeAsync();
         await _standIns.DisposeAsync();
+        await _files.DisposeAsync();
         SqliteConnection.ClearAllPools();
         try {
             Directory.Delete(DataPath, true);
