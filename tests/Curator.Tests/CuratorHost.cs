@@ -99,6 +99,37 @@ public sealed class CuratorHost : IAsyncLifetime {
         return answer.ValueKind == JsonValueKind.String ? answer.GetString()! : answer.GetProperty("access_token").GetString()!;
     }
 
+    /// <summary>
+    /// Lets the LLM jobs run against the OpenRouter stand-in, with similarity thresholds that fit
+    /// its word-based embeddings.
+    /// </summary>
+    public async Task EnableLlmAsync() {
+        using var admin = await AdminAsync();
+        var response = await admin.PutAsJsonAsync("/api/settings", new Dictionary<string, object> {
+            ["openrouter.apiKey"] = "stand-in-key",
+            ["clustering.autoMergeThreshold"] = 0.8,
+            ["clustering.adjudicationThreshold"] = 0.3,
+            ["claims.consolidationThreshold"] = 0.5,
+            ["thread.dedupAdjudicationThreshold"] = 0.5,
+            ["summary.debounce"] = "00:00:01",
+        });
+        response.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>Creates the news source (once) and an el key, and posts the items through the ingestion API.</summary>
+    public async Task<JsonElement> IngestAsync(string source, params object[] items) {
+        using var admin = await AdminAsync();
+        await admin.PostAsJsonAsync("/api/sources", new { key = source, kind = "news", fetcher = "rss", enabled = true,
+            config = new { url = $"{FilesUrl}/{source}.xml" } });
+        var key = (await (await admin.PostAsJsonAsync("/api/api-keys", new { name = source, scope = "el" })).Content.ReadFromJsonAsync<JsonElement>(Json))
+            .GetProperty("secret").GetString()!;
+        using var el = Factory.CreateClient();
+        el.DefaultRequestHeaders.Add("X-Api-Key", key);
+        var response = await el.PostAsJsonAsync("/api/items", new { source, items });
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<JsonElement>(Json);
+    }
+
     /// <summary>Polls until the condition holds, failing after the timeout.</summary>
     public static async Task WaitForAsync(Func<Task<bool>> condition, int seconds = 60) {
         var until = DateTime.UtcNow.AddSeconds(seconds);
