@@ -119,8 +119,7 @@ public class NewsTests {
         // Only enabled news sources can be polled.
         await admin.PutAsJsonAsync($"/api/sources/{id}", new { kind = "news", fetcher = "rss", enabled = false, config = new { url = $"{Feeds}/wire.rss" } });
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/sources/{id}/poll", null)).StatusCode);
-        var market = await CreateAsync(admin, "market-no-poll", new { perMinute = 5 }, kind: "market", fetcher: "binance");
-        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/sources/{market.GetProperty("id").GetString()}/poll", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/sources/{await MarketSourceAsync(admin)}/poll", null)).StatusCode);
     }
 
     [Fact]
@@ -190,28 +189,31 @@ public class NewsTests {
     [Fact]
     public async Task IngestionRefusesBadRequestsAndKeysOfOtherScopes() {
         using var admin = await host.AdminAsync();
+        await CreateAsync(admin, "el-open", new { url = $"{Feeds}/none.rss", pollMinutes = 1440 });
         await CreateAsync(admin, "el-closed", new { url = $"{Feeds}/none.rss" }, enabled: false);
-        await CreateAsync(admin, "el-market", new { perMinute = 5 }, kind: "market", fetcher: "binance");
+        await MarketSourceAsync(admin);
         using var el = await ElClientAsync(admin);
         var item = new { externalId = "x-1", url = "https://el.curator.test/x", title = "Refused" };
-        var refused = new object[] {
-            new { items = new[] { item } },
-            new { source = "el-closed" },
-            new { source = "no-such-source", items = new[] { item } },
-            new { source = "el-closed", items = new[] { item } },
-            new { source = "el-market", items = new[] { item } },
-            new { source = "el-closed", items = Enumerable.Repeat(item, 201).ToArray() },
+        var refused = new (object Body, string Problem)[] {
+            (new { items = new[] { item } }, "are required"),
+            (new { source = "el-open" }, "are required"),
+            (new { source = "el-open", items = Enumerable.Repeat(item, 201).ToArray() }, "At most 200 items"),
+            (new { source = "no-such-source", items = new[] { item } }, "unknown, disabled or not a news source"),
+            (new { source = "el-closed", items = new[] { item } }, "unknown, disabled or not a news source"),
+            (new { source = "news-tests-market", items = new[] { item } }, "unknown, disabled or not a news source"),
         };
-        foreach (var body in refused) {
-            Assert.Equal(HttpStatusCode.BadRequest, (await el.PostAsJsonAsync("/api/items", body)).StatusCode);
+        foreach (var (body, problem) in refused) {
+            var answer = await el.PostAsJsonAsync("/api/items", body);
+            Assert.Equal(HttpStatusCode.BadRequest, answer.StatusCode);
+            Assert.Contains(problem, await answer.Content.ReadAsStringAsync());
         }
 
         using var anonymous = await host.ClientAsync();
-        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync("/api/items", refused[2])).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync("/api/items", new { source = "el-open", items = new[] { item } })).StatusCode);
         var mcp = (await (await admin.PostAsJsonAsync("/api/api-keys", new { name = "mcp for items", scope = "mcp" })).Content.ReadFromJsonAsync<JsonElement>())
             .GetProperty("secret").GetString();
         anonymous.DefaultRequestHeaders.Add("X-Api-Key", mcp);
-        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.PostAsJsonAsync("/api/items", refused[2])).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.PostAsJsonAsync("/api/items", new { source = "el-open", items = new[] { item } })).StatusCode);
     }
 
     [Fact]
@@ -224,9 +226,12 @@ public class NewsTests {
 
         using var scope = host.Factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<CuratorDbContext>();
-        // The enrichment queued by ingestion has run before the version is made to look left behind.
+        // Where another test set openrouter.apiKey, the enrichment queued by ingestion runs first:
+        // it would otherwise race the sweep to the version.
         var id = (await db.ItemVersions.SingleAsync(version => version.PublicId == publicId)).Id;
-        await CuratorHost.WaitForAsync(() => Task.FromResult(EnrichJobs(id).Any(state => state is "Succeeded" or "Failed" or "Scheduled")), 30);
+        if ((await admin.GetFromJsonAsync<JsonElement[]>("/api/settings"))!.Single(setting => setting.GetProperty("key").GetString() == "openrouter.apiKey").GetProperty("isSet").GetBoolean()) {
+            await CuratorHost.WaitForAsync(() => Task.FromResult(EnrichJobs(id).Any(state => state is "Succeeded" or "Failed" or "Scheduled")), 30);
+        }
         var longAgo = DateTime.UtcNow.AddDays(-1);
         await db.ItemVersions.Where(version => version.PublicId == publicId).ExecuteUpdateAsync(setters => setters
             .SetProperty(version => version.Status, ItemVersionStatus.Pending).SetProperty(version => version.LastEnqueuedAt, longAgo));
@@ -240,7 +245,7 @@ public class NewsTests {
         using var admin = await host.AdminAsync();
         await CreateAsync(admin, "el-health", new { url = $"{Feeds}/none.rss", pollMinutes = 1440 });
         await CreateAsync(admin, "el-health-quiet", new { url = $"{Feeds}/none.rss", pollMinutes = 1440 });
-        await CreateAsync(admin, "market-health", new { perMinute = 5 }, kind: "market", fetcher: "binance");
+        await MarketSourceAsync(admin);
         using var el = await ElClientAsync(admin);
         var before = DateTime.UtcNow;
         await IngestAsync(el, "el-health", new { externalId = "health-1", url = "https://el.curator.test/h", title = "Counted" });
@@ -250,7 +255,7 @@ public class NewsTests {
         var sources = health.GetProperty("sources").EnumerateArray().ToDictionary(source => source.GetProperty("key").GetString()!);
         Assert.True(sources["el-health"].GetProperty("lastIngestedAt").GetDateTime() >= before.AddSeconds(-1));
         Assert.Equal(JsonValueKind.Null, sources["el-health-quiet"].GetProperty("lastIngestedAt").ValueKind);
-        Assert.DoesNotContain("market-health", sources.Keys);
+        Assert.DoesNotContain("news-tests-market", sources.Keys);
     }
 
     private static async Task<JsonElement> CreateAsync(HttpClient admin, string key, object config, bool enabled = true, string kind = "news", string fetcher = "rss") {
@@ -258,6 +263,12 @@ public class NewsTests {
         Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
         return await answer.Content.ReadFromJsonAsync<JsonElement>();
     }
+
+    /// <summary>The id of the one enabled market source these tests share (no instrument maps to it).</summary>
+    private static async Task<string> MarketSourceAsync(HttpClient admin) =>
+        (await admin.GetFromJsonAsync<JsonElement[]>("/api/sources"))!.FirstOrDefault(source => source.GetProperty("key").GetString() == "news-tests-market") is { ValueKind: JsonValueKind.Object } existing
+            ? existing.GetProperty("id").GetString()!
+            : (await CreateAsync(admin, "news-tests-market", new { perMinute = 5 }, kind: "market", fetcher: "binance")).GetProperty("id").GetString()!;
 
     private static async Task<JsonElement> PresetAsync(HttpClient admin, string key) =>
         (await admin.GetFromJsonAsync<JsonElement[]>("/api/sources/presets"))!.Single(preset => preset.GetProperty("key").GetString() == key);
