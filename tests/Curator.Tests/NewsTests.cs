@@ -98,9 +98,18 @@ public class NewsTests {
     [Fact]
     public async Task PollNowReadsTheFeedAndTakesTheBodyFromEachArticlePage() {
         using var admin = await host.AdminAsync();
-        var source = await CreateAsync(admin, "wire-fulltext",
-            new { url = $"{Feeds}/wire.rss", fullText = true, contentSelector = "div.story", linkFilter = "/articles/" });
-        var id = source.GetProperty("id").GetString();
+        var config = new { url = $"{Feeds}/wire.rss", fullText = true, contentSelector = "div.story", linkFilter = "/articles/" };
+        var id = (await CreateAsync(admin, "wire-fulltext", config, enabled: false)).GetProperty("id").GetString();
+        // Only enabled news sources can be polled.
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/sources/{id}/poll", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/sources/{await MarketSourceAsync(admin)}/poll", null)).StatusCode);
+
+        // Stamped as just polled before it is enabled, so that poll-sources leaves it to the poll asked for here.
+        using (var scope = host.Factory.Services.CreateScope()) {
+            await scope.ServiceProvider.GetRequiredService<CuratorDbContext>().Sources.Where(source => source.Key == "wire-fulltext")
+                .ExecuteUpdateAsync(setters => setters.SetProperty(source => source.LastPolledAt, DateTime.UtcNow));
+        }
+        await admin.PutAsJsonAsync($"/api/sources/{id}", new { kind = "news", fetcher = "rss", enabled = true, config });
         var before = DateTime.UtcNow;
         Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync($"/api/sources/{id}/poll", null)).StatusCode);
         Assert.True((await admin.GetFromJsonAsync<JsonElement>($"/api/sources/{id}")).GetProperty("lastPolledAt").GetDateTime() >= before.AddSeconds(-1));
@@ -115,11 +124,6 @@ public class NewsTests {
         Assert.All(versions.Values, version => Assert.Equal("en", version.Language));
         Assert.Equal(new DateTime(2025, 6, 3, 15, 0, 0, DateTimeKind.Utc), versions["wire-budget"].PublishedAt);
         Assert.Null(versions["https://news.curator.test/articles/rail.html"].PublishedAt);
-
-        // Only enabled news sources can be polled.
-        await admin.PutAsJsonAsync($"/api/sources/{id}", new { kind = "news", fetcher = "rss", enabled = false, config = new { url = $"{Feeds}/wire.rss" } });
-        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/sources/{id}/poll", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/sources/{await MarketSourceAsync(admin)}/poll", null)).StatusCode);
     }
 
     [Fact]
@@ -219,10 +223,8 @@ public class NewsTests {
     [Fact]
     public async Task SweepPendingRequeuesVersionsLeftBehind() {
         using var admin = await host.AdminAsync();
-        await CreateAsync(admin, "el-sweep", new { url = $"{Feeds}/none.rss", pollMinutes = 1440 });
-        using var el = await ElClientAsync(admin);
-        var ingested = await IngestAsync(el, "el-sweep", new { externalId = "sweep-1", url = "https://el.curator.test/s", title = "Left behind" });
-        var publicId = ingested[0].GetProperty("itemVersionId").GetGuid();
+        var ingested = await host.IngestAsync("el-sweep", new { externalId = "sweep-1", url = "https://el.curator.test/s", title = "Left behind" });
+        var publicId = ingested.GetProperty("results")[0].GetProperty("itemVersionId").GetGuid();
 
         using var scope = host.Factory.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<CuratorDbContext>();
@@ -243,12 +245,10 @@ public class NewsTests {
     [Fact]
     public async Task HealthShowsWhenEachNewsSourceLastIngested() {
         using var admin = await host.AdminAsync();
-        await CreateAsync(admin, "el-health", new { url = $"{Feeds}/none.rss", pollMinutes = 1440 });
         await CreateAsync(admin, "el-health-quiet", new { url = $"{Feeds}/none.rss", pollMinutes = 1440 });
         await MarketSourceAsync(admin);
-        using var el = await ElClientAsync(admin);
         var before = DateTime.UtcNow;
-        await IngestAsync(el, "el-health", new { externalId = "health-1", url = "https://el.curator.test/h", title = "Counted" });
+        await host.IngestAsync("el-health", new { externalId = "health-1", url = "https://el.curator.test/h", title = "Counted" });
 
         using var anonymous = await host.ClientAsync();
         var health = await (await anonymous.GetAsync("/api/health")).Content.ReadFromJsonAsync<JsonElement>();
