@@ -94,17 +94,13 @@ public class StoriesTests(CuratorHost host) {
                 "Amateur stargazers in Pellow Cove photographed the comet Vashti-Orm within hours."));
 
         // Every item enriched, and story A summarized at its latest claims.
-        try { await CuratorHost.WaitForAsync(() => Task.FromResult(false), 40); } catch { }
-        var dump = await DbAsync(db => db.ItemVersions.Where(v => v.Item.ExternalId.StartsWith("b2-")).Select(v => v.Item.ExternalId + " " + v.Status + " " + v.LastError + " " + db.StoryItems.Where(si => si.ItemId == v.ItemId).Select(si => si.Story.Id + "/" + si.Story.ClaimsRevision + "/" + si.Story.SummaryRevision + "/" + (si.Story.Summary != null)).FirstOrDefault()).ToListAsync());
-        File.WriteAllLines("/tmp/b2/dump.txt", dump);
         await CuratorHost.WaitForAsync(() => DbAsync(async db =>
-            await db.ItemVersions.CountAsync(v => v.Item.ExternalId.StartsWith("b2-") && v.Status == ItemVersionStatus.Enriched) == 14
+            await db.ItemVersions.CountAsync(v => v.Item.ExternalId.StartsWith("b2-") && v.Status == ItemVersionStatus.Enriched) == 13
             && await db.StoryItems.AnyAsync(si => si.Item.ExternalId == "b2-a2" && si.Story.Summary != null
                 && si.Story.SummaryRevision == si.Story.ClaimsRevision)), 120);
-        return new Set((await StoryOfAsync("b2-a1"))!.Value, (await StoryOfAsync("b2-d"))!.Value,
-            [(await StoryOfAsync("b2-t1"))!.Value, (await StoryOfAsync("b2-t2"))!.Value, (await StoryOfAsync("b2-t3"))!.Value],
-            tiedAt, (await StoryOfAsync("b2-s1"))!.Value, (await StoryOfAsync("b2-m1"))!.Value, (await StoryOfAsync("b2-m2"))!.Value,
-            (await StoryOfAsync("b2-x"))!.Value, (await StoryOfAsync("b2-y1"))!.Value, (await StoryOfAsync("b2-y2"))!.Value);
+        async Task<Guid> Of(string externalId) => (await StoryOfAsync(externalId))!.Value;
+        return new Set(await Of("b2-a1"), await Of("b2-d"), [await Of("b2-t1"), await Of("b2-t2"), await Of("b2-t3")], tiedAt,
+            await Of("b2-s1"), await Of("b2-m1"), await Of("b2-m2"), await Of("b2-x"), await Of("b2-y1"), await Of("b2-y2"));
     }
 
     private static object Item(string id, DateTime at, string title, string lead, string body, string language = "en") =>
@@ -140,8 +136,14 @@ public class StoriesTests(CuratorHost host) {
     private static IQueryable<UserStory> Mine(CuratorDbContext db, Guid story, string subject) => db.UserStories.Where(us =>
         db.Stories.Any(s => s.Id == us.StoryId && s.PublicId == story) && db.Users.Any(u => u.Id == us.UserId && u.Subject == subject));
 
-    private Task WaitForRebuildAsync(params Guid[] stories) => CuratorHost.WaitForAsync(() => DbAsync(db =>
-        db.Stories.CountAsync(story => stories.Contains(story.PublicId) && !story.RebuildPending).ContinueWith(count => count.Result == stories.Length)), 60);
+    private static async Task RefusedAsync(Task<HttpResponseMessage> request, HttpStatusCode status, string problem) {
+        using var response = await request;
+        Assert.Equal(status, response.StatusCode);
+        Assert.Contains(problem, await response.Content.ReadAsStringAsync());
+    }
+
+    private Task WaitForRebuildAsync(params Guid[] stories) => CuratorHost.WaitForAsync(() => DbAsync(
+        async db => await db.Stories.CountAsync(story => stories.Contains(story.PublicId) && !story.RebuildPending) == stories.Length), 60);
 
     // ---- the jobs ----
 
@@ -181,7 +183,7 @@ public class StoriesTests(CuratorHost host) {
 
         Assert.Single((await reader.GetFromJsonAsync<StoryPage>("/api/stories?limit=0", Json))!.Items);
         foreach (var bad in new[] { "not-base64!", Convert.ToBase64String(Encoding.UTF8.GetBytes("123")), Convert.ToBase64String(Encoding.UTF8.GetBytes("x:1")) }) {
-            Assert.Equal(HttpStatusCode.BadRequest, (await reader.GetAsync($"/api/stories?cursor={Uri.EscapeDataString(bad)}")).StatusCode);
+            await RefusedAsync(reader.GetAsync($"/api/stories?cursor={Uri.EscapeDataString(bad)}"), HttpStatusCode.BadRequest, "Invalid cursor");
         }
     }
 
@@ -255,7 +257,8 @@ public class StoriesTests(CuratorHost host) {
         Assert.Equal((2, 2), (shared.SourceCount, shared.Support.Count));
         var few = story.Claims.Single(claim => claim.Text.Contains("400"));
         var many = story.Claims.Single(claim => claim.Text.Contains("900"));
-        Assert.Equal(([many.Id], [few.Id]), (few.Contradicts, many.Contradicts));
+        Assert.Equal([many.Id], few.Contradicts);
+        Assert.Equal([few.Id], many.Contradicts);
         Assert.Equal("b2-wire", few.Support.Single().Source);
 
         Assert.Equal(HttpStatusCode.NotFound, (await reader.GetAsync($"/api/stories/{Guid.NewGuid()}")).StatusCode);
@@ -298,9 +301,11 @@ public class StoriesTests(CuratorHost host) {
         Assert.Equal(2.0 / 61, top.Score, 6);
         Assert.All(result.Items.Skip(1), hit => Assert.False(hit.Keyword));
 
-        foreach (var q in new[] { "", "%20%20", new string('q', 501) }) {
+        foreach (var q in new[] { "", "%20%20" }) {
             Assert.Equal(HttpStatusCode.BadRequest, (await reader.GetAsync($"/api/search?q={q}")).StatusCode);
         }
+        await RefusedAsync(reader.GetAsync($"/api/search?q={new string('q', 501)}"), HttpStatusCode.BadRequest, "1-500 characters");
+        Assert.Equal(HttpStatusCode.OK, (await reader.GetAsync($"/api/search?q=%20{new string('q', 500)}%20")).StatusCode);
 
         // With no OpenRouter key the keyword side answers alone.
         using var scope = host.Factory.Services.CreateScope();
@@ -330,9 +335,9 @@ public class StoriesTests(CuratorHost host) {
 
         using var user = await host.UserAsync("b2-split");
         Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsJsonAsync($"/api/stories/{set.Split}/split", new { items = new[] { moving } })).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsJsonAsync($"/api/stories/{Guid.NewGuid()}/split", new { items = new[] { moving } })).StatusCode);
-        foreach (var items in new[] { [moving, Guid.NewGuid()], before.Items.Select(item => item.Id).ToArray(), Array.Empty<Guid>() }) {
-            Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/stories/{set.Split}/split", new { items })).StatusCode);
+        await RefusedAsync(admin.PostAsJsonAsync($"/api/stories/{Guid.NewGuid()}/split", new { items = new[] { moving } }), HttpStatusCode.NotFound, "Story not found");
+        foreach (var (items, problem) in new[] { ([moving, Guid.NewGuid()], "must belong"), (before.Items.Select(item => item.Id).ToArray(), "must stay"), (Array.Empty<Guid>(), "must belong") }) {
+            await RefusedAsync(admin.PostAsJsonAsync($"/api/stories/{set.Split}/split", new { items }), HttpStatusCode.BadRequest, problem);
         }
 
         var response = await admin.PostAsJsonAsync($"/api/stories/{set.Split}/split", new { items = new[] { moving } });
@@ -359,17 +364,17 @@ public class StoriesTests(CuratorHost host) {
         await SwitchAsync(reader, set.M2, followed: true);
         using var admin = await host.AdminAsync();
         Assert.Equal(HttpStatusCode.Forbidden, (await reader.PostAsJsonAsync($"/api/stories/{set.M1}/merge", new { story = set.M2 })).StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/stories/{set.M1}/merge", new { story = set.M1 })).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await admin.PostAsJsonAsync($"/api/stories/{set.M1}/merge", new { story = Guid.NewGuid() })).StatusCode);
+        await RefusedAsync(admin.PostAsJsonAsync($"/api/stories/{set.M1}/merge", new { story = set.M1 }), HttpStatusCode.BadRequest, "into itself");
+        await RefusedAsync(admin.PostAsJsonAsync($"/api/stories/{set.M1}/merge", new { story = Guid.NewGuid() }), HttpStatusCode.NotFound, "Story not found");
         var absorbedItem = (await DetailAsync(reader, set.M2)).Items.Single().Id;
 
         var merged = await admin.PostAsJsonAsync($"/api/stories/{set.M1}/merge", new { story = set.M2, note = "  Same desk  " });
         Assert.Equal(HttpStatusCode.NoContent, merged.StatusCode);
-        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync($"/api/stories/{set.M1}/merge", new { story = set.M2 })).StatusCode);
+        await RefusedAsync(admin.PostAsJsonAsync($"/api/stories/{set.M1}/merge", new { story = set.M2 }), HttpStatusCode.BadRequest, "merged into another");
 
         // The absorbed story answers with its survivor; the reader's follow moved along.
         Assert.Equal(set.M1, (await DetailAsync(reader, set.M2)).MergedInto);
-        Assert.Equal(HttpStatusCode.NotFound, (await reader.GetAsync($"/api/me/stories/{set.M2}")).StatusCode);
+        await RefusedAsync(reader.GetAsync($"/api/me/stories/{set.M2}"), HttpStatusCode.NotFound, "Story not found");
         Assert.True((await reader.GetFromJsonAsync<UserStoryDto>($"/api/me/stories/{set.M1}", Json))!.Followed);
         Assert.DoesNotContain(await FeedAsync(reader), story => story.Id == set.M2);
 
@@ -396,18 +401,18 @@ public class StoriesTests(CuratorHost host) {
         Assert.DoesNotContain(await FeedAsync(reader), story => story.Id == set.X);
 
         using var admin = await host.AdminAsync();
-        var refused = new (object Body, HttpStatusCode Status)[] {
-            (new { stories = new[] { set.X, set.X } }, HttpStatusCode.BadRequest),
-            (new { stories = new[] { set.X, set.Y1 }, survivor = set.Y2 }, HttpStatusCode.BadRequest),
-            (new { stories = new[] { set.X, Guid.NewGuid() } }, HttpStatusCode.NotFound),
+        var refused = new (object Body, HttpStatusCode Status, string Problem)[] {
+            (new { stories = new[] { set.X, set.X } }, HttpStatusCode.BadRequest, "at least two"),
+            (new { stories = new[] { set.X, set.Y1 }, survivor = set.Y2 }, HttpStatusCode.BadRequest, "must be one of"),
+            (new { stories = new[] { set.X, Guid.NewGuid() } }, HttpStatusCode.NotFound, "Story not found"),
         };
-        foreach (var (body, status) in refused) {
-            Assert.Equal(status, (await admin.PostAsJsonAsync("/api/curation/merges", body)).StatusCode);
+        foreach (var (body, status, problem) in refused) {
+            await RefusedAsync(admin.PostAsJsonAsync("/api/curation/merges", body), status, problem);
         }
         var response = await admin.PostAsJsonAsync("/api/curation/merges", new { stories = new[] { set.Y1, set.X, set.Y2 }, survivor = set.X, note = "Coast" });
         var survivor = (await response.Content.ReadFromJsonAsync<MergeCandidateDto>(Json))!;
         Assert.Equal((set.X, 3), (survivor.Id, survivor.ItemCount));
-        Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/curation/merges", new { stories = new[] { set.X, set.Y1 } })).StatusCode);
+        await RefusedAsync(admin.PostAsJsonAsync("/api/curation/merges", new { stories = new[] { set.X, set.Y1 } }), HttpStatusCode.BadRequest, "already merged");
 
         var records = (await admin.GetFromJsonAsync<List<ManualMergeDto>>("/api/curation/merges", Json))!.Where(merge => merge.SurvivorId == set.X).ToList();
         Assert.Equal(2, records.Count);

@@ -26,7 +26,7 @@ public class MergeStoriesRequest
 {
     public List<Guid> Stories { get; set; }
     public Guid? Survivor { get; set; }
-    public string Note { get; set; }
+    public string? Note { get; set; }
 }
 
 /// <summary>
