@@ -17,7 +17,7 @@ public class UserStory : Entity
     public bool Hidden { get; set; }
     public DateTime? HiddenAt { get; set; }
 
-    /// Snapshot of `ItemCount` at hide time — the baseline the resurface threshold is computed from.
+    /// Snapshot of the story's distinct source count at hide time — the baseline the resurface threshold is computed from.
     public int? HiddenSourceCount { get; set; }
 
     /// <summary>All three toggles are off — the row should be deleted.</summary>

@@ -5,7 +5,7 @@ namespace Curator.Server.Ingestion;
 /// <summary>The private ingestion contract (design/02-architecture.md §7). Unknown fields are allowed and ignored.</summary>
 public class IngestRequest
 {
-    /// <summary>Names a source; unknown names get an inactive placeholder source (new RSS feeds need no server change).</summary>
+    /// <summary>Names an enabled news source; an unknown name is refused.</summary>
     public string? Source { get; set; }
 
     /// <summary>
@@ -26,7 +26,7 @@ public class IngestItem
     /// <summary>ISO-8601; the collector's fetch time when omitted.</summary>
     public string? PublishedAt { get; set; }
 
-    /// <summary>Two-letter code; the LLM detects it when omitted.</summary>
+    /// <summary>Two-letter code; detected from the text when omitted.</summary>
     public string? Language { get; set; }
 
     public string? Author { get; set; }
@@ -59,7 +59,7 @@ public class IngestionOptions
 
     public int MaxItemsPerRequest { get; set; } = 200;
 
-    /// <summary>Enforced by a MaxRequestBodySize attribute on the action (config via appsettings value substitution cannot reach attributes).</summary>
+    /// <summary>Enforced per request under /api/items by a middleware in Program.</summary>
     public long MaxRequestBytes { get; set; } = 10_485_760;
 
     /// <summary>
