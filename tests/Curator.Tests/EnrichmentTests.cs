@@ -6,23 +6,22 @@ using Curator.Data;
 using Curator.Domain.Items;
 using Curator.Domain.Stories;
 using Curator.Server.Controllers;
+using Curator.Server.Enrichment;
 using Curator.Server.Jobs;
 using Curator.Server.Settings;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Curator.Tests;
 
 /// <summary>
 /// The enrichment pipeline against the OpenRouter stand-in: embedding, clustering, extraction,
-/// consolidation, summaries, rebuilds after a split, failures and retries, re-embedding. The items
-/// speak of invented places (Vardenholm, Quelmora...) so that they cluster only with each other.
+/// consolidation, summaries, failures and retries, re-embedding (the rebuilds after a split or merge
+/// are StoriesTests'). The items speak of invented places (Vardenholm, Quelmora...) so that they
+/// cluster only with each other.
 /// </summary>
 [Collection("server")]
-public class EnrichmentTests(CuratorHost host, Xunit.Abstractions.ITestOutputHelper output) {
-    System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
-    void T(string what) => output.WriteLine($"{watch.Elapsed.TotalSeconds:0.0} {what}");
+public class EnrichmentTests(CuratorHost host) {
     internal static readonly JsonSerializerOptions Api = new(CuratorHost.Json) {
         Converters = { new JsonStringEnumConverter(JsonNamingPolicy.CamelCase) },
     };
@@ -56,7 +55,7 @@ public class EnrichmentTests(CuratorHost host, Xunit.Abstractions.ITestOutputHel
 
     [Fact]
     public async Task ItemsAreEmbeddedClusteredExtractedConsolidatedAndSummarized() {
-        T("start"); await host.EnableLlmAsync();
+        await host.EnableLlmAsync();
         using var admin = await host.AdminAsync();
         const string Title = "Vardenholm and Quelmora sign hydrogen pipeline treaty";
         const string Treaty = "Vardenholm and Quelmora signed a hydrogen pipeline treaty in Ostravik on Tuesday.";
@@ -65,7 +64,7 @@ public class EnrichmentTests(CuratorHost host, Xunit.Abstractions.ITestOutputHel
             Item("kv-1", "Kestrel Valley orchards report record cherry harvest",
                 "Growers across Kestrel Valley picked a record cherry crop this summer despite late frost."));
         var (first, other) = (Version(firstWave, 0), Version(firstWave, 1));
-        T("ingested"); await WaitEnrichedAsync(host, first, other); T("first");
+        await WaitEnrichedAsync(host, first, other);
 
         // The same event from a second outlet with another figure; a paraphrase, near enough for the
         // adjudication prompt only; and a new version of the first item without the minister.
@@ -75,7 +74,7 @@ public class EnrichmentTests(CuratorHost host, Xunit.Abstractions.ITestOutputHel
         var revised = Version(await host.IngestAsync("enrich-wire-a",
             Item("vq-1", Title, $"{Treaty} The pipeline will carry 40 tonnes of hydrogen daily.")));
         var (second, third) = (Version(secondWave, 0), Version(secondWave, 1));
-        await WaitEnrichedAsync(host, second, third, revised); T("second");
+        await WaitEnrichedAsync(host, second, third, revised);
 
         var storyId = await StoryOfAsync(host, first);
         Assert.Equal(storyId, await StoryOfAsync(host, second));
@@ -98,38 +97,23 @@ public class EnrichmentTests(CuratorHost host, Xunit.Abstractions.ITestOutputHel
         Assert.Equal(ClaimStatus.NoLongerSupported, Assert.Single(story.Claims, claim => claim.Text.Contains("Brannvik")).Status);
         Assert.All(forty.Support.Where(support => support.ItemVersionId == first), support => Assert.True(support.Superseded));
 
-        var (embedding, tags, history) = await DbAsync(host, async db => (
+        var (reason, embedding, tags, history) = await DbAsync(host, async db => (
+            await db.StoryItems.Where(storyItem => storyItem.Item.PublicId == story.Items[0].Id).Select(storyItem => storyItem.Reason).SingleAsync(),
             await db.ItemEmbeddings.Where(e => e.ItemVersion.PublicId == first).Select(e => e.Model).SingleAsync(),
             await db.ItemTags.CountAsync(tag => tag.ItemVersion.PublicId == revised && tag.ItemVersion.TaggedAt != null),
             await db.StoryHistory.Where(entry => db.Stories.Any(s => s.Id == entry.StoryId && s.PublicId == storyId)).Select(entry => entry.Action).ToListAsync()));
+        Assert.StartsWith("Story 1 reports the same event", reason);
         Assert.Equal("standin/embed", embedding);
         Assert.True(tags > 0);
         Assert.Equal(["created"], history);
 
         // The summary follows the supported claims: a title from the strongest, the disagreement told.
         await CuratorHost.WaitForAsync(async () => (await StoryAsync(admin, storyId)).SummaryCurrent);
-        T("summary"); story = await StoryAsync(admin, storyId);
+        story = await StoryAsync(admin, storyId);
         Assert.Equal(("standin/chat", Treaty.TrimEnd('.')), (story.SummaryModel, story.Title));
         Assert.NotNull(story.SummaryPromptVersion);
         Assert.Contains("Sources disagree", story.Summary);
         Assert.DoesNotContain("Brannvik", story.Summary);
-
-        // Splitting the paraphrase out rebuilds both stories' claims: the old story's claim loses its
-        // statement, the new story consolidates it afresh, and its summary is scheduled.
-        var praise = story.Claims.Single(claim => claim.Text.StartsWith("Industry leaders")).Id;
-        var split = await admin.PostAsJsonAsync($"/api/stories/{storyId}/split", new { items = new[] { story.Items[0].Id } });
-        var created = (await split.Content.ReadFromJsonAsync<StorySummaryDto>(Api))!.Id;
-        await CuratorHost.WaitForAsync(async () => await DbAsync(host, db => db.Stories
-            .CountAsync(s => (s.PublicId == storyId || s.PublicId == created) && !s.RebuildPending)) == 2);
-        T("split");
-        Assert.Equal(ClaimStatus.NoLongerSupported, (await StoryAsync(admin, storyId)).Claims.Single(claim => claim.Id == praise).Status);
-        var moved = Assert.Single((await StoryAsync(admin, created)).Claims);
-        Assert.Equal((ClaimStatus.Supported, "Industry leaders in Quelmora praised the hydrogen pipeline deal with Vardenholm."), (moved.Status, moved.Text));
-        var (rebuilt, summary) = await DbAsync(host, async db => (
-            await db.StoryHistory.CountAsync(entry => entry.Action == "rebuilt" && db.Stories.Any(s => s.Id == entry.StoryId && (s.PublicId == storyId || s.PublicId == created))),
-            await db.Stories.Where(s => s.PublicId == created).Select(s => s.SummaryScheduledFor != null || s.Summary != null).SingleAsync()));
-        Assert.Equal(2, rebuilt);
-        Assert.True(summary);
     }
 
     private async Task RunEnrichAsync(long versionId) {
@@ -158,7 +142,6 @@ public class EnrichmentTests(CuratorHost host, Xunit.Abstractions.ITestOutputHel
             Assert.Equal((ItemVersionStatus.Pending, 0), await DbAsync(host, db => db.ItemVersions.Where(v => v.Id == id)
                 .Select(v => ValueTuple.Create(v.Status, v.Attempts)).SingleAsync()));
             Assert.True((await HealthAsync(admin)).ItemsPending > before.ItemsPending);
-            T("pending");
 
             // An extraction model that is gone: the first three attempts rethrow for a retry and keep
             // the stage reached, the fourth marks the version failed.
@@ -187,7 +170,6 @@ public class EnrichmentTests(CuratorHost host, Xunit.Abstractions.ITestOutputHel
         Assert.True(await retried.Content.ReadFromJsonAsync<int>() >= 1);
         Assert.Contains(await StatusAsync(host, version), new[] { ItemVersionStatus.Attached, ItemVersionStatus.Extracted, ItemVersionStatus.Enriched });
         await WaitEnrichedAsync(host, version);
-        T("retried");
         Assert.DoesNotContain((await admin.GetFromJsonAsync<FailedItemDto[]>("/api/jobs/failed-items", Api))!, item => item.Id == version);
         Assert.Equal((0, null, 1), await DbAsync(host, db => db.ItemVersions.Where(v => v.Id == id)
             .Select(v => ValueTuple.Create(v.Attempts, v.LastError, db.ItemEmbeddings.Count(e => e.ItemVersionId == id))).SingleAsync()));
@@ -201,31 +183,25 @@ public class EnrichmentTests(CuratorHost host, Xunit.Abstractions.ITestOutputHel
             "Astronomers at the Tarnholt observatory spotted a faint comet near Jupiter.")));
         await WaitEnrichedAsync(host, version);
         var storyId = await StoryOfAsync(host, version);
-        T("enriched");
 
-        async Task SwitchAsync(string model) {
-            (await admin.PutAsJsonAsync("/api/settings", new Dictionary<string, object> { ["embedding.model"] = model })).EnsureSuccessStatusCode();
+        try {
+            (await admin.PutAsJsonAsync("/api/settings", new Dictionary<string, object> { ["embedding.model"] = "standin/embed-small" })).EnsureSuccessStatusCode();
             Assert.True((await HealthAsync(admin)).EmbeddingsOutdated > 0);
             var started = await admin.PostAsync("/api/jobs/reembed", null);
             Assert.Equal(HttpStatusCode.Accepted, started.StatusCode);
             Assert.NotNull((await started.Content.ReadFromJsonAsync<JobStartedDto>(Api))!.JobId);
-            await CuratorHost.WaitForAsync(async () => (await HealthAsync(admin)).EmbeddingsOutdated == 0);
-        }
-
-        try {
-            await SwitchAsync("standin/embed-small");
-            T("small");
+            // The story vectors are recomputed last, after the outdated rows are gone.
+            await CuratorHost.WaitForAsync(async () => (await HealthAsync(admin)).EmbeddingsOutdated == 0
+                && await DbAsync(host, db => db.Stories.AnyAsync(s => s.PublicId == storyId && s.VectorModel == "standin/embed-small")));
             var moved = await DbAsync(host, async db => (
                 await db.ItemEmbeddings.Where(e => e.ItemVersion.PublicId == version && e.Model == "standin/embed-small").Select(e => e.Dimensions).SingleAsync(),
-                await db.Stories.Where(s => s.PublicId == storyId).Select(s => s.VectorModel).SingleAsync(),
                 await db.Statements.CountAsync(statement => statement.ItemVersion.PublicId == version && statement.EmbeddingModel != "standin/embed-small")));
-            Assert.Equal((64, "standin/embed-small", 0), moved);
+            Assert.Equal((64, 0), moved);
         } finally {
-            // Back to the default for the other tests.
-            (await admin.DeleteAsync("/api/settings/embedding.model")).EnsureSuccessStatusCode();
-            await admin.PostAsync("/api/jobs/reembed", null);
-            await CuratorHost.WaitForAsync(async () => (await HealthAsync(admin)).EmbeddingsOutdated == 0);
-            T("back");
+            // Back to the default model for the other tests, at once.
+            await admin.DeleteAsync("/api/settings/embedding.model");
+            using var scope = host.Factory.Services.CreateScope();
+            await ActivatorUtilities.CreateInstance<ReembedJob>(scope.ServiceProvider).ExecuteAsync(CancellationToken.None);
         }
     }
 }
