@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
@@ -5,7 +6,9 @@ using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -128,6 +131,24 @@ public sealed class CuratorHost : IAsyncLifetime {
         var response = await el.PostAsJsonAsync("/api/items", new { source, items });
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<JsonElement>(Json);
+    }
+
+    /// <summary>Connects to the live hub as the given user and collects the topics it is sent.</summary>
+    public async Task<(HubConnection Connection, ConcurrentBag<string> Topics)> ConnectLiveAsync(string sub, string role) {
+        var token = await TokenAsync(sub, sub, role);
+        var topics = new ConcurrentBag<string>();
+        var connection = new HubConnectionBuilder()
+            .WithUrl(new Uri(Factory.Server.BaseAddress, "api/live"), options => {
+                options.Transports = HttpTransportType.LongPolling;
+                options.HttpMessageHandlerFactory = _ => Factory.Server.CreateHandler();
+                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
+            })
+            .Build();
+        connection.On<string[]>("changed", changed => {
+            foreach (var topic in changed) topics.Add(topic);
+        });
+        await connection.StartAsync();
+        return (connection, topics);
     }
 
     /// <summary>Polls until the condition holds, failing after the timeout.</summary>

@@ -91,7 +91,7 @@ public class MarketTests(CuratorHost host) {
         using var admin = await host.AdminAsync();
         using var user = await host.UserAsync("market-follower");
         var id = (await CreateInstrumentAsync(admin, $"FOL{Unique()}", "etf", enabled: true)).GetProperty("id").GetString();
-        var (live, topics) = await ConnectAsync("market-follower");
+        var (live, topics) = await host.ConnectLiveAsync("market-follower", "user");
         await using var _ = live;
         // Past the flush of the instrument's creation, so the topic below comes from the follow.
         await Task.Delay(1500);
@@ -127,7 +127,7 @@ public class MarketTests(CuratorHost host) {
             (await admin.PutAsJsonAsync($"/api/instruments/{id}/sources/{source}", new { providerSymbol = symbol, priority = 1 })).EnsureSuccessStatusCode();
             instruments.Add((id, source, kind));
         }
-        var (live, topics) = await ConnectAsync("market-user-3");
+        var (live, topics) = await host.ConnectLiveAsync("market-user-3", "user");
         await using var _ = live;
 
         Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync("/api/background-jobs/recurring/plan-market-fetch/trigger", null)).StatusCode);
@@ -335,23 +335,6 @@ public class MarketTests(CuratorHost host) {
         await job.ExecuteAsync(task.Id, CancellationToken.None);
         var state = await db.SourceStates.AsNoTracking().SingleAsync(s => s.SourceId == task.SourceId);
         return (await db.MarketTasks.AsNoTracking().SingleAsync(t => t.Id == task.Id), state.CooldownUntil);
-    }
-
-    private async Task<(HubConnection Connection, ConcurrentBag<string> Topics)> ConnectAsync(string sub) {
-        var token = await host.TokenAsync(sub, sub, "user");
-        var topics = new ConcurrentBag<string>();
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(host.Factory.Server.BaseAddress, "api/live"), options => {
-                options.Transports = HttpTransportType.LongPolling;
-                options.HttpMessageHandlerFactory = _ => host.Factory.Server.CreateHandler();
-                options.AccessTokenProvider = () => Task.FromResult<string?>(token);
-            })
-            .Build();
-        connection.On<string[]>("changed", changed => {
-            foreach (var topic in changed) topics.Add(topic);
-        });
-        await connection.StartAsync();
-        return (connection, topics);
     }
 
     /// <summary>An HTTP client factory whose clients answer every request with the given function.</summary>
