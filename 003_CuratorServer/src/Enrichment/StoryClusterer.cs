@@ -88,6 +88,19 @@ public class StoryClusterer(
     /// Zařadí článek do nejbližšího příběhu, případně založí nový, a uloží StoryItem.
     /// </summary>
     public async Task AttachAsync(Domain.Items.ItemVersion version, CancellationToken cancellationToken) {
+        // Attaching reads the candidate stories and then writes one: versions attached at the same
+        // time by two workers would not see each other's new story, so they take turns.
+        await _attachLock.WaitAsync(cancellationToken);
+        try {
+            await AttachOneAsync(version, cancellationToken);
+        } finally {
+            _attachLock.Release();
+        }
+    }
+
+    private static readonly SemaphoreSlim _attachLock = new(1, 1);
+
+    private async Task AttachOneAsync(Domain.Items.ItemVersion version, CancellationToken cancellationToken) {
         DateTime when = EffectiveTime(version), now = DateTime.UtcNow;
 
         // Článek už v příběhu je: jen se posune poslední aktivita příběhu.
