@@ -125,34 +125,20 @@ public class ReadOnlyDatabase(IConfiguration configuration)
 		for (var i = 0; i < sql.Length; i++)
 		{
 			var c = sql[i];
-			if (end >= 0)
-			{
-				if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-')
-					i = IndexOrEnd(sql, "\n", i);
-				else if (c == '/' && i + 1 < sql.Length && sql[i + 1] == '*')
-					i = IndexOrEnd(sql, "*/", i + 2) + 1;
-				else if (!char.IsWhiteSpace(c))
-					throw new ArgumentException("Only one statement is allowed.", nameof(sql));
+			if (c == '-' && i + 1 < sql.Length && sql[i + 1] == '-')
+				i = IndexOrEnd(sql, "\n", i);
+			else if (c == '/' && i + 1 < sql.Length && sql[i + 1] == '*')
+				i = IndexOrEnd(sql, "*/", i + 2) + 1;
+			else if (char.IsWhiteSpace(c))
 				continue;
-			}
-			switch (c)
-			{
-				case '\'' or '"' or '`':
-					i = IndexOrEnd(sql, c.ToString(), i + 1);
-					break;
-				case '[':
-					i = IndexOrEnd(sql, "]", i + 1);
-					break;
-				case '-' when i + 1 < sql.Length && sql[i + 1] == '-':
-					i = IndexOrEnd(sql, "\n", i);
-					break;
-				case '/' when i + 1 < sql.Length && sql[i + 1] == '*':
-					i = IndexOrEnd(sql, "*/", i + 2) + 1;
-					break;
-				case ';':
-					end = i;
-					break;
-			}
+			else if (end >= 0)
+				throw new ArgumentException("Only one statement is allowed.", nameof(sql));
+			else if (c is '\'' or '"' or '`')
+				i = IndexOrEnd(sql, c.ToString(), i + 1);
+			else if (c == '[')
+				i = IndexOrEnd(sql, "]", i + 1);
+			else if (c == ';')
+				end = i;
 		}
 
 		var statement = (end >= 0 ? sql[..end] : sql).Trim();
