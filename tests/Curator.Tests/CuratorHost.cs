@@ -50,6 +50,7 @@ public sealed class CuratorHost : IAsyncLifetime {
         var settings = new Dictionary<string, string> {
             ["ConnectionStrings__DataBase"] = $"Filename={DataPath}/curator.db",
             ["Jobs__Database"] = $"{DataPath}/hangfire.db",
+            ["Jobs__WorkerCount"] = "8",
             ["DataProtection__KeysPath"] = $"{DataPath}/keys",
             ["Authentication__Oidc__Authority"] = $"{StandInUrl}/oidc/",
             ["Authentication__Oidc__Audience"] = "curator",

@@ -116,6 +116,31 @@ public class EnrichmentTests(CuratorHost host) {
         Assert.DoesNotContain("Brannvik", story.Summary);
     }
 
+    [Fact]
+    public async Task VersionsOfOneEventEnrichedTogetherGiveEachSharedSentenceOneClaim() {
+        await host.EnableLlmAsync();
+        using var admin = await host.AdminAsync();
+        // Two events, each told by three outlets at the same time with one sentence in common; the
+        // host's eight job workers enrich the six versions together.
+        const string Dam = "Engineers in Halvard closed the Sorrel dam spillway after record rainfall on Sunday.";
+        const string Tunnel = "Tessaly opened the Marrow Pass rail tunnel to freight trains on Monday.";
+        string[] outlets = ["a", "b", "c"], damDetails = ["Farmers downstream moved cattle to higher pastures.",
+            "The regional council promised emergency grants.", "Volunteers stacked sandbags along Orrin bridge."],
+            tunnelDetails = ["Ticket sales for passengers begin in spring.", "Builders needed eleven years to bore it.",
+            "Critics questioned its enormous budget."];
+        var waves = await Task.WhenAll(outlets.Select((outlet, index) => host.IngestAsync($"enrich-outlet-{outlet}",
+            Item($"sd-{outlet}", "Halvard closes Sorrel dam spillway", $"{Dam} {damDetails[index]}"),
+            Item($"mp-{outlet}", "Marrow Pass rail tunnel opens in Tessaly", $"{Tunnel} {tunnelDetails[index]}"))));
+        await WaitEnrichedAsync(host, [.. waves.SelectMany(wave => new[] { Version(wave, 0), Version(wave, 1) })]);
+
+        foreach (var (index, text) in new[] { (0, Dam), (1, Tunnel) }) {
+            var storyId = await StoryOfAsync(host, Version(waves[0], index));
+            foreach (var wave in waves) Assert.Equal(storyId, await StoryOfAsync(host, Version(wave, index)));
+            var claim = Assert.Single((await StoryAsync(admin, storyId)).Claims, claim => claim.Text == text);
+            Assert.Equal((ClaimStatus.Supported, 3), (claim.Status, claim.SourceCount));
+        }
+    }
+
     private async Task RunEnrichAsync(long versionId) {
         using var scope = host.Factory.Services.CreateScope();
         await ActivatorUtilities.CreateInstance<EnrichItemJob>(scope.ServiceProvider).ExecuteAsync(versionId, CancellationToken.None);

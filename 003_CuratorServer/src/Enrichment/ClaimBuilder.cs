@@ -110,6 +110,24 @@ public class ClaimBuilder
     /// returns the story's id.</summary>
     public async Task<long> ConsolidateAsync(ItemVersion version, CancellationToken cancellationToken)
     {
+        // Consolidation plans against the story's claims and then writes them: versions
+        // consolidated at the same time by two workers would not see each other's new claims,
+        // so they take turns, with the plan and apply of RebuildStoryClaimsJob too.
+        await ConsolidationLock.WaitAsync(cancellationToken);
+        try
+        {
+            return await ConsolidateOneAsync(version, cancellationToken);
+        }
+        finally
+        {
+            ConsolidationLock.Release();
+        }
+    }
+
+    public static readonly SemaphoreSlim ConsolidationLock = new(1, 1);
+
+    private async Task<long> ConsolidateOneAsync(ItemVersion version, CancellationToken cancellationToken)
+    {
         // SingleAsync throws unless the item belongs to exactly one story.
         long storyId = await db.StoryItems
             .Where(storyItem => storyItem.ItemId == version.ItemId)

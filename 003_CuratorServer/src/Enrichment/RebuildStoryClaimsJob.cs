@@ -51,6 +51,21 @@ public class RebuildStoryClaimsJob
         if (story == null || !story.RebuildPending || story.Status != StoryStatus.Active)
             return;
 
+        // Takes turns with ClaimBuilder.ConsolidateAsync, so claims it creates are seen by both.
+        await ClaimBuilder.ConsolidationLock.WaitAsync(cancellationToken);
+        try
+        {
+            await RebuildOneAsync(story, cancellationToken);
+        }
+        finally
+        {
+            ClaimBuilder.ConsolidationLock.Release();
+        }
+    }
+
+    private async Task RebuildOneAsync(Story story, CancellationToken cancellationToken)
+    {
+        long storyId = story.Id;
         // Kept as a query, not a list, so each use below translates into a subquery over the
         // story's current items.
         IQueryable<long> itemIds = _db.StoryItems.Where(storyItem => storyItem.StoryId == storyId).Select(storyItem => storyItem.ItemId);
