@@ -151,39 +151,48 @@ public class EnrichmentTests(CuratorHost host) {
 
     private static async Task<HealthStatus> HealthAsync(HttpClient client) => (await client.GetFromJsonAsync<HealthStatus>("/api/health", Api))!;
 
-    [Fact]
-    public async Task WithoutAKeyVersionsWaitAFailingStepEndsFailedAndARetryResumes() {
+    /// <summary>
+    /// Ingests the item while no key is set, so its job leaves the version waiting, then runs the job
+    /// four times with the setting naming a model that is gone: the first three rethrow for a retry
+    /// and keep the stage reached, the fourth marks the version failed.
+    /// </summary>
+    private async Task<(Guid Version, long Id)> FailAtAsync(ItemVersionStatus stage, string setting, object model, object item) {
         using var admin = await host.AdminAsync();
         var before = await HealthAsync(admin);
         (await admin.DeleteAsync("/api/settings/openrouter.apiKey")).EnsureSuccessStatusCode();
-        Guid version;
-        long id;
         try {
-            version = Version(await host.IngestAsync("enrich-failing", Item("br-1", "Brisvald ferry operators halt winter crossings",
-                "Ferry operators in Brisvald halted winter crossings after storms damaged the harbour.")));
-            id = await DbAsync(host, db => db.ItemVersions.Where(v => v.PublicId == version).Select(v => v.Id).SingleAsync());
+            var version = Version(await host.IngestAsync("enrich-failing", item));
+            var id = await DbAsync(host, db => db.ItemVersions.Where(v => v.PublicId == version).Select(v => v.Id).SingleAsync());
             // The job runs and leaves the version waiting, without counting an attempt.
             await CuratorHost.WaitForAsync(() => Task.FromResult(Succeeded(id)));
             Assert.Equal((ItemVersionStatus.Pending, 0), await DbAsync(host, db => db.ItemVersions.Where(v => v.Id == id)
                 .Select(v => ValueTuple.Create(v.Status, v.Attempts)).SingleAsync()));
             Assert.True((await HealthAsync(admin)).ItemsPending > before.ItemsPending);
 
-            // An extraction model that is gone: the first three attempts rethrow for a retry and keep
-            // the stage reached, the fourth marks the version failed.
             await host.Service<SettingsService>().SetAsync(new Dictionary<string, JsonElement> {
-                ["llm.model.extraction"] = JsonSerializer.SerializeToElement(new[] { "vendor/withdrawn-xxx" }),
+                [setting] = JsonSerializer.SerializeToElement(model),
             }, "tests", CancellationToken.None);
             await host.EnableLlmAsync();
             for (var attempt = 1; attempt <= 3; attempt++) {
                 await Assert.ThrowsAsync<HttpRequestException>(() => RunEnrichAsync(id));
-                Assert.Equal(ItemVersionStatus.Attached, await StatusAsync(host, version));
+                Assert.Equal(stage, await StatusAsync(host, version));
             }
             await RunEnrichAsync(id);
+            Assert.Equal(ItemVersionStatus.Failed, await StatusAsync(host, version));
+            return (version, id);
         } finally {
             await host.EnableLlmAsync();
-            await admin.DeleteAsync("/api/settings/llm.model.extraction");
+            await admin.DeleteAsync($"/api/settings/{setting}");
         }
-        Assert.Equal(ItemVersionStatus.Failed, await StatusAsync(host, version));
+    }
+
+    [Fact]
+    public async Task WithoutAKeyVersionsWaitAFailingStepEndsFailedAndARetryResumes() {
+        using var admin = await host.AdminAsync();
+        var before = await HealthAsync(admin);
+        const string Title = "Brisvald ferry operators halt winter crossings";
+        var (version, id) = await FailAtAsync(ItemVersionStatus.Attached, "llm.model.extraction", new[] { "vendor/withdrawn-xxx" },
+            Item("br-1", Title, "Ferry operators in Brisvald halted winter crossings after storms damaged the harbour."));
         var failed = Assert.Single((await admin.GetFromJsonAsync<FailedItemDto[]>("/api/jobs/failed-items", Api))!, item => item.Id == version);
         Assert.Equal((4, "enrich-failing"), (failed.Attempts, failed.Source));
         Assert.StartsWith("HttpRequestException: OpenRouter 400", failed.LastError);
@@ -198,6 +207,14 @@ public class EnrichmentTests(CuratorHost host) {
         Assert.DoesNotContain((await admin.GetFromJsonAsync<FailedItemDto[]>("/api/jobs/failed-items", Api))!, item => item.Id == version);
         Assert.Equal((0, null, 1), await DbAsync(host, db => db.ItemVersions.Where(v => v.Id == id)
             .Select(v => ValueTuple.Create(v.Attempts, v.LastError, db.ItemEmbeddings.Count(e => e.ItemVersionId == id))).SingleAsync()));
+
+        // A new version of the attached item fails at its embedding: the retry starts it over from
+        // Pending, so it gets an embedding of its own.
+        var (revised, revisedId) = await FailAtAsync(ItemVersionStatus.Pending, "embedding.model", "vendor/withdrawn-xxx",
+            Item("br-1", Title, "Ferry operators in Brisvald halted winter crossings after storms wrecked the harbour wall."));
+        Assert.Equal(HttpStatusCode.Accepted, (await admin.PostAsync("/api/jobs/failed-items/retry", null)).StatusCode);
+        await WaitEnrichedAsync(host, revised);
+        Assert.Equal(1, await DbAsync(host, db => db.ItemEmbeddings.CountAsync(e => e.ItemVersionId == revisedId)));
     }
 
     [Fact]

@@ -56,19 +56,19 @@ public class JobsController(IBackgroundJobClient jobs, CuratorDbContext db) : Co
         {
             // The checks run from the latest stage to the earliest and the first match wins: a
             // version with statements resumes at Extracted even if it also has story links or an
-            // embedding. Story links are matched on the item, not this version, so any version of
-            // an already attached item resumes at Attached. A version with none of these starts over
-            // from Pending.
+            // embedding. A version without its own embedding starts over from Pending. Story links
+            // are matched on the item, not this version, so an embedded version of an already
+            // attached item resumes at Attached, any other at Embedded.
             version.Status = await db.Statements.AnyAsync(
                     statement => statement.ItemVersionId == version.Id, cancellationToken)
                 ? ItemVersionStatus.Extracted
-                : await db.StoryItems.AnyAsync(
-                    storyItem => storyItem.ItemId == version.ItemId, cancellationToken)
-                    ? ItemVersionStatus.Attached
-                    : await db.ItemEmbeddings.AnyAsync(
-                        embedding => embedding.ItemVersionId == version.Id, cancellationToken)
-                        ? ItemVersionStatus.Embedded
-                        : ItemVersionStatus.Pending;
+                : !await db.ItemEmbeddings.AnyAsync(
+                    embedding => embedding.ItemVersionId == version.Id, cancellationToken)
+                    ? ItemVersionStatus.Pending
+                    : await db.StoryItems.AnyAsync(
+                        storyItem => storyItem.ItemId == version.ItemId, cancellationToken)
+                        ? ItemVersionStatus.Attached
+                        : ItemVersionStatus.Embedded;
             // Attempts goes back to zero so the retried job gets its full attempt budget again,
             // rather than failing at once on the count it had already used up.
             version.Attempts = 0;
