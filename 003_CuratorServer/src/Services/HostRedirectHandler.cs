@@ -7,12 +7,12 @@ namespace Curator.Server.Services;
 /// </summary>
 public class HostRedirectHandler(IConfiguration configuration) : DelegatingHandler
 {
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-    {
-        if (request.RequestUri is { IsAbsoluteUri: true } uri && configuration.GetSection("Hosts")[uri.Host] is { Length: > 0 } target)
-        {
-            request.RequestUri = new Uri(target.TrimEnd('/') + uri.PathAndQuery);
-        }
-        return base.SendAsync(request, cancellationToken);
-    }
+	protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+	{
+		if (request.RequestUri is { IsAbsoluteUri: true } uri && configuration.GetSection("Hosts")[uri.Host] is { Length: > 0 } target)
+		{
+			request.RequestUri = new Uri(target.TrimEnd('/') + uri.PathAndQuery);
+		}
+		return base.SendAsync(request, cancellationToken);
+	}
 }
