@@ -4,13 +4,17 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
+using Hangfire;
+using Hangfire.Storage.SQLite;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace Curator.Tests;
 
@@ -50,7 +54,6 @@ public sealed class CuratorHost : IAsyncLifetime {
         var settings = new Dictionary<string, string> {
             ["ConnectionStrings__DataBase"] = $"Filename={DataPath}/curator.db",
             ["Jobs__Database"] = $"{DataPath}/hangfire.db",
-            ["Jobs__WorkerCount"] = "8",
             ["DataProtection__KeysPath"] = $"{DataPath}/keys",
             ["Authentication__Oidc__Authority"] = $"{StandInUrl}/oidc/",
             ["Authentication__Oidc__Audience"] = "curator",
@@ -65,8 +68,29 @@ public sealed class CuratorHost : IAsyncLifetime {
             Environment.SetEnvironmentVariable(key, value);
         }
         Factory = new WebApplicationFactory<Curator.Server.Program>()
-            .WithWebHostBuilder(builder => builder.UseEnvironment("Development"));
+            .WithWebHostBuilder(builder => builder.UseEnvironment("Development").ConfigureTestServices(FastJobs));
         Factory.CreateClient().Dispose();
+    }
+
+    /// <summary>
+    /// Jobs start within about a second: the job storage polls its queue and the job server its
+    /// schedule every second instead of every 15 s, with eight workers, so that versions posted
+    /// together are enriched together.
+    /// </summary>
+    private void FastJobs(IServiceCollection services) {
+        services.AddSingleton<JobStorage>(provider => {
+            // Program's Hangfire configuration (filters, activator) runs first; this storage then takes its storage's place.
+            provider.GetRequiredService<IGlobalConfiguration>();
+            return JobStorage.Current = new SQLiteStorage($"{DataPath}/hangfire.db", new SQLiteStorageOptions { QueuePollInterval = TimeSpan.FromSeconds(1) });
+        });
+        foreach (var server in services.Where(service => service.ServiceType == typeof(IHostedService)
+            && service.ImplementationFactory?.Method.ReturnType == typeof(BackgroundJobServerHostedService)).ToList()) {
+            services.Remove(server);
+        }
+        services.AddHangfireServer(options => {
+            options.WorkerCount = 8;
+            options.SchedulePollingInterval = TimeSpan.FromSeconds(1);
+        });
     }
 
     public async Task DisposeAsync() {

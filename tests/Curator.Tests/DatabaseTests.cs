@@ -55,14 +55,15 @@ public class DatabaseTests : IDisposable {
     public async Task MigratedColumnsAgreeWithTheModel() {
         await using var db = NewContext();
         await db.Database.MigrateAsync();
-        var connection = db.Database.GetDbConnection();
+        var connection = (SqliteConnection)db.Database.GetDbConnection();
         await connection.OpenAsync();
         var problems = new List<string>();
         foreach (var entity in db.Model.GetEntityTypes()) {
             var table = entity.GetTableName()!;
             var columns = new Dictionary<string, bool>();
             await using (var command = connection.CreateCommand()) {
-                command.CommandText = $"SELECT name, \"notnull\" FROM pragma_table_info('{table}')";
+                command.CommandText = "SELECT name, \"notnull\" FROM pragma_table_info($table)";
+                command.Parameters.AddWithValue("$table", table);
                 await using var rows = await command.ExecuteReaderAsync();
                 while (await rows.ReadAsync()) {
                     columns[rows.GetString(0)] = rows.GetInt64(1) == 0;

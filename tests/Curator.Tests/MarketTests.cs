@@ -87,11 +87,11 @@ public class MarketTests(CuratorHost host) {
     public async Task UsersFollowAndUnfollowInstruments() {
         using var admin = await host.AdminAsync();
         using var user = await host.UserAsync("market-follower");
-        var id = (await CreateInstrumentAsync(admin, $"FOL{Unique()}", "etf", enabled: true)).GetProperty("id").GetString();
         var (live, topics) = await host.ConnectLiveAsync("market-follower", "user");
         await using var _ = live;
+        var id = (await CreateInstrumentAsync(admin, $"FOL{Unique()}", "etf", enabled: true)).GetProperty("id").GetString();
         // Past the flush of the instrument's creation, so the topic below comes from the follow.
-        await Task.Delay(1500);
+        await CuratorHost.WaitForAsync(() => Task.FromResult(topics.Contains(LiveTopics.Instruments)), 20);
         topics.Clear();
 
         Assert.Equal(HttpStatusCode.NoContent, (await user.PutAsync($"/api/me/instruments/{id}", null)).StatusCode);

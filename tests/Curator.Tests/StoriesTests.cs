@@ -228,6 +228,8 @@ public class StoriesTests(CuratorHost host) {
         using var admin = await host.AdminAsync();
         await admin.PostAsJsonAsync("/api/sources", new { key = "npr-news", kind = "news", fetcher = "rss", enabled = false,
             config = new { url = $"{host.FilesUrl}/npr.xml", language = "en" } });
+        (await admin.PostAsJsonAsync("/api/sources", new { key = "b2-quotes", kind = "market", fetcher = "coingecko", enabled = false,
+            config = new { } })).EnsureSuccessStatusCode();
         using var reader = await host.UserAsync("b2-sources");
         var sources = (await reader.GetFromJsonAsync<List<FeedSourceDto>>("/api/stories/sources", Json))!;
         var npr = sources.Single(source => source.Key == "npr-news");
@@ -235,7 +237,7 @@ public class StoriesTests(CuratorHost host) {
         var blatt = sources.Single(source => source.Key == "b2-blatt");
         Assert.Equal(("b2-blatt", null, "de", true), (blatt.Outlet, blatt.Name, blatt.Language, blatt.Enabled));
         Assert.Contains(sources, source => source.Key == "b2-wire" && source.Language == null);
-        Assert.DoesNotContain(sources, source => source.Key == "binance" || source.Key == "coingecko");
+        Assert.DoesNotContain(sources, source => source.Key == "b2-quotes");
     }
 
     [Fact]
