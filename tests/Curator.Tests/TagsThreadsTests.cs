@@ -2,6 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using Curator.Domain.Tags;
 using Curator.Server.Controllers;
+using Curator.Server.Tags;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using static Curator.Tests.EnrichmentTests;
 
@@ -202,6 +204,19 @@ public class TagsThreadsTests(CuratorHost host) {
                 return await db.Tags.Where(tag => tag.Name.StartsWith("Mutecap ")).ExecuteDeleteAsync();
             });
         }
+    }
+
+    [Fact]
+    public async Task ASpellingQueuedAsAnAliasOfAnExistingTagTakesInALaterCandidateSpelledThatWay() {
+        using var admin = await host.AdminAsync();
+        await admin.PostAsJsonAsync("/api/tags", new { name = "Velda Orrin", kind = "person" }, Api);
+        using var scope = host.Factory.Services.CreateScope();
+        var ids = await scope.ServiceProvider.GetRequiredService<TagStore>().ResolveAsync(
+            [new("Orrin", "person", "Velda Orrin", null!), new("Orrin", "person", "Orrin", null!)], [], default);
+
+        Assert.Single(ids);
+        var tag = Assert.Single((await admin.GetFromJsonAsync<TagDto[]>("/api/tags?q=orrin", Api))!);
+        Assert.Equal(["Orrin", "Velda Orrin"], tag.Aliases.Order());
     }
 
     [Fact]

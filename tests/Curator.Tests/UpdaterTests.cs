@@ -21,6 +21,8 @@ public class UpdaterTests(CuratorHost host) {
         start.Environment["Jobs__Database"] = $"{root}/hangfire.db";
         start.Environment["DataProtection__KeysPath"] = $"{root}/keys";
         start.Environment["UpdaterManifestUri"] = $"{host.StandInUrl}/updates/manifest.json?version=2.0";
+        // A culture whose decimal separator is a comma still reads the configured version "1.0".
+        start.Environment["LC_ALL"] = "de_DE.UTF-8";
         using var server = Process.Start(start)!;
         try {
             var installed = Path.Combine(root, "install", "VERSION.txt");

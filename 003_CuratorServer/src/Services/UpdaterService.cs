@@ -1,3 +1,5 @@
+using System.Globalization;
+
 using Cloud.Dralenex.Shared.Web.Services;
 
 namespace Curator.Server.Services;
@@ -6,7 +8,7 @@ namespace Curator.Server.Services;
 /// Periodically checks whether a newer server version exists and installs it.
 /// </summary>
 internal class UpdaterService(IConfiguration configuration) :
-	SelfHostedUpdaterServiceBase(configuration["UpdaterManifestUri"]!, Decimal.Parse(configuration["Version"]!), "./Updates", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..")), "Curator.Server"),
+	SelfHostedUpdaterServiceBase(configuration["UpdaterManifestUri"]!, Decimal.Parse(configuration["Version"]!, CultureInfo.InvariantCulture), "./Updates", Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..")), "Curator.Server"),
 	IHostedService
 {
 	/// <summary>

@@ -37,10 +37,26 @@ public class SettingsService : ISettings
 	}
 
 	/// <summary>
-	/// Readers racing here may each load the table once; the last assignment wins, and every result
-	/// reflects the database at load time.
+	/// Loaded under the write lock, so a write's reset can never land between a load and its caching
+	/// and leave the pre-write table cached.
 	/// </summary>
-	private IReadOnlyDictionary<String, Domain.Settings.Setting> Overrides => overrides ??= LoadOverrides();
+	private IReadOnlyDictionary<String, Domain.Settings.Setting> Overrides
+	{
+		get
+		{
+			if (overrides is { } cached)
+				return cached;
+			writeLock.Wait();
+			try
+			{
+				return overrides ??= LoadOverrides();
+			}
+			finally
+			{
+				writeLock.Release();
+			}
+		}
+	}
 
 	/// <inheritdoc />
 	public T? Get<T>(String key)

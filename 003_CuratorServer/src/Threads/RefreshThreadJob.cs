@@ -258,7 +258,7 @@ public class RefreshThreadJob
         // A group stands for all of its claims, so its support is counted over every statement
         // they carry - a source backing several claims of one group counts once.
         var sources = (await _db.ClaimStatements.AsNoTracking()
-            .Where(link => allIds.Contains(link.ClaimId) && !link.Statement.Superseded)
+            .Where(link => allIds.Contains(link.ClaimId) && !link.Statement.Superseded && !link.Statement.ItemVersion.Superseded)
             .Select(link => new { link.ClaimId, link.Statement.ItemVersion.Item.SourceId })
             .ToListAsync(cancellationToken))
             .GroupBy(link => canonicalOf[link.ClaimId])

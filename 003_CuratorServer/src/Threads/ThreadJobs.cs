@@ -160,8 +160,9 @@ public class BackfillTagsJob
                 catch (OpenRouterNotConfiguredException)
                 {
                     // An unconfigured client fails every version alike, so the run stops instead
-                    // of shelving each one. Versions tagged before this point are kept.
-                    return;
+                    // of shelving each one: the batch's threads are still evaluated below, so the
+                    // versions tagged before this point reach them, and the loop's check ends it.
+                    break;
                 }
                 catch (Exception error) when (!cancellationToken.IsCancellationRequested)
                 {

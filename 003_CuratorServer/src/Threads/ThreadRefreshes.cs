@@ -27,10 +27,10 @@ public class ThreadRefreshes(CuratorDbContext _db, IBackgroundJobClient _jobs, I
 		var at = DateTime.UtcNow;
 		var delay = now ? TimeSpan.Zero : _settings.Get<TimeSpan>("summary.debounce");
 
-		// Only fires on a thread that's open AND not already scheduled later than now - a burst
-		// of links landing in one pass schedules once, and each refresh re-reads the whole thread
-		// so nothing earlier is lost.
-		var scheduled = await _db.Threads.Where(thread => thread.Id == threadId && thread.Status == ThreadStatus.Open && (thread.RefreshScheduledFor == null || thread.RefreshScheduledFor < at))
+		// Only fires on a thread that's open AND (for a debounced refresh) not already scheduled
+		// later than now - a burst of links landing in one pass schedules once, and each refresh
+		// re-reads the whole thread so nothing earlier is lost. An immediate refresh always fires.
+		var scheduled = await _db.Threads.Where(thread => thread.Id == threadId && thread.Status == ThreadStatus.Open && (now || thread.RefreshScheduledFor == null || thread.RefreshScheduledFor < at))
 			.ExecuteUpdateAsync(setters => setters
 				.SetProperty(thread => thread.RefreshScheduledFor, at.Add(delay)),
 				cancellationToken);
