@@ -181,12 +181,10 @@ public class TagStore(
                 // Each spelling the tag does not carry yet is queued as an alias, once.
                 foreach (var (aliasName, key) in new[] { (name, nameKey), (alias, aliasKey) })
                 {
-                    // The key is queued only if no alias row has it and it is not already queued.
-                    // Two candidates spelled the same way therefore queue it once, and a queued key
-                    // is looked up like an alias row, so a later candidate spelled that way folds
-                    // into this tag.
-                    if (key is not null && !aliases.ContainsKey(key)
-                        && pending.All(queued => queued.key != key))
+                    // The key is queued only if no alias row has it. A queued key is looked up like
+                    // an alias row, so it is queued once and a later candidate spelled that way
+                    // folds into this tag.
+                    if (key is not null && !aliases.ContainsKey(key))
                     {
                         pending.Add((tag, aliasName!, key));
                         aliases[key] = tag;
