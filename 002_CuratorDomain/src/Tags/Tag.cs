@@ -13,7 +13,7 @@ public class Tag : Entity
     public string? WikidataId { get; set; }
 
     /// <summary>
-    /// Assigners only see approved tags; merged/dismissed keep their ids because claims
+    /// Assigners only see active tags; merged ones keep their ids because claims
     /// still point at them.
     /// </summary>
     public TagStatus Status { get; set; }
@@ -42,7 +42,7 @@ public class TagAlias : Entity
     public string Name { get; set; } = null!;
 
     /// <summary>
-    /// <see cref="TagText.Key"/> of <see cref="Name"/>: the unique index that dedups new
+    /// <see cref="TagNames.Key"/> of <see cref="Name"/>: the unique index that dedups new
     /// assessments and the key case and punctuation variants of a tag resolve through.
     /// </summary>
     public string Key { get; set; } = null!;

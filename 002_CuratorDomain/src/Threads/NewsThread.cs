@@ -1,10 +1,12 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
 using Curator.Domain.Items;
 using Curator.Domain.Stories;
 
 namespace Curator.Domain.Threads;
 
 /// <summary>
-/// A standing rule over tags, evaluated against scored items. The rule is disjunctive normal
+/// A standing rule over tags, evaluated against scored items. The rule is conjunctive normal
 /// form - an outer <see cref="ThreadRule.All"/> list of groups where a tag in the same group is
 /// "or" and another group is "and", then <see cref="ThreadRule.None"/> - and is shared by every
 /// member's <see cref="UserNewsThread"/>; two members with the same rule reference one row here.
@@ -14,7 +16,7 @@ public class NewsThread : Entity
     public string RuleKey { get; set; } = null!;
 
     /// <summary>
-    /// The disjunctive-normal-form rule in JSON, read by <see cref="GetRule"/>.
+    /// The conjunctive-normal-form rule in JSON, read by <see cref="GetRule"/>.
     /// </summary>
     public string Rule { get; set; } = null!;
 
@@ -113,12 +115,12 @@ public class UserNewsThread : Entity
 /// </summary>
 public sealed class ThreadRule
 {
-    static readonly System.Text.Json.JsonSerializerOptions _json = new(System.Text.Json.JsonSerializerDefaults.Web);
+    static readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web);
 
-    [System.Text.Json.Serialization.JsonPropertyName("all")]
+    [JsonPropertyName("all")]
     public List<List<long>> All { get; init; } = [];
 
-    [System.Text.Json.Serialization.JsonPropertyName("none")]
+    [JsonPropertyName("none")]
     public List<long> None { get; init; } = [];
 
     /// <summary>
@@ -146,7 +148,7 @@ public sealed class ThreadRule
     /// "+1,2;+3;-4", the thread's name: the sanitised tag names again would cost another query
     /// per item and let renaming a tag fork the thread.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public string Key => string.Join(';',
         All.Select(group => "+" + string.Join(',', group))
             .Concat(None.Select(id => "-" + id)));
@@ -154,7 +156,7 @@ public sealed class ThreadRule
     /// <summary>
     /// Distinct tag ids, the scoring predicate.
     /// </summary>
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public IEnumerable<long> TagIds => All.SelectMany(group => group).Concat(None).Distinct();
 
     /// <summary>
@@ -170,8 +172,8 @@ public sealed class ThreadRule
         Create(All.Select(group => group.Select(id => id == from ? to : id)),
             None.Select(id => id == from ? to : id));
 
-    public string ToJson() => System.Text.Json.JsonSerializer.Serialize(this, _json);
+    public string ToJson() => JsonSerializer.Serialize(this, _json);
 
     public static ThreadRule FromJson(string json) =>
-        System.Text.Json.JsonSerializer.Deserialize<ThreadRule>(json, _json)!;
+        JsonSerializer.Deserialize<ThreadRule>(json, _json)!;
 }
