@@ -1,3 +1,5 @@
+using Curator.Domain.Sources;
+
 namespace Curator.Domain.Market;
 
 public class Instrument : Entity
@@ -31,7 +33,7 @@ public class InstrumentSource : Entity
     public long InstrumentId { get; set; }
     public Instrument Instrument { get; set; } = null!;
     public long SourceId { get; set; }
-    public Curator.Domain.Sources.Source Source { get; set; } = null!;
+    public Source Source { get; set; } = null!;
     public string ProviderSymbol { get; set; } = null!;
     /// <summary>
     /// Priority orders the sources of one instrument; Enabled switches a single mapping off.

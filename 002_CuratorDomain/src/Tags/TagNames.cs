@@ -51,7 +51,7 @@ public static partial class TagNames
         if (string.IsNullOrWhiteSpace(name)) return null;
         // Composing to NFC first lets accented letters match \p{L} instead of splitting off loose
         // marks; edge separators are then trimmed.
-        var cleaned = Spaces().Replace(InvalidCharacters().Replace((name ?? "").Normalize(NormalizationForm.FormC), " "), " ").Trim(' ', '-', '\'', '’');
+        var cleaned = Spaces().Replace(InvalidCharacters().Replace(name.Normalize(NormalizationForm.FormC), " "), " ").Trim(' ', '-', '\'', '’');
         // A separator next to a space becomes a space, so "a - b" ends up as "a b".
         cleaned = Spaces().Replace(Regex.Replace(cleaned, @" [-'’]+|[-'’]+ ", " "), " ").Trim();
         // Cutting to the limit can leave a separator at the end, so it is trimmed again.
@@ -72,7 +72,7 @@ public static partial class TagNames
         foreach (var ch in decomposed)
         {
             // Dropping non-spacing marks after NFD strips accents: "Café" becomes "cafe".
-            if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(ch) is
+            if (CharUnicodeInfo.GetUnicodeCategory(ch) is
                 not UnicodeCategory.NonSpacingMark)
                 sb.Append(char.ToLowerInvariant(ch));
         }

@@ -118,8 +118,7 @@ public static class ThreadRuleSyntax
     {
         for (var i = start; i < source.Length - 1; i++)
         {
-            var barrier = char.IsWhiteSpace(source[i]) && source[i + 1] is '+' or '-' or '−';
-            if (barrier) return i;
+            if (char.IsWhiteSpace(source[i]) && source[i + 1] is '+' or '-' or '−') return i;
         }
         return source.Length;
     }
