@@ -1,10 +1,10 @@
 namespace Curator.Domain.Items;
 
+/// <summary>
+/// Processing stages in order; only Enriched and Failed count as final.
+/// </summary>
 public enum ItemVersionStatus
 {
-    /// <summary>
-    /// Processing stages in order; only Enriched and Failed count as final.
-    /// </summary>
     Pending,
     Embedded,
     Attached,

@@ -1,10 +1,10 @@
 namespace Curator.Domain.Market;
 
+/// <summary>
+/// One daily bar for an instrument, with the source that supplied it.
+/// </summary>
 public class Quote : Entity
 {
-    /// <summary>
-    /// One daily bar for an instrument, with the source that supplied it.
-    /// </summary>
     public long InstrumentId { get; set; }
     public DateOnly Date { get; set; }
     public decimal Open { get; set; }

@@ -1,10 +1,10 @@
 namespace Curator.Domain.Market;
 
+/// <summary>
+/// Per-source backoff state; no requests are sent until CooldownUntil.
+/// </summary>
 public class SourceState : Entity
 {
-    /// <summary>
-    /// Per-source backoff state; no requests are sent until CooldownUntil.
-    /// </summary>
     public long SourceId { get; set; }
     public DateTime? CooldownUntil { get; set; }
     /// <summary>

@@ -1,10 +1,10 @@
 namespace Curator.Domain.Stories;
 
+/// <summary>
+/// Audit row for a claim; Action is free text, Details optional.
+/// </summary>
 public class ClaimHistory : Entity
 {
-    /// <summary>
-    /// Audit row for a claim; Action is free text, Details optional.
-    /// </summary>
     public long ClaimId { get; set; }
     public DateTime At { get; set; }
     public string Action { get; set; } = null!;

@@ -1,10 +1,10 @@
 namespace Curator.Domain.Stories;
 
+/// <summary>
+/// Directed link from ClaimId to OtherClaimId; Contradicts is the only kind.
+/// </summary>
 public class ClaimRelation : Entity
 {
-    /// <summary>
-    /// Directed link from ClaimId to OtherClaimId; Contradicts is the only kind.
-    /// </summary>
     public long ClaimId { get; set; }
     public long OtherClaimId { get; set; }
     public ClaimRelationKind Kind { get; set; }

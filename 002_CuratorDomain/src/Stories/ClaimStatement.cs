@@ -1,11 +1,11 @@
 namespace Curator.Domain.Stories;
 
+/// <summary>
+/// Join row between a claim and a statement, stamped with the model and prompt version that
+/// produced it.
+/// </summary>
 public class ClaimStatement : Entity
 {
-    /// <summary>
-    /// Join row between a claim and a statement, stamped with the model and prompt version that
-    /// produced it.
-    /// </summary>
     public long ClaimId { get; set; }
     public Claim Claim { get; set; } = null!;
     public long StatementId { get; set; }

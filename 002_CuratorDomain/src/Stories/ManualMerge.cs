@@ -1,5 +1,8 @@
 namespace Curator.Domain.Stories;
 
+/// <summary>
+/// One row per absorbed story; a multi-story merge writes several rows that share BatchId.
+/// </summary>
 public class ManualMerge : Entity
 {
     /// <summary>
@@ -7,9 +10,6 @@ public class ManualMerge : Entity
     /// </summary>
     public const int NoteMaxLength = 2000;
 
-    /// <summary>
-    /// One row per absorbed story; a multi-story merge writes several rows that share BatchId.
-    /// </summary>
     public DateTime At { get; set; }
     public string Actor { get; set; } = null!;
     public ManualMergeOrigin Origin { get; set; }

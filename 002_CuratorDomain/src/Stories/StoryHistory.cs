@@ -1,10 +1,10 @@
 namespace Curator.Domain.Stories;
 
+/// <summary>
+/// Audit row for a story's changes; Details is optional free text.
+/// </summary>
 public class StoryHistory : Entity
 {
-    /// <summary>
-    /// Audit row for a story's changes; Details is optional free text.
-    /// </summary>
     public long StoryId { get; set; }
     public DateTime At { get; set; }
     public string Action { get; set; } = null!;

@@ -2,11 +2,11 @@ using Curator.Domain.Items;
 
 namespace Curator.Domain.Stories;
 
+/// <summary>
+/// Attaches one item to one story, recording how and with what confidence.
+/// </summary>
 public class StoryItem : Entity
 {
-    /// <summary>
-    /// Attaches one item to one story, recording how and with what confidence.
-    /// </summary>
     public long StoryId { get; set; }
     public Story Story { get; set; } = null!;
     public long ItemId { get; set; }

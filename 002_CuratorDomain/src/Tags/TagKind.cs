@@ -1,13 +1,10 @@
 namespace Curator.Domain.Tags;
 
 /// <summary>
-/// The taxonomy of a tag.
+/// The taxonomy of a tag; a name's Key is unique within its kind.
 /// </summary>
 public enum TagKind
 {
-    /// <summary>
-    /// Kinds of tag; a name's Key is unique within its kind.
-    /// </summary>
     Person,
     Place,
     Organization,

@@ -1,10 +1,10 @@
 namespace Curator.Domain.Tags;
 
+/// <summary>
+/// Merged tags have been folded into another tag.
+/// </summary>
 public enum TagStatus
 {
-    /// <summary>
-    /// Merged tags have been folded into another tag.
-    /// </summary>
     Active,
     Merged
 }
