@@ -17,9 +17,6 @@ public class NewsThreadClaimConfiguration : IEntityTypeConfiguration<NewsThreadC
 
         // thread_claim properties
         builder.Property(link => link.Model).HasMaxLength(200);
-
-        // ClaimId gets its own index because the unique composite index leads with ThreadId and
-        // cannot serve lookups by claim alone.
         builder.Property(link => link.PromptVersion).HasMaxLength(50);
 
         // thread_claim indexes
@@ -27,10 +24,10 @@ public class NewsThreadClaimConfiguration : IEntityTypeConfiguration<NewsThreadC
             .HasIndex(link => new { link.ThreadId, link.ClaimId })
             .IsUnique();
 
+        // ClaimId gets its own index because the unique composite index leads with ThreadId and
+        // cannot serve lookups by claim alone.
         builder.HasIndex(link => link.ClaimId);
 
-        // Deleting the canonical claim cascades here too, so a link disappears when either its
-        // extracted or its canonical claim is deleted.
         builder.HasIndex(link => link.CanonicalClaimId);
 
         // thread_claim → news_thread (thread_id, many-to-one)
@@ -47,6 +44,8 @@ public class NewsThreadClaimConfiguration : IEntityTypeConfiguration<NewsThreadC
             .HasForeignKey(link => link.ClaimId)
             .OnDelete(DeleteBehavior.Cascade);
 
+        // Deleting the canonical claim cascades here too, so a link disappears when either its
+        // extracted or its canonical claim is deleted.
         // thread_claim → claim (canonical_claim_id, many-to-one to canonical) — EF
         // nav property intentionally absent; FK-only edge preserves CanonicalClaimId.
         builder

@@ -6,8 +6,8 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 namespace Curator.Data.Configurations;
 
 /// <summary>
-/// No table name is set here, so the table name follows the EF convention rather than an explicit
-/// snake_case name.
+/// No table name is set here, so the table takes the snake_case name that EntityConventions gives
+/// it (user_muted_tag).
 /// </summary>
 public class UserMutedTagConfiguration : IEntityTypeConfiguration<UserMutedTag>
 {

@@ -4,7 +4,8 @@ using Microsoft.EntityFrameworkCore;
 namespace Curator.Data.Search;
 
 /// <summary>
-/// Curators query works keywords search, also FTS5 index keeping for item_version
+/// Keyword search over item versions: the FTS5 index item_fts, kept by AddAsync and RemoveAsync
+/// and queried by SearchAsync.
 /// </summary>
 public static class ItemSearchIndex {
     public const string TableName = "item_fts";
