@@ -2,8 +2,12 @@ using System.Reflection;
 using Curator.Data.Conventions;
 using Curator.Domain.Items;
 using Curator.Domain.Market;
+using Curator.Domain.Settings;
 using Curator.Domain.Sources;
 using Curator.Domain.Stories;
+using Curator.Domain.Tags;
+using Curator.Domain.Threads;
+using Curator.Domain.Users;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 
@@ -15,11 +19,11 @@ namespace Curator.Data;
 public class CuratorDbContext : DbContext {
     private readonly IConfiguration _configuration;
 
-    public DbSet<Curator.Domain.Users.User> Users { get; set; } = null!;
+    public DbSet<User> Users { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Users.UserPreference> UserPreferences { get; set; } = null!;
+    public DbSet<UserPreference> UserPreferences { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Settings.Setting> Settings { get; set; } = null!;
+    public DbSet<Setting> Settings { get; set; } = null!;
 
     public DbSet<Source> Sources { get; set; } = null!;
 
@@ -63,23 +67,23 @@ public class CuratorDbContext : DbContext {
 
     public DbSet<SourceState> SourceStates { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Tags.Tag> Tags { get; set; } = null!;
+    public DbSet<Tag> Tags { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Tags.TagAlias> TagAliases { get; set; } = null!;
+    public DbSet<TagAlias> TagAliases { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Tags.ItemTag> ItemTags { get; set; } = null!;
+    public DbSet<ItemTag> ItemTags { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Tags.ItemTagEdit> ItemTagEdits { get; set; } = null!;
+    public DbSet<ItemTagEdit> ItemTagEdits { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Tags.UserMutedTag> UserMutedTags { get; set; } = null!;
+    public DbSet<UserMutedTag> UserMutedTags { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Threads.NewsThread> Threads { get; set; } = null!;
+    public DbSet<NewsThread> Threads { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Threads.NewsThreadItem> ThreadItems { get; set; } = null!;
+    public DbSet<NewsThreadItem> ThreadItems { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Threads.NewsThreadClaim> ThreadClaims { get; set; } = null!;
+    public DbSet<NewsThreadClaim> ThreadClaims { get; set; } = null!;
 
-    public DbSet<Curator.Domain.Threads.UserNewsThread> UserThreads { get; set; } = null!;
+    public DbSet<UserNewsThread> UserThreads { get; set; } = null!;
 
     public CuratorDbContext(IConfiguration configuration) {
         // The configuration is only read in OnConfiguring, so a missing or non-SQLite connection

@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text;
 using Curator.Domain;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
@@ -77,7 +78,7 @@ public class EntityConventions : IModelFinalizingConvention
     {
         // Examples: "ExternalId" becomes "external_id", "HTTPStatus" becomes "http_status",
         // "ApiKeyHash" becomes "api_key_hash".
-        var builder = new System.Text.StringBuilder(name.Length + 8);
+        var builder = new StringBuilder(name.Length + 8);
         for (var i = 0; i < name.Length; i++)
         {
             var ch = name[i];
