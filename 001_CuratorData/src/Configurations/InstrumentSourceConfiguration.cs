@@ -9,7 +9,7 @@ public class InstrumentSourceConfiguration : IEntityTypeConfiguration<Instrument
 {
     public void Configure(EntityTypeBuilder<InstrumentSource> builder)
     {
-        builder.Property(mapping => mapping.ProviderSymbol).IsRequired().HasMaxLength(100);
+        builder.Property(mapping => mapping.ProviderSymbol).IsRequired().HasMaxLength(InstrumentSource.ProviderSymbolMaxLength);
         builder.Property(mapping => mapping.FlagReason).HasMaxLength(500);
 
         // Each instrument maps to a source at most once. The composite index leads with

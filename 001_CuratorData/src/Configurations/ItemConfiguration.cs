@@ -9,8 +9,8 @@ public class ItemConfiguration : IEntityTypeConfiguration<Item>
 {
     public void Configure(EntityTypeBuilder<Item> builder)
     {
-        builder.Property(item => item.ExternalId).IsRequired().HasMaxLength(1000);
-        builder.Property(item => item.Url).IsRequired().HasMaxLength(2000);
+        builder.Property(item => item.ExternalId).IsRequired().HasMaxLength(Item.ExternalIdMaxLength);
+        builder.Property(item => item.Url).IsRequired().HasMaxLength(Item.UrlMaxLength);
 
         // One row per external id within a source. Re-harvesting the same external id from the
         // same source conflicts instead of creating a duplicate.

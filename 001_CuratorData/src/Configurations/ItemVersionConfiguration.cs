@@ -9,20 +9,20 @@ public class ItemVersionConfiguration : IEntityTypeConfiguration<ItemVersion>
 {
     public void Configure(EntityTypeBuilder<ItemVersion> builder)
     {
-        builder.Property(version => version.ContentHash).IsRequired().HasMaxLength(64);
+        builder.Property(version => version.ContentHash).IsRequired().HasMaxLength(ItemVersion.ContentHashLength);
         // A given content hash is stored once per item, so an unchanged re-harvest cannot add a
         // second version.
         builder.HasIndex(version => new { version.ItemId, version.ContentHash }).IsUnique();
 
         builder.Property(version => version.Title).IsRequired();
-        builder.Property(version => version.Language).HasMaxLength(16);
-        builder.Property(version => version.Author).HasMaxLength(300);
+        builder.Property(version => version.Language).HasMaxLength(ItemVersion.LanguageMaxLength);
+        builder.Property(version => version.Author).HasMaxLength(ItemVersion.AuthorMaxLength);
 
         // The database rejects Raw values that are not valid JSON.
         builder.Property(version => version.Raw).IsJson();
 
         builder.Property(version => version.Status).HasMaxLength(20);
-        builder.Property(version => version.LastError).HasMaxLength(2000);
+        builder.Property(version => version.LastError).HasMaxLength(ItemVersion.LastErrorMaxLength);
         builder.HasIndex(version => version.Status);
         builder.HasIndex(version => version.IngestedAt);
 

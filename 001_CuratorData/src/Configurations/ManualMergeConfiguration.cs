@@ -15,14 +15,13 @@ public class ManualMergeConfiguration : IEntityTypeConfiguration<ManualMerge>
     {
         builder.Property(merge => merge.Actor).HasMaxLength(200);
         builder.Property(merge => merge.Origin).HasMaxLength(20);
-        builder.Property(merge => merge.Note).HasMaxLength(2000);
-        builder.Property(merge => merge.SurvivorTitle).IsRequired().HasMaxLength(1000);
-        builder.Property(merge => merge.AbsorbedTitle).IsRequired().HasMaxLength(1000);
+        builder.Property(merge => merge.Note).HasMaxLength(ManualMerge.NoteMaxLength);
+        builder.Property(merge => merge.SurvivorTitle).IsRequired().HasMaxLength(Story.TitleMaxLength);
+        builder.Property(merge => merge.AbsorbedTitle).IsRequired().HasMaxLength(Story.TitleMaxLength);
         builder.Property(merge => merge.EmbeddingModel).HasMaxLength(200);
         // "every merge in this batch" and a recent-merges listing need BatchId and At — index both.
         builder.HasIndex(merge => merge.At);
-        // Non-unique index: many merges share one BatchId, and rows whose BatchId is null are
-        // simply left out of batch lookups.
+        // Non-unique index: many merges share one BatchId.
         builder.HasIndex(merge => merge.BatchId);
         // Both FKs are reference-only (no declared navigation property on either side) and use
         // DeleteBehavior.Restrict, so deleting a story never silently erases the audit record of a merge.

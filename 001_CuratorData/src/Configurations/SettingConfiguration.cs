@@ -8,7 +8,7 @@ public class SettingConfiguration : IEntityTypeConfiguration<Setting>
 {
     public void Configure(EntityTypeBuilder<Setting> builder)
     {
-        builder.Property(setting => setting.Key).IsRequired().HasMaxLength(100);
+        builder.Property(setting => setting.Key).IsRequired().HasMaxLength(Setting.KeyMaxLength);
         // Keys are unique, so each setting name has exactly one row.
         builder.HasIndex(setting => setting.Key).IsUnique();
 

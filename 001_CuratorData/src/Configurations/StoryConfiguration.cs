@@ -8,10 +8,10 @@ public class StoryConfiguration : IEntityTypeConfiguration<Story>
 {
     public void Configure(EntityTypeBuilder<Story> builder)
     {
-        builder.Property(story => story.Title).IsRequired().HasMaxLength(1000);
-        builder.Property(story => story.SummaryModel).HasMaxLength(200);
-        builder.Property(story => story.SummaryPromptVersion).HasMaxLength(50);
-        builder.Property(story => story.VectorModel).HasMaxLength(200);
+        builder.Property(story => story.Title).IsRequired().HasMaxLength(Story.TitleMaxLength);
+        builder.Property(story => story.SummaryModel).HasMaxLength(Story.ModelMaxLength);
+        builder.Property(story => story.SummaryPromptVersion).HasMaxLength(Story.PromptVersionMaxLength);
+        builder.Property(story => story.VectorModel).HasMaxLength(Story.ModelMaxLength);
         builder.Property(story => story.Status).HasMaxLength(20);
 
         // Composite index for queries filtering by status and ordering by last activity.

@@ -13,10 +13,10 @@ public class TagConfiguration : IEntityTypeConfiguration<Tag>
     /// </summary>
     public void Configure(EntityTypeBuilder<Tag> builder)
     {
-        builder.Property(tag => tag.Name).IsRequired().HasMaxLength(200);
+        builder.Property(tag => tag.Name).IsRequired().HasMaxLength(TagNames.MaxLength);
         builder.Property(tag => tag.Kind).HasMaxLength(20);
         builder.Property(tag => tag.Status).HasMaxLength(20);
-        builder.Property(tag => tag.WikidataId).HasMaxLength(20);
+        builder.Property(tag => tag.WikidataId).HasMaxLength(Tag.WikidataIdMaxLength);
         builder.HasIndex(tag => new { tag.Kind, tag.Status });
 
         // A self-reference: a tag that other tags were merged into cannot be deleted until those

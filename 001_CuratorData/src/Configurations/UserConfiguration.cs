@@ -13,12 +13,12 @@ public class UserConfiguration : IEntityTypeConfiguration<User>
     public void Configure(EntityTypeBuilder<User> builder)
     {
         // user properties
-        builder.Property(user => user.Subject).IsRequired().HasMaxLength(200);
+        builder.Property(user => user.Subject).IsRequired().HasMaxLength(User.SubjectMaxLength);
 
         // user indexes
         builder.HasIndex(user => user.Subject).IsUnique();
 
         // DisplayName is not marked required, so it may be null.
-        builder.Property(user => user.DisplayName).HasMaxLength(200);
+        builder.Property(user => user.DisplayName).HasMaxLength(User.DisplayNameMaxLength);
     }
 }

@@ -16,7 +16,7 @@ public class UserNewsThreadConfiguration : IEntityTypeConfiguration<UserNewsThre
         builder.ToTable("user_thread");
 
         // user_thread properties
-        builder.Property(link => link.Name).IsRequired().HasMaxLength(200);
+        builder.Property(link => link.Name).IsRequired().HasMaxLength(UserNewsThread.NameMaxLength);
 
         // user_thread indexes
         builder.HasIndex(link => link.UserId);

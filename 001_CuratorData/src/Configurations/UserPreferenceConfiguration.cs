@@ -14,7 +14,7 @@ public class UserPreferenceConfiguration : IEntityTypeConfiguration<UserPreferen
     public void Configure(EntityTypeBuilder<UserPreference> builder)
     {
         // user_preference properties
-        builder.Property(preference => preference.Key).IsRequired().HasMaxLength(100);
+        builder.Property(preference => preference.Key).IsRequired().HasMaxLength(UserPreference.KeyMaxLength);
 
         // Value is stored through the IsJson convention and must not be null.
         builder.Property(preference => preference.Value).IsRequired().IsJson();
