@@ -4,7 +4,7 @@ public class ApiKey : Entity
 {
     public const int NameMaxLength = 100;
     /// <summary>
-    /// Length of the stored Prefix, which includes the "curt-" part.
+    /// Length of the stored Prefix, which includes the "cur_" part.
     /// </summary>
     public const int PrefixLength = 12;
 
@@ -13,7 +13,7 @@ public class ApiKey : Entity
     /// SHA-256 digest of the plaintext.
     public string KeyHash { get; set; } = null!;
 
-    /// First 12 chars of `curt-<base64url>`, plaintext, stored so the Settings list can show "curt-AbCdEfGh..." without exposing the key.
+    /// First 12 chars of `cur_el_<base64url>` or `cur_mcp_<base64url>`, plaintext, stored so the Settings list can show "cur_el_AbCde..." without exposing the key.
     public string Prefix { get; set; } = null!;
 
     /// <summary>
