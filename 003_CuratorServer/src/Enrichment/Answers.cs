@@ -14,7 +14,7 @@ public record ExtractionAnswer(
     List<ExtractedEntity> Entities,
     List<string> Topics);
 
-/// <summary>One consolidation decision: statement N is new or supersedes claim M.</summary>
+/// <summary>One consolidation decision: statement N supports or contradicts candidate claim M, or is new.</summary>
 public record ConsolidationDecision(int Statement, string Action, int? Claim);
 
 /// <summary>The answer to the consolidation prompt.</summary>

@@ -1,6 +1,6 @@
 namespace Curator.Server.Llm;
 
-// The slice of OpenRouter the hosted tier needs: embeddings, chat completions
+// The slice of OpenRouter Curator needs: embeddings, chat completions
 // and the model catalog.
 public interface IOpenRouterClient
 {

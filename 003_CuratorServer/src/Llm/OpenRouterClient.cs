@@ -21,7 +21,7 @@ public class OpenRouterClient(
     ISettings _settings,
     ILogger<OpenRouterClient> _logger) : IOpenRouterClient
 {
-    /// <summary>Named http client configured to BaseUrl by DependencyInjection.</summary>
+    /// <summary>Named http client, configured to BaseUrl in Program.</summary>
     public const string HttpClientName = "openrouter";
 
     /// <summary>OpenRouter's OpenAI-compatible API root; the embedding model is namespaced (e.g. openai/text-embedding-3-small).</summary>
@@ -184,7 +184,7 @@ public class OpenRouterClient(
     }
 
     /// <summary>
-    /// The --think level the configuration asks for, when every model of the chain accepts
+    /// The llm.reasoning level the configuration asks for, when every model of the chain accepts
     /// it. A request never mixes levels: one that lifts the reasoning set on its second
     /// model reasons differently than tested.
     /// </summary>
@@ -211,19 +211,19 @@ public class OpenRouterClient(
         // The list holds the models that block reasoning; a single entry is enough to send
         // nothing, so a chain of three with one non-reasoning model goes out without a reasoning
         // field.
-        var declaring = models.Where(model =>
+        var blocking = models.Where(model =>
         {
-            var known = catalog.FirstOrDefault(known => known.Id == model);
+            var known = catalog.FirstOrDefault(entry => entry.Id == model);
             // A model missing from the catalogue counts the same as one that does not list
             // "reasoning": an unknown id never lets the level through.
             return known is null || !known.SupportedParameters.Contains("reasoning");
         }).ToList();
 
-        if (declaring.Count > 0)
+        if (blocking.Count > 0)
         {
             _logger.LogDebug(
                 "Reasoning not sent: {Models} do not declare it.",
-                string.Join(", ", declaring));
+                string.Join(", ", blocking));
             return null;
         }
 
@@ -233,7 +233,7 @@ public class OpenRouterClient(
     /// <inheritdoc />
     public async Task<IReadOnlyList<OpenRouterModel>> GetModelsAsync(CancellationToken cancellationToken)
     {
-        // One fetch an hour serves every settlement or judge run.
+        // One fetch an hour serves every completion and settings request.
         if (_catalog is { } cached && DateTime.UtcNow - cached.FetchedAt < _catalogLifetime)
             return cached.Models;
 
@@ -254,7 +254,7 @@ public class OpenRouterClient(
     public async Task<IReadOnlyList<string>> GetEmbeddingModelsAsync(CancellationToken cancellationToken)
     {
         // The catalogue moves no faster than OpenRouter adds models: one fetch serves an
-        // hour of resolutions instead of one per settlement run, judge runs included.
+        // hour of settings requests.
         if (_embeddingCatalog is { } cached && DateTime.UtcNow - cached.FetchedAt < _catalogLifetime)
             return cached.Models;
 
