@@ -7,6 +7,7 @@ using Curator.Server.Llm;
 using Curator.Server.Settings;
 using Curator.Server.Tags;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace Curator.Server.Enrichment
 {
@@ -48,9 +49,8 @@ public class ClaimBuilder
 
             StringBuilder user = new StringBuilder();
             user.AppendLine($"Language of the statements: {language}");
-            StringBuilder userHolder = user;
             List<string> topics = await tags.TopicVocabularyAsync(cancellationToken);
-            TagStore.AppendVocabulary(userHolder, topics);
+            TagStore.AppendVocabulary(user, topics);
             user.AppendLine();
             TagStore.AppendArticle(user, version);
 
@@ -59,10 +59,10 @@ public class ClaimBuilder
                 LlmModels.For(settings, "llm.model.extraction"), Prompts.Extraction, user.ToString()), cancellationToken);
 
             // Tags
-            List<long> tags_ = await tags.ResolveAsync(result.Value.Entities, result.Value.Topics, cancellationToken);
+            List<long> tagIds = await tags.ResolveAsync(result.Value.Entities, result.Value.Topics, cancellationToken);
             // Tags are resolved on every extraction but stored only once per version.
             if (!version.TaggedAt.HasValue)
-                this.tags.Store(version, tags_, result.Model, Prompts.Extraction.Id);
+                tags.Store(version, tagIds, result.Model, Prompts.Extraction.Id);
 
             // Null or blank statements are dropped and duplicates removed before the cut to
             // MaxStatements. Ordinals are then 0 up to at most 24 with no gaps.
@@ -141,7 +141,7 @@ public class ClaimBuilder
 
         // All writes of the pass commit together: a failure mid-way leaves the statements
         // pending to be redone, never half a pass's links.
-        await using Microsoft.EntityFrameworkCore.Storage.IDbContextTransaction transaction =
+        await using IDbContextTransaction transaction =
             await db.Database.BeginTransactionAsync(cancellationToken);
 
         bool applied = await ApplyAsync(storyId, plan, cancellationToken);
@@ -229,7 +229,7 @@ public class ClaimBuilder
         // Decisions are keyed by statement number. For a duplicated number only the first decision
         // counts, and a null list counts as no decisions, so every statement becomes "new".
         Dictionary<int, ConsolidationDecision> decisions = (result.Value.Decisions ?? new List<ConsolidationDecision>())
-            .GroupBy(decision => decision.Statement).ToDictionary(decision => decision.Key, group => group.First());
+            .GroupBy(decision => decision.Statement).ToDictionary(group => group.Key, group => group.First());
         List<(Statement, string, long?)> planDecisions = new List<(Statement, string, long?)>();
         for (int index = 0; index < statements.Count; index++)
         {

@@ -50,7 +50,7 @@ public class Curation(
     var firstTitle = await CurrentTitleAsync(moving.OrderBy(storyItem => storyItem.EffectiveAt).First().ItemId, cancellationToken);
     var created = new Story
     {
-      Title = firstTitle.Length > 1000 ? firstTitle[..1000] : firstTitle,
+      Title = firstTitle.Length > Story.TitleMaxLength ? firstTitle[..Story.TitleMaxLength] : firstTitle,
       CreatedAt = now,
       LastActivityAt = moving.Max(storyItem => storyItem.EffectiveAt),
       Status = StoryStatus.Active,
@@ -342,7 +342,7 @@ public class Curation(
   {
     note = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
     // A note only of whitespace becomes null; the 2000-character limit applies after trimming.
-    return note?.Length > 2000 ? throw new HttpException(StatusCodes.Status400BadRequest, $"The note must be at most {2000} characters.") : note;
+    return note?.Length > ManualMerge.NoteMaxLength ? throw new HttpException(StatusCodes.Status400BadRequest, $"The note must be at most {ManualMerge.NoteMaxLength} characters.") : note;
   }
 
   /// <summary>

@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.Json;
 
 using Curator.Data;
+using Curator.Domain.Items;
 using Curator.Domain.Stories;
 using Curator.Server.Llm;
 using Curator.Server.Settings;
@@ -31,7 +32,7 @@ public class StoryClusterer(
     /// <summary>
     /// Text, který jde do embedding modelu: titulek a perex, případně začátek těla.
     /// </summary>
-    public static string EmbeddingText(Domain.Items.ItemVersion version) {
+    public static string EmbeddingText(ItemVersion version) {
         StringBuilder builder = new(version.Title);
         // The lead is preferred; the body is used only when the lead is null, not when it is an
         // empty string.
@@ -45,7 +46,7 @@ public class StoryClusterer(
     /// Čas, ke kterému se článek vztahuje: PublishedAt, pokud není víc než 10 minut v budoucnu ani o víc
     /// než 30 dní starší než IngestedAt, jinak IngestedAt.
     /// </summary>
-    public static DateTime EffectiveTime(Domain.Items.ItemVersion version) =>
+    public static DateTime EffectiveTime(ItemVersion version) =>
         version.PublishedAt is {} published && published <= version.IngestedAt + _futureTolerance && published >= version.IngestedAt - _maxPublicationAge
             ? published : version.IngestedAt;
 
@@ -56,7 +57,7 @@ public class StoryClusterer(
     /// <summary>
     /// Uloží embedding verze, pokud pro aktuální model ještě není, a posune verzi ke shlukování.
     /// </summary>
-    public async Task EmbedAsync(Domain.Items.ItemVersion version, CancellationToken cancellationToken) {
+    public async Task EmbedAsync(ItemVersion version, CancellationToken cancellationToken) {
         string model = EmbeddingModel;
 
         bool embedded = await _db.ItemEmbeddings
@@ -78,7 +79,7 @@ public class StoryClusterer(
             });
         }
 
-        version.Status = Domain.Items.ItemVersionStatus.Embedded;
+        version.Status = ItemVersionStatus.Embedded;
         await _db.SaveChangesAsync(cancellationToken);
     }
 
@@ -87,7 +88,7 @@ public class StoryClusterer(
     /// <summary>
     /// Zařadí článek do nejbližšího příběhu, případně založí nový, a uloží StoryItem.
     /// </summary>
-    public async Task AttachAsync(Domain.Items.ItemVersion version, CancellationToken cancellationToken) {
+    public async Task AttachAsync(ItemVersion version, CancellationToken cancellationToken) {
         // Attaching reads the candidate stories and then writes one: versions attached at the same
         // time by two workers would not see each other's new story, so they take turns.
         await _attachLock.WaitAsync(cancellationToken);
@@ -100,7 +101,7 @@ public class StoryClusterer(
 
     private static readonly SemaphoreSlim _attachLock = new(1, 1);
 
-    private async Task AttachOneAsync(Domain.Items.ItemVersion version, CancellationToken cancellationToken) {
+    private async Task AttachOneAsync(ItemVersion version, CancellationToken cancellationToken) {
         DateTime when = EffectiveTime(version), now = DateTime.UtcNow;
 
         // Článek už v příběhu je: jen se posune poslední aktivita příběhu.
@@ -113,7 +114,7 @@ public class StoryClusterer(
             if (when > existing.Story.LastActivityAt)
                 existing.Story.LastActivityAt = when;
 
-            version.Status = Domain.Items.ItemVersionStatus.Attached;
+            version.Status = ItemVersionStatus.Attached;
             await _db.SaveChangesAsync(cancellationToken);
             return;
         }
@@ -127,7 +128,7 @@ public class StoryClusterer(
         // version to Pending makes it get an embedding for the current model first.
         if (embedding is null) {
             // Bez embeddingu pro aktuální model se verze vrací zpět k embeddingu.
-            version.Status = Domain.Items.ItemVersionStatus.Pending;
+            version.Status = ItemVersionStatus.Pending;
             await _db.SaveChangesAsync(cancellationToken);
             return;
         }
@@ -186,11 +187,11 @@ public class StoryClusterer(
             }
         }
 
-        Domain.Stories.Story story;
+        Story story;
 
         if (storyId is null) {
-            story = new Domain.Stories.Story {
-                Title = Truncate(version.Title, 1000),
+            story = new Story {
+                Title = Truncate(version.Title, Story.TitleMaxLength),
                 CreatedAt = now,
                 LastActivityAt = when,
                 Status = StoryStatus.Active,
@@ -223,7 +224,7 @@ public class StoryClusterer(
             Reason = adjudication?.Value.Reason is { } reason ? Truncate(reason, 2000) : null,
         });
 
-        version.Status = Domain.Items.ItemVersionStatus.Attached;
+        version.Status = ItemVersionStatus.Attached;
         await _db.SaveChangesAsync(cancellationToken);
 
         // Only a newly created story gets a "created" history entry; it is written after the first
@@ -245,7 +246,7 @@ public class StoryClusterer(
     }
 
     async Task<LlmResult<AdjudicationAnswer>> AdjudicateAsync(
-        Domain.Items.ItemVersion version, List<(long Id, string Title)> candidates, CancellationToken cancellationToken) {
+        ItemVersion version, List<(long Id, string Title)> candidates, CancellationToken cancellationToken) {
         // Poslední titulky každého kandidáta, aby rozhodčí viděl, o čem příběh je.
         List<long> ids = candidates.Select(candidate => candidate.Id).ToList();
         var recent = await _db.StoryItems.AsNoTracking()

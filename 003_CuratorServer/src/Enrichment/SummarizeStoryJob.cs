@@ -103,7 +103,7 @@ public class SummarizeStoryJob(
 
         var title = result.Value.Title?.Trim();
         // An empty or missing title keeps the old one. Longer titles are cut to 1000 characters.
-        story.Title = string.IsNullOrEmpty(title) ? story.Title : (title.Length > 1000 ? title[..1000] : title);
+        story.Title = string.IsNullOrEmpty(title) ? story.Title : (title.Length > Story.TitleMaxLength ? title[..Story.TitleMaxLength] : title);
         // Unlike the title, a missing summary is stored as null, which makes the skip check above
         // run the job again.
         story.Summary = result.Value.Summary?.Trim();
