@@ -7,9 +7,9 @@ using Microsoft.Extensions.Caching.Memory;
 namespace Curator.Server.Market;
 
 /// <summary>
-/// Catalogue de <c>CoinGecko</c>, embarqué dans l'API : la liste complète des actifs
-/// (<c>/coins/list</c>) pour la recherche, et les capitalisations (<c>/coins/markets</c>)
-/// pour classer les résultats par importance. Renouvelé quotidiennement.
+/// The <c>CoinGecko</c> catalogue, built into the API: the full list of coins
+/// (<c>/coins/list</c>) for search, and the market caps (<c>/coins/markets</c>) to rank
+/// the results by importance. Refreshed daily.
 /// </summary>
 public class CoinGeckoCatalog(
     IHttpClientFactory _httpClientFactory,
@@ -83,8 +83,8 @@ public class CoinGeckoCatalog(
 
         using JsonDocument coinsDocument = await ReadAsync(client, ListUrl, cancellationToken);
 
-        // Classements : à part car indépendants — si le top 250 est indisponible, la
-        // recherche reste simplement sans ce classement.
+        // Rankings are fetched apart because they are independent: if the top 250 is
+        // unavailable, search simply goes without the ranking.
         Dictionary<string, int> ranks = new(StringComparer.Ordinal);
         // Only HTTP and JSON failures from the rankings call are swallowed. A cancellation still
         // propagates, and a failure of the coin list itself aborts the refresh with nothing
