@@ -4,7 +4,7 @@ namespace Curator.Server.Market;
 public enum QuoteInterval { Day, Month, Year }
 
 // One price-history fetcher. `Fetcher` names the implementation (it's what
-// appears in MarketFetchResult.Fetcher) and `RequiresApiKey` says whether an
+// Source.Fetcher names) and `RequiresApiKey` says whether an
 // unconfigured key means "skip".
 public interface IMarketProvider
 {

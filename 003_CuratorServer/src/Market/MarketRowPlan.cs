@@ -4,7 +4,7 @@ namespace Curator.Server.Market;
 /// tail after the stored history, or the whole window when there is none).</summary>
 public sealed record MarketNeed(long InstrumentId, DateOnly From, DateOnly To);
 
-/// <summary>One seed location with the provider symbol the instrument uses there.</summary>
+/// <summary>One source an instrument can be fetched from, with the provider symbol the instrument uses there.</summary>
 public sealed record MarketCandidate(long InstrumentId, long SourceId, string ProviderSymbol, int Priority);
 
 /// <summary>A source's quota state for one sweep: the configured windows, what the instance used in each,
@@ -30,8 +30,8 @@ public sealed class MarketSourceBudget
     public long SourceId { get; }
     public MarketSourceConfig Config { get; }
     public bool CoolingDown { get; }
-    /// <summary>Tasks this instance ran against the source in the recent reset window, here or scheduled in
-    /// the current sweep — the unit a not-yet-refreshed database count is measured in.</summary>
+    /// <summary>Tasks issued to the source over the last 24 hours, plus those scheduled in the current
+    /// sweep.</summary>
     public int RecentTasks { get; private set; }
 
     public double RemainingFraction(DateTime now) =>

@@ -5,7 +5,7 @@ public enum SettingType { String, StringList, Integer, Number, Duration }
 
 // The settings contract. Typed getters read the effective value of a key;
 // IsSet is false when the key has no value. Key names use a dotted scheme,
-// e.g. "market.yahoo.discover.intervals".
+// e.g. "clustering.autoMergeThreshold".
 public interface ISettings
 {
     /// <summary>
