@@ -23,15 +23,15 @@ public class ExecuteMarketTaskJob
     private CuratorDbContext        db;
     private MarketProviders         providers;
     private QuoteStore              quotes;
-    private Settings.ISettings      settings;
+    private ISettings               settings;
     private IBackgroundJobClient    jobs;
-    private Live.ILiveNotifier      live;
+    private ILiveNotifier           live;
     private ILogger<ExecuteMarketTaskJob> logger;
 
     public const int ErrorsBeforeCooldown = 3;
 
     public ExecuteMarketTaskJob(CuratorDbContext _db, MarketProviders _providers, QuoteStore _quotes,
-                                  Settings.ISettings _settings, IBackgroundJobClient _jobs, Live.ILiveNotifier _live,
+                                  ISettings _settings, IBackgroundJobClient _jobs, ILiveNotifier _live,
                                   ILogger<ExecuteMarketTaskJob> _logger)
     {
         db = _db; providers = _providers; quotes = _quotes; settings = _settings; jobs = _jobs; live = _live; logger = _logger;
@@ -150,10 +150,9 @@ public class ExecuteMarketTaskJob
             {
                 // A positive suggested wait wins; without one the source stays paused until the
                 // configured reset after now.
-                DateTime resumeAt = result.RetryAfter is { } wait && wait > TimeSpan.Zero
+                state.CooldownUntil = result.RetryAfter is { } wait && wait > TimeSpan.Zero
                     ? now + wait
                     : config.NextReset(now);
-                state.CooldownUntil = resumeAt;
                 break;
             }
             case MarketFailureReason.NotFound:

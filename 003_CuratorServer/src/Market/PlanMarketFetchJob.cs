@@ -10,12 +10,12 @@ namespace Curator.Server.Market {
     /// <summary>
     /// Once an hour, at the start of the hour, the router plans what to fetch:
     ///
-    /// 1. Expires LEASED tasks whose lease has passed.
+    /// 1. Expires Assigned tasks whose lease has passed.
     /// 2. Computes what is needed per instrument - in ONE query: from the day after the newest
     ///    of its bars, its live or productive tasks and its still-trusted empty tasks (the
     ///    backfill window when there are none, so an instrument with no bars is backfilled too)
     ///    up to the last day that can be complete.
-    /// 3. Plans the tasks in memory and issues them as ONE batch of LEASED tasks - a function of
+    /// 3. Plans the tasks in memory and issues them as ONE batch of Assigned tasks - a function of
     ///    (needs, candidates, budgets, strategy), no network.
     /// 4. Enqueues one execute job per task, grouped per source: the first at once, each
     ///    following one offset after the previous by the source's per-minute rate (one second
@@ -82,7 +82,7 @@ namespace Curator.Server.Market {
             // 5. Plan, in memory.
             var plan = MarketRouter.Plan(needs, candidates, budgets, _settings.Get<string>("market.routingStrategy"), today, now);
 
-            // 6. Issue the tasks - LEASED, expiring with the lease.
+            // 6. Issue the tasks - Assigned, expiring with the lease.
             if (plan.Count == 0) {
                 // When nothing is planned, a log line is written only if leases actually expired,
                 // which keeps idle hours quiet.
@@ -91,16 +91,16 @@ namespace Curator.Server.Market {
                 }
                 return;
             }
-            // Each lease starts at the same now as IssuedAt. A task still Leased past this point
+            // Each lease starts at the same now as IssuedAt. A task still Assigned past this point
             // is turned to Expired by step 1 of a later run.
             TimeSpan lease = _settings.Get<TimeSpan>("market.taskLease");
-            var tasks = plan.Select(plan => new MarketTask {
-                InstrumentId = plan.InstrumentId,
-                SourceId = plan.SourceId,
-                ProviderSymbol = plan.ProviderSymbol,
-                From = plan.From,
-                To = plan.To,
-                Cost = plan.Cost,
+            var tasks = plan.Select(planned => new MarketTask {
+                InstrumentId = planned.InstrumentId,
+                SourceId = planned.SourceId,
+                ProviderSymbol = planned.ProviderSymbol,
+                From = planned.From,
+                To = planned.To,
+                Cost = planned.Cost,
                 Status = MarketTaskStatus.Assigned,
                 IssuedAt = now,
                 LeaseExpiresAt = now + lease
@@ -115,14 +115,14 @@ namespace Curator.Server.Market {
             //    each following one scheduled after the previous.
             foreach (var bySource in tasks.GroupBy(task => task.SourceId)) {
                 // Every planned SourceId comes from a candidate, and budgets was built from those
-                // candidates' source ids. The lookup therefore assumes each source row still
-                // exists. A source deleted between the two queries would throw here.
+                // candidates' source ids, and MarketRouter plans no candidate missing from budgets,
+                // so the lookup cannot miss.
                 MarketSourceConfig sourceConfig = budgets[bySource.Key].Config;
                 // For example, PerMinute = 5 gives a 12-second gap. With PerMinute = 0 the
                 // division yields an infinite number of seconds, and TimeSpan.FromSeconds rejects
                 // that.
-                TimeSpan gap = sourceConfig.PerMinute is { } perminute
-                    ? TimeSpan.FromSeconds(60.0 / perminute)
+                TimeSpan gap = sourceConfig.PerMinute is { } perMinute
+                    ? TimeSpan.FromSeconds(60.0 / perMinute)
                     : TimeSpan.FromSeconds(1);
 
                 TimeSpan offset = TimeSpan.Zero;
@@ -158,7 +158,7 @@ namespace Curator.Server.Market {
             DateOnly backfillStart = today.AddDays(-_settings.Get<int>("market.backfillDays"));
 
             // 1. Per enabled instrument, in one query: its newest bar, and the newest day its
-            //    live (Leased) or productive (Done with bars) tasks reach.
+            //    live (Assigned) or productive (Done with bars) tasks reach.
             var rows = await _db.Instruments
                 .AsNoTracking()
                 .Where(instrument => instrument.Enabled && instrument.Sources.Any(mapping => mapping.Enabled))
@@ -260,7 +260,7 @@ namespace Curator.Server.Market {
                 // Cost spent per window.
                 Dictionary<string, int> spent = config.Windows(now).ToDictionary(window => window.Window, window => mine.Where(task => task.IssuedAt >= window.Start).Sum(task => task.Cost));
 
-                // CoolingDown is false when the source has no state row. PlannedToday counts tasks
+                // CoolingDown is false when the source has no state row. recentTasks counts tasks
                 // issued over the last 24 hours rather than since midnight.
                 result[source.Id] = new MarketSourceBudget(
                     sourceId: source.Id,

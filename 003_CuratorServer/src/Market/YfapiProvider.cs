@@ -69,8 +69,7 @@ public class YfapiProvider(IHttpClientFactory _httpClientFactory) : IMarketProvi
             results.GetArrayLength() == 0)
             return new MarketFetchResult([]);
 
-        var bars = Parse(results[0], from, to, DateTimeOffset.UtcNow);
-        return new MarketFetchResult(bars);
+        return new MarketFetchResult(Parse(results[0], from, to, DateTimeOffset.UtcNow));
     }
 
     /// Exchange-local dates, today only when the regular session closed;

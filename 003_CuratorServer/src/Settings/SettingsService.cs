@@ -25,7 +25,7 @@ public class SettingsService : ISettings
 	/// Null means the stored overrides must be reloaded; volatile so a reset done under the write
 	/// lock is seen by readers on other threads without locking.
 	/// </summary>
-	private volatile IReadOnlyDictionary<String, Domain.Settings.Setting>? overrides;
+	private volatile IReadOnlyDictionary<String, Setting>? overrides;
 
 	public SettingsService(IServiceScopeFactory scopeFactory, IConfiguration configuration,
 		IDataProtectionProvider dataProtectionProvider, ILogger<SettingsService> logger)
@@ -40,7 +40,7 @@ public class SettingsService : ISettings
 	/// Loaded under the write lock, so a write's reset can never land between a load and its caching
 	/// and leave the pre-write table cached.
 	/// </summary>
-	private IReadOnlyDictionary<String, Domain.Settings.Setting> Overrides
+	private IReadOnlyDictionary<String, Setting> Overrides
 	{
 		get
 		{
@@ -110,7 +110,7 @@ public class SettingsService : ISettings
 			{
 				if (!existing.TryGetValue(definition.Key, out var setting))
 				{
-					setting = new Domain.Settings.Setting { Key = definition.Key };
+					setting = new Setting { Key = definition.Key };
 					db.Settings.Add(setting);
 				}
 
@@ -210,7 +210,7 @@ public class SettingsService : ISettings
 		_ => true
 	};
 
-	private IReadOnlyDictionary<String, Domain.Settings.Setting> LoadOverrides()
+	private IReadOnlyDictionary<String, Setting> LoadOverrides()
 	{
 		using var scope = scopeFactory.CreateScope();
 		var db = scope.ServiceProvider.GetRequiredService<CuratorDbContext>();
