@@ -12,25 +12,25 @@ using Microsoft.EntityFrameworkCore;
 namespace Curator.Server.Enrichment;
 
 /// <summary>
-/// Spočítá k verzi článku embedding a zařadí ji do příběhu: nejbližší příběh nad
-/// <c>clustering.autoMergeThreshold</c> se připojí rovnou, kandidáti nad
-/// <c>clustering.adjudicationThreshold</c> jdou rozhodčímu, jinak vznikne nový příběh.
+/// Embeds an article version and files it into a story: the nearest story above
+/// <c>clustering.autoMergeThreshold</c> takes it directly, candidates above
+/// <c>clustering.adjudicationThreshold</c> go to the adjudicator, otherwise a new story starts.
 /// </summary>
 public class StoryClusterer(
     CuratorDbContext _db, IOpenRouterClient _openRouter, ISettings _settings, ILogger<StoryClusterer> _logger)
 {
     /// <summary>
-    /// Kolik kandidátů z centroidu jde rozhodčímu.
+    /// How many centroid candidates go to the adjudicator.
     /// </summary>
     public const int CandidateCount = 5;
 
     /// <summary>
-    /// Kolik znaků perexu nebo těla jde do embeddingu.
+    /// How many characters of the lead or body go into the embedding.
     /// </summary>
     const int EmbeddingBodyChars = 2000;
 
     /// <summary>
-    /// Text, který jde do embedding modelu: titulek a perex, případně začátek těla.
+    /// The text sent to the embedding model: the title and the lead, or else the start of the body.
     /// </summary>
     public static string EmbeddingText(ItemVersion version) {
         StringBuilder builder = new(version.Title);
@@ -43,8 +43,8 @@ public class StoryClusterer(
     }
 
     /// <summary>
-    /// Čas, ke kterému se článek vztahuje: PublishedAt, pokud není víc než 10 minut v budoucnu ani o víc
-    /// než 30 dní starší než IngestedAt, jinak IngestedAt.
+    /// The time the article refers to: PublishedAt, unless it is more than 10 minutes in the future or
+    /// more than 30 days older than IngestedAt; IngestedAt otherwise.
     /// </summary>
     public static DateTime EffectiveTime(ItemVersion version) =>
         version.PublishedAt is {} published && published <= version.IngestedAt + _futureTolerance && published >= version.IngestedAt - _maxPublicationAge
@@ -55,7 +55,7 @@ public class StoryClusterer(
     readonly static TimeSpan _maxPublicationAge = TimeSpan.FromDays(30);
 
     /// <summary>
-    /// Uloží embedding verze, pokud pro aktuální model ještě není, a posune verzi ke shlukování.
+    /// Stores the version's embedding unless one exists for the current model, and moves the version on to clustering.
     /// </summary>
     public async Task EmbedAsync(ItemVersion version, CancellationToken cancellationToken) {
         string model = EmbeddingModel;
@@ -86,7 +86,7 @@ public class StoryClusterer(
     public string EmbeddingModel => _settings.Get<string>("embedding.model")!;
 
     /// <summary>
-    /// Zařadí článek do nejbližšího příběhu, případně založí nový, a uloží StoryItem.
+    /// Files the article into the nearest story, or starts a new one, and stores the StoryItem.
     /// </summary>
     public async Task AttachAsync(ItemVersion version, CancellationToken cancellationToken) {
         // Attaching reads the candidate stories and then writes one: versions attached at the same
@@ -104,7 +104,7 @@ public class StoryClusterer(
     private async Task AttachOneAsync(ItemVersion version, CancellationToken cancellationToken) {
         DateTime when = EffectiveTime(version), now = DateTime.UtcNow;
 
-        // Článek už v příběhu je: jen se posune poslední aktivita příběhu.
+        // The article is already in a story: only the story's last activity moves.
         StoryItem? existing = await _db.StoryItems
             .Include(storyItem => storyItem.Story)
             .SingleOrDefaultAsync(storyItem => storyItem.ItemId == version.ItemId, cancellationToken);
@@ -127,7 +127,7 @@ public class StoryClusterer(
         // The embedding model setting can change between EmbedAsync and AttachAsync; returning the
         // version to Pending makes it get an embedding for the current model first.
         if (embedding is null) {
-            // Bez embeddingu pro aktuální model se verze vrací zpět k embeddingu.
+            // Without an embedding for the current model the version goes back to embedding.
             version.Status = ItemVersionStatus.Pending;
             await _db.SaveChangesAsync(cancellationToken);
             return;
@@ -145,7 +145,7 @@ public class StoryClusterer(
             .Select(story => new { story.Id, story.Title, story.VectorSum })
             .ToListAsync(cancellationToken);
 
-        // Podobnost se počítá v paměti, ne v SQL.
+        // Similarity is computed in memory, not in SQL.
         var scored = candidates
             .Select(story => new { story.Id, story.Title, Similarity = Vectors.Cosine(vector, Vectors.FromBytes(story.VectorSum!)) })
             .OrderByDescending(candidate => candidate.Similarity)
@@ -204,7 +204,7 @@ public class StoryClusterer(
             long id = storyId.Value;
             story = await _db.Stories.SingleAsync(s => s.Id == id, cancellationToken);
 
-            // Centroid je součet vektorů: přičte se nově zařazený článek.
+            // The centroid is a sum of vectors: the newly filed article is added to it.
             story.VectorSum = Vectors.ToBytes(Vectors.Add(Vectors.FromBytes(story.VectorSum!), vector));
             story.ItemCount++;
 
@@ -247,7 +247,7 @@ public class StoryClusterer(
 
     async Task<LlmResult<AdjudicationAnswer>> AdjudicateAsync(
         ItemVersion version, List<(long Id, string Title)> candidates, CancellationToken cancellationToken) {
-        // Poslední titulky každého kandidáta, aby rozhodčí viděl, o čem příběh je.
+        // Each candidate's latest titles, so the adjudicator sees what the story is about.
         List<long> ids = candidates.Select(candidate => candidate.Id).ToList();
         var recent = await _db.StoryItems.AsNoTracking()
             .Where(storyItem => ids.Contains(storyItem.StoryId))

@@ -15,9 +15,9 @@ using Microsoft.Extensions.Options;
 namespace Curator.Server.Ingestion;
 
 /// <summary>
-/// Ingestion API: hírforrások tételeinek fogadása.
-/// Verzióképző változáskezelés - azonos tartalomnál nem keletkezik új verzió (unchanged),
-/// változásnál új verzió keletkezik (versioned).
+/// Ingestion API: receives the items of news sources.
+/// Versioning change handling - identical content creates no new version (unchanged),
+/// a change creates a new version (versioned).
 /// </summary>
 public class IngestionService(
     CuratorDbContext _db,
@@ -92,8 +92,8 @@ public class IngestionService(
     }
 
     /// <summary>
-    /// Perzisztálás hatékonyan: batch-lekérdezések, egyetlen SaveChanges és egyetlen
-    /// tranzakció, majd a változott verziók indexe.
+    /// Stores efficiently: batched queries, a single SaveChanges and a single
+    /// transaction, then the index of the changed versions.
     /// </summary>
     private async Task<List<ItemVersion>> StoreAsync(
         Source source, List<(IngestResult Result, Prepared Data)> prepared, CancellationToken cancellationToken)
@@ -151,7 +151,7 @@ public class IngestionService(
             }
             else
             {
-                // az URL mindig frissül, azonos tartalomnál új verzió nélkül
+                // the URL is always updated, without a new version when the content is the same
                 item.Url = data.Url;
 
                 // The hash is looked up among every version the item ever had, not only the
@@ -181,7 +181,7 @@ public class IngestionService(
                     // A version created earlier in this same batch for this item has Id 0 until
                     // SaveChanges, so it is dropped from the index list instead of being removed;
                     // it is still saved, but as superseded.
-                    added.Remove(previous); // ugyanebben a kérésben felvett, még nem mentett változat
+                    added.Remove(previous); // a version taken in by this same request, not saved yet
                 }
             }
 
