@@ -249,7 +249,7 @@ public class UserStoryDto
     public DateTime? HiddenAt { get; set; }
 
     /// <summary>Builds the state from the reader's row, with every switch off when there is none.</summary>
-    public static UserStoryDto From(Guid storyId, Domain.Stories.UserStory? row) => new()
+    public static UserStoryDto From(Guid storyId, UserStory? row) => new()
     {
         StoryId = storyId,
         Followed = row?.Followed ?? false,

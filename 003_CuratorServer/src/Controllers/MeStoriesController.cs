@@ -26,7 +26,7 @@ public class MeStoriesController : ControllerBase {
   /// <param name="id">Story public id.</param>
   [HttpGet("{id:guid}")]
   public async Task<ActionResult<UserStoryDto>> Get(Guid id, CancellationToken cancellationToken) {
-    // A hidden or withdrawn story gives 404 here, the same as an unknown id.
+    // A merged story gives 404 here, the same as an unknown id.
     var storyId = await this.FindAsync(id, cancellationToken).ConfigureAwait(false);
     var userStory = await this.db.UserStories
       .AsNoTracking()

@@ -71,8 +71,8 @@ public class SearchController : ControllerBase {
 
         // Keyword alone still returns a result with `semantic: false`: an embeddings outage is a thinner answer
         // rather than a dead search box.
-        var items = await ItemSearchIndex.SearchAsync(_db, query, PerList, cancellationToken);
-        var keywordStories = await StoriesOfVersionsAsync(items, cancellationToken);
+        var keywordVersionIds = await ItemSearchIndex.SearchAsync(_db, query, PerList, cancellationToken);
+        var keywordStories = await StoriesOfVersionsAsync(keywordVersionIds, cancellationToken);
         var semanticStories = new List<long>();
         var semantic = false;
         if (_openRouter.IsConfigured) {
@@ -98,7 +98,7 @@ public class SearchController : ControllerBase {
         // are returned.
         var ranked = scores.OrderByDescending(pair => pair.Value).Take(MaxResults).Select(pair => pair.Key).ToList();
 
-        // A story can leave Normal status or be deleted between ranking and this read. The Where
+        // A story can be deleted between ranking and this read. The Where
         // on ContainsKey below drops any id that no longer loads, so a response can hold fewer
         // hits than were ranked.
         var stories = await _db.Stories.AsNoTracking().Where(story => ranked.Contains(story.Id)).Select(story => new {
@@ -138,7 +138,7 @@ public class SearchController : ControllerBase {
             .ToDictionaryAsync(storyItem => storyItem.ItemId, storyItem => storyItem.StoryId, cancellationToken);
 
 
-    /// <summary>Our stories nearest the query by cosine, best chunk or claim per story, restricted to the live embedding model.</summary>
+    /// <summary>Our stories nearest the query by cosine, best item version or claim per story, restricted to the live embedding model.</summary>
     private async Task<List<long>> SemanticAsync(string query, CancellationToken cancellationToken) {
         // The same model name filters stored embeddings and claims, so rows embedded by an earlier
         // model are never compared against this query vector.
@@ -157,7 +157,7 @@ public class SearchController : ControllerBase {
         // stored vectors were normalized when written.
         var scored = candidates.Select(row => (row.ItemId, Score: Vectors.Dot(vector, Vectors.FromBytes(row.Vector)))).ToList();
         // Only the top PerList items by score are mapped to stories. Items outside that cut, or
-        // whose story is not Normal, are skipped in the loop below.
+        // whose story is not Active, are skipped in the loop below.
         var storyOfItem = await StoryOfItemsAsync(scored.OrderByDescending(row => row.Score).Take(PerList).Select(row => row.ItemId).ToList(), cancellationToken);
 
         // Claims are filtered by the story's last activity, not by when the claim was ingested, so
@@ -174,7 +174,7 @@ public class SearchController : ControllerBase {
                 best[storyId] = score;
             }
         }
-        // Claims vote into the same per story maximum as item chunks, so a story reached by both
+        // Claims vote into the same per story maximum as item versions, so a story reached by both
         // keeps only its single best score, not a sum.
         foreach (var row in claims) {
             var score = Vectors.Dot(vector, Vectors.FromBytes(row.Embedding));

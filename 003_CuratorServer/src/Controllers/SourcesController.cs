@@ -219,7 +219,7 @@ public partial class SourcesController : ControllerBase
         var fetcher = request?.Fetcher?.Trim();
         // The length limit applies after trimming, so 100 characters plus surrounding spaces still
         // passes.
-        if (string.IsNullOrEmpty(fetcher) || fetcher!.Length > 100)
+        if (string.IsNullOrEmpty(fetcher) || fetcher.Length > Source.FetcherMaxLength)
         {
             throw new HttpException(StatusCodes.Status400BadRequest, "The fetcher must be 1-100 characters.");
         }

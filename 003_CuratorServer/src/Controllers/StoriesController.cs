@@ -79,7 +79,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
                           } ).ToListAsync( cancellationToken );
 
         // A hidden story stays out of view unless it is followed or saved, or its source count has reached the
-        // resurface threshold for the count it had when it was hidden (RES-51).
+        // resurface threshold for the count it had when it was hidden.
         var visible = hidden ? raw : raw.Where( item => item.Mine?.Hidden != true
                                                         || item.Mine.Followed || item.Mine.Saved
                                                         || item.Sources >= UserStory.ResurfaceThreshold( item.Mine.HiddenSourceCount ?? 0 ) ).ToList();
@@ -99,7 +99,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
         // limit.
         var page = visible.Skip( skip ).Take( limit ).ToList();
 
-        // The shared curated tags for the page, in one query (RES-64).
+        // The shared curated tags for the page, in one query.
         var tags = await StoryTagsAsync( [.. page.Select( item => item.Id )], cancellationToken );
 
         // This is the activity time of the last story on the page. Stories with that same time may
@@ -121,9 +121,9 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
                                                                   Followed = item.Mine?.Followed ?? false,
                                                                   Saved = item.Mine?.Saved ?? false,
                                                                   Hidden = item.Mine?.Hidden ?? false,
-                                                                  // A hidden story back in view because its source count reached the threshold (RES-51).
+                                                                  // A hidden story back in view because its source count reached the threshold.
                                                                   Resurfaced = item.Mine is { Hidden: true } m
-                                                                                 && item.Sources >= Curator.Domain.Stories.UserStory.ResurfaceThreshold( m.HiddenSourceCount ?? 0 ),
+                                                                                 && item.Sources >= UserStory.ResurfaceThreshold( m.HiddenSourceCount ?? 0 ),
                                                                   Tags = tags.GetValueOrDefault( item.Id ) ?? []
                                                               } )],
                            NextCursor = page.Count == limit && last != null ? EncodeCursor( last.Value, page.Count( item => item.LastActivityAt == last ) + ( last == at ? skip : 0 ) ) : null
@@ -136,7 +136,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
         return response;
     }
 
-    /// The RSS sources the reader can narrow the feed by, each with its outlet, name, language and whether it is enabled (RES-60).
+    /// The RSS sources the reader can narrow the feed by, each with its outlet, name, language and whether it is enabled.
     [HttpGet( "sources" )]
     public async Task< ActionResult< List< FeedSourceDto > > > Sources( [FromServices] SourcePresets presets,
                                                                         CancellationToken cancellationToken )
@@ -167,7 +167,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
                                            Key = source.Key,
                                            Outlet = preset?.Outlet ?? source.Key,
                                            Name = preset?.Name,
-                                           // The language the source writes in (RES-58/74/76) — the reader narrows by it.
+                                           // The language the source writes in — the reader narrows by it.
                                            Language = language,
                                            Enabled = source.Enabled
                                        };
@@ -177,7 +177,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
                    .ToList();
     }
 
-    /// The shared curated tags for a set of stories, names and kinds (RES-64): each story carries the effective tags
+    /// The shared curated tags for a set of stories, names and kinds: each story carries the effective tags
     /// of its items, places first, then by how many of its items carry them, then by name, at most four.
     private async Task< Dictionary< long, List< TagRefDto > > > StoryTagsAsync( List< long > storyIds, CancellationToken cancellationToken )
     {
@@ -205,7 +205,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
     }
 
     /// Read one story by its public id — its title, its summary, its created/last-activity timestamps, the
-    /// claims feeding the summary, each with its public id and its supporting sources (RES-35/36/37/38/39/42), its
+    /// claims feeding the summary, each with its public id and its supporting sources, its
     /// items with their tags. The public id keeps the reader's back-and-forward history stable; the internal key never
     /// appears in the response.
     [HttpGet( "{id:guid}" )]
@@ -352,7 +352,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
                                                            Text = claim.Text,
                                                            Status = claim.Status,
                                                            CreatedAt = claim.CreatedAt,
-                                                           // Distinct outlets behind the claim, one point per outlet (RES-75) — single
+                                                           // Distinct outlets behind the claim, one point per outlet — single
                                                            // support is distillation of the item's own content, not outlet corroboration.
                                                            SourceCount = claim.Support.Where( s => s.Superseded == false ).Select( s => s.Source ).Distinct().Count(),
                                                            Support = claim.Support,
@@ -409,7 +409,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
         }
     }
 
-    /// Split items out of a story into a new story of their own (RES-119). No claim redistribution is done here.
+    /// Split items out of a story into a new story of their own. No claim redistribution is done here.
     /// Administrator only.
     [HttpPost( "{id:guid}/split" )]
     [Authorize( Policy = "Administrator" )]
@@ -424,7 +424,7 @@ public partial class StoriesController(CuratorDbContext _db, CurrentUser _curren
         return new StorySummaryDto { Id = story.PublicId, Title = story.Title, LastActivityAt = story.LastActivityAt, ItemCount = story.ItemCount };
     }
 
-    /// Manual merge: absorb `story` into this one (RES-119), carrying its item links. Administrator only.
+    /// Manual merge: absorb `story` into this one, carrying its item links. Administrator only.
     [HttpPost( "{id:guid}/merge" )]
     [Authorize( Policy = "Administrator" )]
     [ProducesResponseType( StatusCodes.Status204NoContent )]
