@@ -9,16 +9,16 @@ using Microsoft.AspNetCore.Mvc;
 namespace Curator.Server.Controllers;
 
 /// <summary>
-/// Supervisione dei job di fondo: stato del server, ricorrenti con prossima e
-/// ultima esecuzione, job in esecuzione/programmati/falliti, trigger e
-/// riaccodamento manuali, cancellazione dei falliti.
+/// Supervision of the background jobs: server state, recurring jobs with their next and
+/// last run, processing/scheduled/failed jobs, manual trigger and
+/// requeue, deletion of failed jobs.
 /// </summary>
 [ApiController]
 [Authorize(Policy = "Administrator")]
 [Route("api/background-jobs")]
 public class BackgroundJobsController(JobStorage _storage, IRecurringJobManager _recurringJobs, IBackgroundJobClient _jobs)
     : ControllerBase {
-    /// <summary>Voci massime restituite per ciascuna lista.</summary>
+    /// <summary>Most entries returned in each list.</summary>
     private const int ListSize = 20;
 
     [HttpGet]
@@ -70,7 +70,7 @@ public class BackgroundJobsController(JobStorage _storage, IRecurringJobManager 
         };
     }
 
-    /// <summary>Accoda l'esecuzione immediata di un job ricorrente (il suo schedule resta invariato).</summary>
+    /// <summary>Enqueues an immediate run of a recurring job (its schedule stays as it is).</summary>
     [HttpPost("recurring/{id}/trigger")]
     [ProducesResponseType<JobStartedDto>(202)]
     [ProducesResponseType(404)]
@@ -91,7 +91,7 @@ public class BackgroundJobsController(JobStorage _storage, IRecurringJobManager 
         return Accepted(new JobStartedDto());
     }
 
-    /// <summary>Riaccoda un job fallito.</summary>
+    /// <summary>Requeues a failed job.</summary>
     [HttpPost("{id}/requeue")]
     [ProducesResponseType(202)]
     [ProducesResponseType(404)]
@@ -104,7 +104,7 @@ public class BackgroundJobsController(JobStorage _storage, IRecurringJobManager 
         return Accepted();
     }
 
-    /// <summary>Cancella un job fallito.</summary>
+    /// <summary>Deletes a failed job.</summary>
     [HttpDelete("{id}")]
     [ProducesResponseType(204)]
     [ProducesResponseType(404)]
@@ -138,7 +138,7 @@ public class BackgroundJobsController(JobStorage _storage, IRecurringJobManager 
     private static string Describe(Job job)
         => job is null ? "(job non caricabile)" : $"{job.Type.Name}.{job.Method.Name}";
 
-    /// <summary>Hangfire restituisce le date UTC senza l'indicazione del kind.</summary>
+    /// <summary>Hangfire returns UTC dates without their kind set.</summary>
     private static DateTime? Utc(DateTime? value) => value is null ? null : DateTime.SpecifyKind(value.Value, DateTimeKind.Utc);
 }
 
