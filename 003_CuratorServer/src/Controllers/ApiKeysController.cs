@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Curator.Server.Controllers;
 
-/// <summary>Chiavi API/MCP: emissione e revoca riservate agli amministratori.</summary>
+/// <summary>API/MCP keys: issuing and revoking, for administrators only.</summary>
 [ApiController]
 [Authorize(Policy = "Administrator")]
 [Route("api/api-keys")]
@@ -29,11 +29,11 @@ public class ApiKeysController(CuratorDbContext _db, CurrentUser _currentUser, I
         [FromBody] CreateApiKeyRequest request,
         CancellationToken cancellationToken
     ) {
-        // A request with no body or no name falls through to the 400. Trimming comes first, so "
-        // ab  " counts as 2 characters.
+        // A request with no body or no name falls through to the 400. Trimming comes first, so
+        // " ab  " counts as 2 characters.
         var name = request?.Name?.Trim();
-        if (string.IsNullOrEmpty(name) || name.Length > 100) {
-            throw new HttpException(400, $"The name must be 1-{100} characters.");
+        if (string.IsNullOrEmpty(name) || name.Length > ApiKey.NameMaxLength) {
+            throw new HttpException(400, $"The name must be 1-{ApiKey.NameMaxLength} characters.");
         }
         // A missing scope becomes the enum's default value rather than being rejected.
         var scope = request.Scope.GetValueOrDefault();
@@ -101,6 +101,6 @@ public class ApiKeyDto {
 /// </summary>
 public class CreatedApiKeyDto {
     public ApiKeyDto Key { get; set; }
-    /// <summary>Il segreto in chiaro: restituito una sola volta, in questa risposta.</summary>
+    /// <summary>The plain secret: returned once only, in this response.</summary>
     public string Secret { get; set; }
 }

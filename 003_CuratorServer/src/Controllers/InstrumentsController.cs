@@ -182,7 +182,7 @@ public class InstrumentsController : ControllerBase
         string? symbol = request?.ProviderSymbol?.Trim();
         // Only trimming is applied, not case folding, because provider symbols are passed to the
         // source as given.
-        if (string.IsNullOrEmpty(symbol) || symbol.Length > 100)
+        if (string.IsNullOrEmpty(symbol) || symbol.Length > InstrumentSource.ProviderSymbolMaxLength)
         {
             throw new HttpException(StatusCodes.Status400BadRequest, "The provider symbol must be 1-100 characters.");
         }
@@ -237,7 +237,7 @@ public class InstrumentsController : ControllerBase
     private static void Apply(Instrument instrument, InstrumentRequest request)
     {
         string? name = request?.Name?.Trim();
-        if (string.IsNullOrEmpty(name) || name.Length > 200)
+        if (string.IsNullOrEmpty(name) || name.Length > Instrument.NameMaxLength)
         {
             throw new HttpException(StatusCodes.Status400BadRequest, "The name must be 1-200 characters.");
         }
@@ -245,7 +245,7 @@ public class InstrumentsController : ControllerBase
         // Currency is stored upper-case, so "usd" becomes "USD". The length must be 1 to 10 after
         // trimming.
         string? currency = request!.Currency?.Trim().ToUpperInvariant();
-        if (string.IsNullOrEmpty(currency) || currency.Length > 10)
+        if (string.IsNullOrEmpty(currency) || currency.Length > Instrument.CurrencyMaxLength)
         {
             throw new HttpException(StatusCodes.Status400BadRequest, "The currency is required (e.g. EUR, USD, USDT).");
         }
@@ -275,7 +275,7 @@ public class InstrumentsController : ControllerBase
     private static Regex SymbolPattern() => new(@"^[A-Z0-9._\-\^/]{1,50}$");
 }
 
-/// <summary>A reporting instrument (symbol + display name).</summary>
+/// <summary>The body that creates or updates an instrument.</summary>
 public class InstrumentRequest
 {
     public string? Symbol { get; set; }
@@ -421,7 +421,7 @@ public class QuotaWindowDto
 }
 
 /// <summary>
-/// An instrument listed in MarketRouting.Behind; both dates may be null when no bar or coverage
+/// An instrument listed in MarketRoutingDto.Behind; both dates may be null when no bar or coverage
 /// exists.
 /// </summary>
 public class BehindDto

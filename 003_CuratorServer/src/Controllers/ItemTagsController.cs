@@ -43,14 +43,13 @@ public class ItemTagsController:ControllerBase
 		var tagIds=effectiveTags[itemId].ToList();
 		// Only tags in the effective set are loaded, ordered by kind then name, and projected
 		// without tracking because nothing is saved.
-		var tags=await (from tag in db.Tags.AsNoTracking()
+		return await (from tag in db.Tags.AsNoTracking()
 		where tagIds.Contains(tag.Id)
 		orderby tag.Kind,tag.Name
 		select new TagRefDto
 		{
 			Id=tag.PublicId,Name=tag.Name,Kind=tag.Kind
 		}).ToListAsync(cancellationToken);
-		return tags;
 	}
 
 	[HttpPut("{tagId:guid}")]

@@ -38,7 +38,7 @@ public class MarketRoutingController(CuratorDbContext _db) : ControllerBase
             .Select(task => new { task.SourceId, task.IssuedAt, task.Cost, task.Status })
             .ToListAsync(cancellationToken);
 
-        // Yesterday in UTC: at 2024-style time 03:00 on day 10, lastDay is day 9, so coverage must
+        // Yesterday in UTC: at 03:00 UTC on day 10, lastDay is day 9, so coverage must
         // reach day 9.
         var lastDay = DateOnly.FromDateTime(now).AddDays(-1);
 
@@ -75,9 +75,9 @@ public class MarketRoutingController(CuratorDbContext _db) : ControllerBase
                     Free = config.Free,
                     Windows = config.Windows(now).Select(window => new QuotaWindowDto
                     {
-                        Window = window.Item1,
-                        Limit = window.Item2,
-                        Used = mine.Where(task => task.IssuedAt >= window.Item3).Sum(task => task.Cost),
+                        Window = window.Window,
+                        Limit = window.Capacity,
+                        Used = mine.Where(task => task.IssuedAt >= window.Start).Sum(task => task.Cost),
                     }).ToList(),
                     CooldownUntil = state != null && state.CooldownUntil > now ? state.CooldownUntil : null,
                     ConsecutiveErrors = state?.ConsecutiveErrors ?? 0,

@@ -28,10 +28,8 @@ namespace Curator.Server.Controllers
         {
             // Returns public ids only. Internal instrument ids never leave the service. Disabled
             // instruments already followed are still listed.
-            var rows = await db.UserInstruments.Where(follow => follow.UserId == currentUser.Id).Join(db.Instruments, follow => follow.InstrumentId, instrument => instrument.Id, (_, instrument) => instrument.PublicId)
+            return await db.UserInstruments.Where(follow => follow.UserId == currentUser.Id).Join(db.Instruments, follow => follow.InstrumentId, instrument => instrument.Id, (_, instrument) => instrument.PublicId)
                 .ToListAsync(cancellationToken);
-
-            return rows;
         }
 
         [HttpPut("{id:guid}")]

@@ -101,8 +101,8 @@ public class MePreferencesController : ControllerBase {
 	}
 
 	private static void Validate(string key, JsonElement value) {
-		if (string.IsNullOrWhiteSpace(key) || key.Length > MaxPreferences)
-			throw new HttpException(400, $"Preference keys must be 1-{MaxPreferences} characters.");
+		if (string.IsNullOrWhiteSpace(key) || key.Length > UserPreference.KeyMaxLength)
+			throw new HttpException(400, $"Preference keys must be 1-{UserPreference.KeyMaxLength} characters.");
 		// Length counts UTF-16 characters of the raw text, so 16384 characters pass and 16385
 		// fail.
 		if (value.GetRawText().Length > MaxValueLength)

@@ -158,7 +158,7 @@ public class SettingDto
     /// </summary>
     public static SettingDto From(SettingState state)
     {
-        var dto = new SettingDto
+        return new SettingDto
         {
             Key = state.Definition.Key,
             Type = state.Definition.Type.ToString(),
@@ -171,7 +171,6 @@ public class SettingDto
             UpdatedAt = state.UpdatedAt,
             UpdatedBy = state.UpdatedBy,
         };
-        return dto;
     }
 
     private static JsonElement? ToJson(object? value, SettingDefinition definition)

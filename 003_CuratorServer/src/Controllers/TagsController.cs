@@ -64,13 +64,13 @@ public class TagsController : ControllerBase
             // The search text is normalised the same way alias keys are, so matching is on keys
             // rather than display names, and any alias of a tag can make it match.
             var key = TagNames.Key(q);
-            query = query.Where(tag => tag.Aliases.Any(@alias => @alias.Key.Contains(key)));
+            query = query.Where(tag => tag.Aliases.Any(alias => alias.Key.Contains(key)));
         }
         return await query
             .Select(tag => new
             {
                 Tag = tag,
-                Aliases = tag.Aliases.Select(@alias => @alias.Name).ToList(),
+                Aliases = tag.Aliases.Select(alias => alias.Name).ToList(),
                 Items = m_context.ItemTags.Where(itemTag => itemTag.TagId == tag.Id && !itemTag.ItemVersion.Superseded).Count()
             })
             .OrderByDescending(row => row.Items)
@@ -97,7 +97,7 @@ public class TagsController : ControllerBase
     [ProducesResponseType(StatusCodes.Status400BadRequest)]
     public async Task<ActionResult<TagDto>> Post([FromBody] TagRequest request, CancellationToken cancellationToken)
     {
-        // A missing body or kind defaults to a subject tag with no aliases; the name is passed
+        // A missing body or kind defaults to a Topic tag with no aliases; the name is passed
         // through as is, even when null.
         var tag = await m_admin.CreateAsync(request?.Name, request?.Kind ?? TagKind.Topic, request?.Aliases ?? [], cancellationToken);
         // The response is re-read from the database so the DTO carries the stored public id,
@@ -176,7 +176,7 @@ public class TagsController : ControllerBase
                 Name = tag.Name,
                 Kind = tag.Kind,
                 WikidataId = tag.WikidataId,
-                Aliases = tag.Aliases.Select(@alias => @alias.Name).ToList(),
+                Aliases = tag.Aliases.Select(alias => alias.Name).ToList(),
                 ItemCount = m_context.ItemTags.Where(itemTag => itemTag.TagId == tag.Id && !itemTag.ItemVersion.Superseded).Count()
             })
             .SingleAsync(cancellationToken);
