@@ -88,7 +88,7 @@ public class FetchSourceJob
 
         // Caps the stored message at 2000 characters, so a 2500-character error keeps only its
         // first 2000.
-        string? lastPollError = error?.Length > 2000 ? error[..2000] : error;
+        string? lastPollError = error?.Length > Source.LastPollErrorMaxLength ? error[..Source.LastPollErrorMaxLength] : error;
         // Updates only LastPollError directly in the database, leaving every other column as it
         // is.
         await _db.Sources

@@ -78,7 +78,7 @@ public class PollSourcesJob
             _logger.LogWarning(ex, "Source {Source} has an unreadable config.", source.Key);
             // An unreadable config falls back to a 15-minute interval, so the source keeps being
             // polled and its fetch can record the parse error.
-            return TimeSpan.FromMinutes(15);
+            return TimeSpan.FromMinutes(RssSourceConfig.DefaultPollMinutes);
         }
     }
 }

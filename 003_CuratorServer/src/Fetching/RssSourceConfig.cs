@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace Curator.Server.Fetching;
 
 /// <summary>
-/// Typed view of an <c>rss_feed</c> source's <c>config_json</c>.
+/// Typed view of an <c>rss</c> source's <c>config</c>.
 /// </summary>
 public class RssSourceConfig
 {

@@ -153,7 +153,7 @@ namespace Curator.Server.Tags
                 // rule that already held the target's id can collapse onto another thread's
                 // definition after the replacement.
                 var twin = await _db.Threads.SingleOrDefaultAsync(
-                    other => other.Id != thread.Id && other.Status == Curator.Domain.Threads.ThreadStatus.Open
+                    other => other.Id != thread.Id && other.Status == ThreadStatus.Open
                         && other.RuleKey == rewritten.Key, cancellationToken);
 
                 if(twin == null)

@@ -47,7 +47,7 @@ public class TagStore(
     }
 
     /// <summary>
-    /// Appends the vocabulary clause to a tagging or clustering user prompt:
+    /// Appends the vocabulary clause to a tagging or extraction user prompt:
     /// the full list when there is one, an explicit instruction to answer
     /// without topics when there is none.
     /// Named topics that are not in the list are dropped by the resolution,
@@ -171,13 +171,13 @@ public class TagStore(
             {
                 // The Wikidata id is consulted only when neither the name nor the alias matches an
                 // alias key. A matching alias wins even if the Wikidata ids differ.
-                string? id0 = CleanWikidata(entity.Wikidata);
-                if (id0 is not null && byWikidata.TryGetValue(id0, out long tagId)) id = tagId;
+                string? wikidataId = CleanWikidata(entity.Wikidata);
+                if (wikidataId is not null && byWikidata.TryGetValue(wikidataId, out long tagId)) id = tagId;
             }
 
             if (id is not null)
             {
-                long tag = id.Value;
+                long tagId = id.Value;
                 // Each spelling the tag does not carry yet is queued as an alias, once.
                 foreach (var (aliasName, key) in new[] { (name, nameKey), (alias, aliasKey) })
                 {
@@ -186,11 +186,11 @@ public class TagStore(
                     // folds into this tag.
                     if (key is not null && !aliases.ContainsKey(key))
                     {
-                        pending.Add((tag, aliasName!, key));
-                        aliases[key] = tag;
+                        pending.Add((tagId, aliasName!, key));
+                        aliases[key] = tagId;
                     }
                 }
-                ids.Add(tag);
+                ids.Add(tagId);
                 continue;
             }
 
@@ -233,11 +233,11 @@ public class TagStore(
 
         // The topics: only a named topic already in the repository counts; none
         // is created here.
-        var topicKeys = namedTopics.Select(TagNames.Key).Where(aliases.ContainsKey)
+        var topicIds = namedTopics.Select(TagNames.Key).Where(aliases.ContainsKey)
             .Select(key => aliases[key!]).ToList();
-        if (topicKeys.Count > 0)
+        if (topicIds.Count > 0)
             ids.AddRange(await db.Tags.AsNoTracking()
-                .Where(tag => topicKeys.Contains(tag.Id) && tag.Kind == TagKind.Topic)
+                .Where(tag => topicIds.Contains(tag.Id) && tag.Kind == TagKind.Topic)
                 .Select(tag => tag.Id)
                 .ToListAsync(cancellationToken));
 

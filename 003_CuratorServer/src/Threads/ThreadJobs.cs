@@ -12,7 +12,7 @@ namespace Curator.Server.Threads;
 
 /// <summary>
 /// Populates a thread's membership and schedules its first refresh. Enqueued at thread
-/// creation; may take many LLM calls against a large store.
+/// creation.
 /// </summary>
 public class PopulateThreadJob
 {

@@ -13,15 +13,15 @@ namespace Curator.Server.Threads;
 
 /// <summary>
 /// The debounced re-summarisation scheduler. Every append schedules a refresh for now + delay; a thread
-/// already scheduled later than that is left alone, and each refresh re-reads the whole thread, so a
+/// already scheduled later than now is left alone, and each refresh re-reads the whole thread, so a
 /// burst of appended links is summarised without losing any of them.
 /// </summary>
 public class ThreadRefreshes(CuratorDbContext _db, IBackgroundJobClient _jobs, ISettings _settings)
 {
-	/// <summary>Schedules a thread's re-summarisation to its debounce slot (now, for the last link it will ever get).</summary>
+	/// <summary>Schedules a thread's re-summarisation to its debounce slot (now, for the first refresh after population).</summary>
 	/// <param name="threadId">The thread.</param>
 	/// <param name="cancellationToken">Cancellation token.</param>
-	/// <param name="now">Run it immediately instead of after the debounce - the last link a thread will ever get.</param>
+	/// <param name="now">Run it immediately instead of after the debounce, as the first refresh after population does.</param>
 	public async Task ScheduleAsync(long threadId, CancellationToken cancellationToken, bool now = false)
 	{
 		var at = DateTime.UtcNow;

@@ -81,11 +81,11 @@ namespace Curator.Server.Threads
                 if (resolved.Rule.Key != previous.RuleKey || previous.Status != ThreadStatus.Open)
                 {
                     var thread = await OpenThreadAsync(resolved.Rule, cancellationToken);
-                    var others = link.ThreadId;
+                    var oldThreadId = link.ThreadId;
                     link.ThreadId = thread.Id;
                     link.Thread = thread;
                     await _db.SaveChangesAsync(cancellationToken);
-                    await DeleteIfOrphanAsync(others, cancellationToken);
+                    await DeleteIfOrphanAsync(oldThreadId, cancellationToken);
                 }
             }
             if (name != null)
@@ -226,7 +226,7 @@ namespace Curator.Server.Threads
         private static string CleanName(string name, string fallback)
         {
             var clean = string.IsNullOrWhiteSpace(name) ? fallback : name.Trim();
-            return clean.Length <= 200 ? clean : clean[..200];
+            return clean.Length <= UserNewsThread.NameMaxLength ? clean : clean[..UserNewsThread.NameMaxLength];
         }
     }
 }
