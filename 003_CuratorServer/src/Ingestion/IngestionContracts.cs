@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Curator.Server.Ingestion;
 
-/// <summary>The private ingestion contract (design/02-architecture.md §7). Unknown fields are allowed and ignored.</summary>
+/// <summary>The private ingestion contract. Unknown fields are allowed and ignored.</summary>
 public class IngestRequest
 {
     /// <summary>Names an enabled news source; an unknown name is refused.</summary>
@@ -48,11 +48,11 @@ public class IngestResult
     /// <summary>Set for the "rejected" outcome.</summary>
     public string? Reason { get; set; }
 
-    /// <summary>Set for created and unchanged: the item_version the collector can reference later.</summary>
+    /// <summary>Set for created, versioned and unchanged: the item_version the collector can reference later.</summary>
     public Guid? ItemVersionId { get; set; }
 }
 
-/// <summary>Limits applied before anything reaches the LLM (design/02-architecture.md §7, OWASP A04).</summary>
+/// <summary>Limits applied before anything reaches the LLM (OWASP A04).</summary>
 public class IngestionOptions
 {
     public const string SectionName = "Ingestion";

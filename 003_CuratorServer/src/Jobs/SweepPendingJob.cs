@@ -7,10 +7,10 @@ using Microsoft.Extensions.Configuration;
 namespace Curator.Server.Jobs;
 
 /// <summary>
-/// Safety net (design/02-architecture.md §3): re-enqueues unfinished item_versions whose last enqueue
+/// Safety net: re-enqueues unfinished item_versions whose last enqueue
 /// is older than Jobs:SweepRequeueAfter. Safe because EnrichItemJob is idempotent.
 /// </summary>
-public class SweepPendingJob(CuratorDbContext db, IBackgroundJobClient jobs, IConfiguration configuration, Microsoft.Extensions.Logging.ILogger<SweepPendingJob> logger)
+public class SweepPendingJob(CuratorDbContext db, IBackgroundJobClient jobs, IConfiguration configuration, ILogger<SweepPendingJob> logger)
 {
     public const string RecurringJobId = "sweep-pending";
     public const string Cron = "*/5 * * * *";

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.SignalR;
 namespace Curator.Server.Live;
 
 /// <summary>
-/// The push channel of the portal (design/06-realtime.md): clients never call methods, they only
+/// The push channel of the portal: clients never call methods, they only
 /// receive topics — coarse invalidation hints refetched over HTTP — on the changed event, and
 /// subscribe to the ones they show. Only the server publishes, through ILiveNotifier (the job
 /// filter plus the notifier service).

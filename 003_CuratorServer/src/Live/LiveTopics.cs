@@ -1,7 +1,7 @@
 namespace Curator.Server.Live;
 
 /// <summary>
-/// Live topic names (design/06-realtime.md): what clients subscribe to, what the invalidations
+/// Live topic names: what clients subscribe to, what the invalidations
 /// name.
 /// </summary>
 public static class LiveTopics

@@ -10,10 +10,10 @@ public static class Policies
     // Administrator only.
     public const string Administrator = nameof(Administrator);
 
-    // The element-service API key scheme.
+    // The EL API key policy.
     public const string ElApiKey = nameof(ElApiKey);
 
-    // The MCP API key scheme.
+    // The MCP API key policy.
     public const string McpApiKey = nameof(McpApiKey);
 }
 
