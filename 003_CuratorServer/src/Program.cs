@@ -171,7 +171,7 @@ public class Program
                         // access_token query string. This is limited to /api/live so other
                         // endpoints never accept a token from the URL.
                         string accessToken = context.Request.Query[ "access_token" ].ToString();
-                        if ( !string.IsNullOrEmpty( accessToken ) && context.Request.Path.StartsWithSegments( "/api/live" ) )
+                        if ( !string.IsNullOrEmpty( accessToken ) && context.Request.Path.StartsWithSegments( LiveHub.Path ) )
                         {
                             context.Token = accessToken;
                         }
@@ -283,7 +283,7 @@ public class Program
         builder.Services.AddSingleton<SettingsService>();
         builder.Services.AddSingleton<ISettings>( services => services.GetRequiredService<SettingsService>() );
 
-        builder.Services.Configure<IngestionOptions>( builder.Configuration.GetSection( "Ingestion" ) );
+        builder.Services.Configure<IngestionOptions>( builder.Configuration.GetSection( IngestionOptions.SectionName ) );
         builder.Services.AddScoped<IngestionService>();
 
         builder.Services.AddTransient<HostRedirectHandler>();
@@ -387,7 +387,7 @@ public class Program
         {
             // JsonElement gets an inline schema instead of a shared component reference.
             options.CreateSchemaReferenceId = type =>
-                ( Nullable.GetUnderlyingType( type.Type ) ?? type.Type ) == typeof( System.Text.Json.JsonElement ) ? null : OpenApiOptions.CreateDefaultSchemaReferenceId( type );
+                ( Nullable.GetUnderlyingType( type.Type ) ?? type.Type ) == typeof( JsonElement ) ? null : OpenApiOptions.CreateDefaultSchemaReferenceId( type );
 
             options.AddOperationTransformer( ( operation, context, ct ) =>
             {
@@ -592,7 +592,7 @@ public class Program
         app.UseMiddleware<UserTrackingMiddleware>();
 
         app.MapControllers();
-        app.MapHub<LiveHub>( "/api/live" );
+        app.MapHub<LiveHub>( LiveHub.Path );
         app.MapMcp( "/mcp" ).RequireAuthorization( "McpApiKey" );
 
         if ( serveSpa )

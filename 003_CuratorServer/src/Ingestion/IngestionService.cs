@@ -26,10 +26,10 @@ public class IngestionService(
     IOptions<IngestionOptions> options,
     ILogger<IngestionService> _logger)
 {
-    private const int MaxExternalIdLength = 1000;
-    private const int MaxUrlLength = 2000;
-    private const int MaxAuthorLength = 300;
-    private const int MaxLanguageLength = 16;
+    private const int MaxExternalIdLength = Item.ExternalIdMaxLength;
+    private const int MaxUrlLength = Item.UrlMaxLength;
+    private const int MaxAuthorLength = ItemVersion.AuthorMaxLength;
+    private const int MaxLanguageLength = ItemVersion.LanguageMaxLength;
 
     private readonly IngestionOptions _options = options.Value;
 
@@ -107,12 +107,12 @@ public class IngestionService(
             .ToDictionaryAsync(item => item.ExternalId, cancellationToken);
         var itemIds = itemsByExternal.Values.Select(item => item.Id).ToList();
 
-        var versionsByItem = await _db.ItemVersions
+        var versionRows = await _db.ItemVersions
             .Where(version => itemIds.Contains(version.ItemId))
             .Select(version => new { version.ItemId, version.ContentHash, version.PublicId })
             .ToListAsync(cancellationToken);
 
-        var known = versionsByItem
+        var known = versionRows
             .GroupBy(version => version.ItemId)
             .ToDictionary(
                 group => group.Key,
@@ -126,9 +126,9 @@ public class IngestionService(
 
         // Keyed by the Item instance, so tracked entities and items added during the loop share
         // one lookup.
-        var versionsById = itemsByExternal.Values.ToDictionary(item => item, item =>
+        var hashesByItem = itemsByExternal.Values.ToDictionary(item => item, item =>
             known.GetValueOrDefault(item.Id) ?? new Dictionary<string, Guid>());
-        var currentById = itemsByExternal.Values.Where(item => current.ContainsKey(item.Id))
+        var currentByItem = itemsByExternal.Values.Where(item => current.ContainsKey(item.Id))
             .ToDictionary(item => item, item => current[item.Id]);
 
         var added = new List<ItemVersion>();
@@ -146,7 +146,7 @@ public class IngestionService(
                 // Registering the new item here makes a later entry with the same externalId in
                 // this batch take the existing-item path.
                 itemsByExternal[data.ExternalId] = item;
-                versionsById[item] = new Dictionary<string, Guid>();
+                hashesByItem[item] = new Dictionary<string, Guid>();
                 result.Outcome = IngestOutcome.Created;
             }
             else
@@ -157,7 +157,7 @@ public class IngestionService(
                 // The hash is looked up among every version the item ever had, not only the
                 // current one; content reverting to an older version reports that version as
                 // unchanged and does not make it current again.
-                if (versionsById[item].TryGetValue(data.ContentHash, out var publicId))
+                if (hashesByItem[item].TryGetValue(data.ContentHash, out var publicId))
                 {
                     result.Outcome = IngestOutcome.Unchanged;
                     result.ItemVersionId = publicId;
@@ -169,7 +169,7 @@ public class IngestionService(
 
             // Runs for new items and for changed content, so at most one version per item stays
             // non-superseded after the batch.
-            if (currentById.TryGetValue(item, out var previous))
+            if (currentByItem.TryGetValue(item, out var previous))
             {
                 previous.Superseded = true;
                 if (previous.Id != 0)
@@ -200,10 +200,10 @@ public class IngestionService(
 
             _db.ItemVersions.Add(version);
             added.Add(version);
-            currentById[item] = version;
+            currentByItem[item] = version;
             // Recording the new hash lets a repeat of the same externalId and content later in the
             // batch resolve to Unchanged rather than a second version.
-            versionsById[item][data.ContentHash] = version.PublicId;
+            hashesByItem[item][data.ContentHash] = version.PublicId;
             result.ItemVersionId = version.PublicId;
         }
 

@@ -23,8 +23,8 @@ public class EnrichItemJob(
     StorySummaries summaries,
     ThreadMembership threads,
     ILiveNotifier live,
-    Microsoft.Extensions.Configuration.IConfiguration configuration,
-    Microsoft.Extensions.Logging.ILogger<EnrichItemJob> logger)
+    IConfiguration configuration,
+    ILogger<EnrichItemJob> logger)
 {
     public async Task ExecuteAsync(long itemVersionId, CancellationToken cancellationToken)
     {
@@ -62,10 +62,9 @@ public class EnrichItemJob(
                         await claims.ExtractAsync(version, cancellationToken);
                         break;
                     case ItemVersionStatus.Extracted:
-                        var claimed = await claims.ConsolidateAsync(version, cancellationToken);
                         // Only the consolidate step yields a story id, so summaries and thread
                         // checks run only when this run reached consolidation.
-                        storyId = claimed;
+                        storyId = await claims.ConsolidateAsync(version, cancellationToken);
                         break;
                 }
             }
@@ -96,9 +95,9 @@ public class EnrichItemJob(
             // below goes straight to the database.
             db.ChangeTracker.Clear();
             var error = ex.GetType().Name + ": " + ex.Message;
-            if (error.Length > 2000)
+            if (error.Length > ItemVersion.LastErrorMaxLength)
             {
-                error = error[..2000];
+                error = error[..ItemVersion.LastErrorMaxLength];
             }
 
             // Attempts is read from the tracked entity loaded at the start, so it counts this

@@ -15,12 +15,12 @@ public static class JobRegistration
     public static void RegisterRecurringJobs(IRecurringJobManager recurringJobs)
     {
         recurringJobs.AddOrUpdate<PollSourcesJob>(
-            "poll-sources", job => job.ExecuteAsync(CancellationToken.None), "* * * * *");
+            PollSourcesJob.RecurringJobId, job => job.ExecuteAsync(CancellationToken.None), PollSourcesJob.Cron);
         recurringJobs.AddOrUpdate<PlanMarketFetchJob>(
-            "plan-market-fetch", job => job.ExecuteAsync(CancellationToken.None), "0 * * * *");
+            PlanMarketFetchJob.RecurringJobId, job => job.ExecuteAsync(CancellationToken.None), PlanMarketFetchJob.Cron);
         recurringJobs.AddOrUpdate<SweepPendingJob>(
-            "sweep-pending", job => job.ExecuteAsync(CancellationToken.None), SweepPendingJob.Cron);
+            SweepPendingJob.RecurringJobId, job => job.ExecuteAsync(CancellationToken.None), SweepPendingJob.Cron);
         recurringJobs.AddOrUpdate<CloseIdleThreadsJob>(
-            "close-idle-threads", job => job.ExecuteAsync(CancellationToken.None), "17 3 * * *");
+            CloseIdleThreadsJob.RecurringJobId, job => job.ExecuteAsync(CancellationToken.None), CloseIdleThreadsJob.Cron);
     }
 }

@@ -13,7 +13,7 @@ public class LiveJobsFilter(ILiveNotifier live) : IApplyStateFilter
     /// LiveNotifier's dedup and periodic flush absorb the bursts.
     /// </summary>
     public void OnStateApplied(ApplyStateContext context, IWriteOnlyTransaction transaction)
-        => live.Publish("jobs");
+        => live.Publish(LiveTopics.Jobs);
 
     public void OnStateUnapplied(ApplyStateContext context, IWriteOnlyTransaction transaction)
     {

@@ -12,7 +12,7 @@ namespace Curator.Server.Live;
 public sealed class LiveNotifier(
     IHubContext<LiveHub> hub,
     ISettings settings,
-    Microsoft.Extensions.Logging.ILogger<LiveNotifier> logger) : BackgroundService, ILiveNotifier
+    ILogger<LiveNotifier> logger) : BackgroundService, ILiveNotifier
 {
     private readonly Lock _lock = new();
     private HashSet<string> _pending = new(StringComparer.Ordinal);

@@ -61,7 +61,7 @@ internal class UpdaterService(IConfiguration configuration) :
 		finally
 		{
 			// Wait until the task completes or the stop token triggers
-			await Task.WhenAny(this.executingTask, Task.Delay(-1, cancellationToken));
+			await Task.WhenAny(this.executingTask, Task.Delay(Timeout.Infinite, cancellationToken));
 		}
 	}
 }

@@ -71,7 +71,7 @@ public class ElApiKeyAuthenticationHandler : AuthenticationHandler<Authenticatio
     return AuthenticateResult.Success(ticket);
   }
 
-  private static string? ReadSecret(Microsoft.AspNetCore.Http.HttpRequest request)
+  private static string? ReadSecret(HttpRequest request)
   {
     if (request.Headers.TryGetValue(HeaderName, out Microsoft.Extensions.Primitives.StringValues header) &&
         !string.IsNullOrWhiteSpace(header.ToString()))
@@ -81,9 +81,9 @@ public class ElApiKeyAuthenticationHandler : AuthenticationHandler<Authenticatio
     string authorization = request.Headers.Authorization.ToString();
     // Bearer tokens without the cur_ prefix are ignored here so other bearer schemes such as JWTs
     // fall through to NoResult.
-    if (authorization.StartsWith(BearerCommand, StringComparison.OrdinalIgnoreCase))
+    if (authorization.StartsWith(BearerPrefix, StringComparison.OrdinalIgnoreCase))
     {
-      string token = authorization.Substring(BearerCommand.Length).Trim();
+      string token = authorization.Substring(BearerPrefix.Length).Trim();
       if (token.StartsWith(ApiKeySecrets.CommonPrefix, StringComparison.Ordinal))
       {
         return token;
@@ -94,5 +94,5 @@ public class ElApiKeyAuthenticationHandler : AuthenticationHandler<Authenticatio
 
   private CuratorDbContext _dbContext;
 
-  private const string BearerCommand = "Bearer ";
+  private const string BearerPrefix = "Bearer ";
 }

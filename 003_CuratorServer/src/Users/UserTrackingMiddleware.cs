@@ -151,9 +151,9 @@ public class UserTrackingMiddleware(
 		return displayName;
 	}
 
-	/// <summary>Display names are capped well under the column limit.</summary>
+	/// <summary>Display names are capped at the column limit.</summary>
 	/// <param name="value">The value to work with</param>
 	/// <returns>The value, truncated if needs be</returns>
 	private static string? Truncate(string? value) =>
-		value?.Length > 200 ? value[..200] : value;
+		value?.Length > User.DisplayNameMaxLength ? value[..User.DisplayNameMaxLength] : value;
 }
